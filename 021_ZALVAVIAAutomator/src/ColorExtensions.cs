@@ -1,0 +1,55 @@
+using System;
+using System.Drawing;
+
+namespace ZALVAVIA.Automator
+{
+    public static class ColorExtensions
+    {
+        public static Color ToSystemDrawingColor(this System.Windows.Media.Color color)
+        {
+            return Color.FromArgb(color.A, color.R, color.G, color.B);
+        }
+
+        public static System.Windows.Media.Color ToSystemWindowsMediaColor(this Color color)
+        {
+            return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
+        }
+
+        /// <summary>
+        /// Default format writes alpha first as two hex digits per channel, e.g. opaque red gives
+        /// "#FFFF0000", which the string parser below reads back.
+        /// </summary>
+        public static string ToString(this Color color, string format)
+        {
+            if (format == null)
+                format = "#{0:X2}{1:X2}{2:X2}{3:X2}";
+            var hexString = string.Format(format, color.A, color.R, color.G, color.B);
+            return hexString;
+        }
+
+        public static Color ToSystemDrawingColor(this string colorString, Color defaultColor)
+        {
+            // Null or empty falls back to the caller's colour instead of failing.
+            if (string.IsNullOrEmpty(colorString))
+                return defaultColor;
+            Color color = Color.FromName(colorString);
+            // Names like "Red" resolve here; anything else is tried as hex, with "#" added if
+            // absent.
+            if (!color.IsKnownColor)
+            {
+                try
+                {
+                    var convertFromString = System.Windows.Media.ColorConverter.ConvertFromString(colorString.StartsWith("#") ? colorString : $"#{colorString}");
+                    System.Windows.Media.Color mediaColor = (System.Windows.Media.Color)convertFromString;
+                    color = Color.FromArgb(mediaColor.A, mediaColor.R, mediaColor.G, mediaColor.B);
+                }
+                catch (Exception ex)
+                {
+                    // Any parse failure surfaces as ArgumentException carrying the original error.
+                    throw new ArgumentException($"There is no color named \"{colorString}\"", ex);
+                }
+            }
+            return color;
+        }
+    }
+}

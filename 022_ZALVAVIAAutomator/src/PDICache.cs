@@ -1,0 +1,21 @@
+using System.Windows.Forms;
+
+
+namespace ZALVAVIA.Automator
+{
+    /// <summary>
+    /// Pairs a file name with its opened document, so the document can be reused for that same
+    /// file.
+    /// </summary>
+    internal class PDICache
+    {
+        public string file;
+        public Zalvavia.YAPP.PDIDocument pdi;
+
+        public PDICache(string f, Zalvavia.YAPP.PDIDocument p)
+        {
+            this.file = f;
+            this.pdi = p;
+        }
+    }
+}

@@ -38,6 +38,7 @@ namespace ZALVAVIA.Automator
         string NextItem { get; set; }
         bool IsBreakPoint { get; set; }
         bool IsResumePoint { get; set; }
+        bool Skipped { get; set; }
 
         string GetItemPath();
 

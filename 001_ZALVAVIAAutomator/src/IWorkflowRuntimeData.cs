@@ -21,7 +21,7 @@ namespace ZALVAVIA.Automator
         /// stackCounter defaults to 0. It is passed along when resolving repeats through nested
         /// calls.
         /// </summary>
-        string ResolveVariables(string input, bool isRegExScope, int stackCounter = 0);
+        string ResolveVariables(string input, bool isRegExScope = false, int stackCounter = 0);
         IReportingExtension Reporting { get; set; }
         Dictionary<string, object> GetVariables();
     }

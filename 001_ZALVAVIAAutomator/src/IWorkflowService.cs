@@ -156,7 +156,9 @@ namespace ZALVAVIA.Automator
         ONE = 2,
         Professional = 4,
         Premium = 8,
-        ZALVAVIA = 16
+        ZALVAVIA = 16,
+        Unlicensed = 128,
+        ENTERPRISE___Unlimited = 256
     }
 
     /// <summary>
@@ -173,5 +175,14 @@ namespace ZALVAVIA.Automator
         ZALVAVIA = 16,
         Locked = 32,
         OneWayOnly = 64,
+        Unlicensed = 128,
+        ENTERPRISE___Unlimited = 256,
+        NotProtected = 512,
+        Global = 1024,
+        Developer = 2048,
+        Basic = 4096,
+        Standard = 8192,
+        ENTERPRISE = 16384,
+        ADMIN = 32768,
     }
 }

@@ -137,7 +137,7 @@ namespace ZALVAVIA.Automator.Globals
         /// .config file as a string.
         /// </summary>
         /// <returns>value</returns>
-        public static T GetAppSetting<T>(string appSettingName, T defaultValue)
+        public static T GetAppSetting<T>(string appSettingName, T defaultValue = default(T))
         {
             try
             {
@@ -258,6 +258,7 @@ namespace ZALVAVIA.Automator.Globals
         {
             System.Configuration.ExeConfigurationFileMap configFileMap = new ExeConfigurationFileMap();
             configFileMap.ExeConfigFilename = configFile;
+            ConfigFilePath = configFile;
             Config.ConfigSettings = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
             SetAppSettings();
         }

@@ -254,7 +254,7 @@ namespace ZALVAVIA.Automator.Globals
             _runtimeData.Reporting.AddInfoWithDuplicates(activity.GUID, reportSubject, findingItems);
         }
 
-        public string GetParamResolved(string paramName, Dictionary<String, ActionParam> actionParams, Dictionary<String, ActionParam> modParams, bool isRegExScope)
+        public string GetParamResolved(string paramName, Dictionary<String, ActionParam> actionParams, Dictionary<String, ActionParam> modParams, bool isRegExScope = false)
         {
             paramName = paramName.ToLower();
             if (!actionParams.ContainsKey(paramName))
@@ -468,7 +468,7 @@ namespace ZALVAVIA.Automator.Globals
             return ldesc;
         }
 
-        public XmlNamespaceManager GetXmlNameSpaceManager(string file, bool parseDTD, string namespaces = null)
+        public XmlNamespaceManager GetXmlNameSpaceManager(string file, bool parseDTD = false, string namespaces = null)
         {
             if (String.IsNullOrEmpty(file))
                 return null;
@@ -1001,7 +1001,7 @@ namespace ZALVAVIA.Automator.Globals
         //! put an "a" or another character behind the la\\ slashes are required otherwise the last path is always cut.
         //! Better would be to use an simple indication on how many directories up, will be dropped for example up( 2 ) to go up two directories and not more complicated
         //! path transforamtions.
-        public string BuildFullPath(string strPath1, string strPath2, bool checkExistence)
+        public string BuildFullPath(string strPath1, string strPath2, bool checkExistence = false)
         {
             if (String.IsNullOrEmpty(strPath1))
                 return "";
@@ -2171,7 +2171,7 @@ namespace ZALVAVIA.Automator.Globals
             }
         }
 
-        public void HandleError(IWorkflowActivity activity, int implementationIndex, string saveSuccessTo, string saveErrorTo, bool reportError, string errorText, Exception exc)
+        public void HandleError(IWorkflowActivity activity, int implementationIndex, string saveSuccessTo, string saveErrorTo, bool reportError, string errorText, Exception exc = null)
         {
             if (!String.IsNullOrEmpty(saveErrorTo))
             {

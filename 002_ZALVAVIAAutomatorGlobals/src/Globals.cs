@@ -29,7 +29,7 @@ namespace ZALVAVIA.Automator.Globals
 		/// Accepts only what int.Parse takes under the current culture; values past Int32 range
 		/// count as not numeric.
 		/// </summary>
-		public static bool IsNumeric(string s)
+		public static bool IsNumeric(this string s)
 		{
 			try
 			{
@@ -55,7 +55,7 @@ namespace ZALVAVIA.Automator.Globals
 			}
 		}
 
-		public static bool BoolFromString(object o)
+		public static bool BoolFromString(this object o)
 		{
 			if (o == null) return false;
 			if (o is Boolean) return (bool)o;
@@ -73,7 +73,7 @@ namespace ZALVAVIA.Automator.Globals
 		/// Returns an empty string when the file does not exist; the hex digest is lowercased, e.g.
 		/// 32 characters for MD5.
 		/// </summary>
-		public static String GetMD5FromFile(String strFile)
+		public static String GetMD5FromFile(this String strFile)
 		{
 			if (!File.Exists(strFile)) return "";
 
@@ -322,7 +322,7 @@ namespace ZALVAVIA.Automator.Globals
 
 		private static object _myLock = new object();
 
-		public static IEnumerable<string> EnumerateFiles(string path, string searchPattern, SearchOption searchOpt, string searchRegEx)
+		public static IEnumerable<string> EnumerateFiles(string path, string searchPattern, SearchOption searchOpt, string searchRegEx = null)
 		{
 			// Without a regex every path matches; the regex is tested against the full path, not
 			// the file name.
@@ -364,7 +364,7 @@ namespace ZALVAVIA.Automator.Globals
 		}
 
 
-		public static IEnumerable<string> EnumerateDirectories(string path, string searchPattern, SearchOption searchOpt, string searchRegEx)
+		public static IEnumerable<string> EnumerateDirectories(string path, string searchPattern, SearchOption searchOpt, string searchRegEx = null)
 		{
 
 			var rexSearchPattern = new Regex(string.IsNullOrEmpty(searchRegEx) ? ".*" : searchRegEx);

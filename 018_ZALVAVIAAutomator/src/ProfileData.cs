@@ -6,10 +6,7 @@ namespace ZALVAVIA.Automator
 	using System.Xml.Serialization;
 	using System.IO;
 	using ZALVAVIA.Automator.Globals;
-	using ZALVAVIA.Automator.Extensions;
-	using ZALVAVIA.Automator.Interfaces;
 	using System.Linq;
-	using ZALVAVIA.Automator.Licensing;
 	using System.Text.RegularExpressions;
 	using ZALVAVIA.Automator;
 
@@ -279,7 +276,7 @@ namespace ZALVAVIA.Automator
 			throw new System.Exception(key);
 		}
 
-		public virtual string ResolveVariables(string input, bool isRegExScope)
+		public virtual string ResolveVariables(string input, bool isRegExScope = false)
 		{
 			try
 			{

@@ -447,7 +447,7 @@ namespace ZALVAVIA.Automator
                                     // takes a snapshot.
                                     if (nextImpl.Equals("[End Workflow]"))
                                     {
-                                        ProfileData.Set<string>("p_profile_resume_at", nextImpl);
+                                        ProfileData.Set("p_profile_resume_at", nextImpl);
                                     }
                                     if (RuntimeData.Get<bool>("r_editor_debug", false)) ReportProgress("#DEBUG#" + Implementations[item.Key].InternalId);
                                 }
@@ -524,7 +524,7 @@ namespace ZALVAVIA.Automator
                                     nextImpl = Implementations[item.Key].NextImpl;
                                     if (nextImpl.Equals("[End Workflow]"))
                                     {
-                                        ProfileData.Set<string>("p_profile_resume_at", nextImpl);
+                                        ProfileData.Set("p_profile_resume_at", nextImpl);
                                     }
                                     if (RuntimeData.Get<bool>("r_editor_debug", false)) ReportProgress("#DEBUG#" + Implementations[item.Key].InternalId);
                                 }

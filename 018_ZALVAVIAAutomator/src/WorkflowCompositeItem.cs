@@ -34,5 +34,33 @@ namespace ZALVAVIA.Automator
         {
             base.SaveToXml(nParent, resolveLinkedTo);
         }
+
+        protected void SetSkippedStatus(IWorkflowItem item)
+        {
+            
+            lock (RuntimeData.Container.ThisLock)
+            {
+                // resume point has been sat and is not end of steps
+                // resume before this..
+               if (!string.IsNullOrEmpty(ProfileData.Get<string>("p_profile_resume_at", "")))
+                {
+                    return;
+                }         
+                
+
+                (item as WorkflowItem).Skipped = true;
+
+                if (item is IWorkflowCompositeItem)
+                {
+                    // Children are copied to a list before recursing over them.
+                    List<IWorkflowItem> relItems = new List<IWorkflowItem>();
+                    relItems.AddRange(ProfileData.GetCompositeChildren(item as IWorkflowCompositeItem));
+                    foreach (IWorkflowItem childItem in relItems)
+                    {
+                        SetSkippedStatus(childItem);
+                    }
+                }
+            }
+        }
     }
 }

@@ -147,12 +147,12 @@ namespace ZALVAVIA.Automator.Tests
         /// <summary>
         /// Loads the profile and sets up the application as the console does.
         /// </summary>
-        public EngineContainer Load(string profilePath, string sequence = "")
+        public EngineContainer Load(string profilePath, string sequence = "", string appPath = null)
         {
             if (Container == null)
                 Initialize();
             Container.SetupValidationProfile(profilePath, "en-US");
-            Container.SetupApplication(AppPath, sequence, ReportPath, "HTML");
+            Container.SetupApplication(appPath ?? AppPath, sequence, ReportPath, "HTML");
             return Container;
         }
 

@@ -237,6 +237,8 @@ namespace eValidatorConsole
                 AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", Path.Combine(Config.ConfigPath, "system.config"));
                 Config.ReadConfig(Path.Combine(Config.ConfigPath, "system.config"));
             }
+            // The default config path (used by the profile update) follows the chosen folder.
+            Config.ConfigPathCustom = Config.ConfigPath;
         }
 
         if (string.IsNullOrEmpty(Binder)) Binder = Config.GetAppSetting<string>("binder", "");
@@ -407,6 +409,7 @@ namespace eValidatorConsole
     /// </summary>
     private static void CleanupLocks()
     {
+        Directory.CreateDirectory(System.IO.Path.Combine(Config.ConfigPath, "Repositories"));
         Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
         if (processes.Length == 1)
         {
@@ -994,6 +997,8 @@ namespace eValidatorConsole
     public static void PrintError(string text)
     {
       Console.WriteLine("Error:" + text);
+      // Every printed error ends the run unsuccessfully.
+      Environment.ExitCode = 1;
     }
 
     public static void PrintTrigger(string text,bool isDesc=false)

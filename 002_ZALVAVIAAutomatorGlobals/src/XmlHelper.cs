@@ -108,7 +108,7 @@ namespace ZALVAVIA.Automator.Globals
         /// <summary>
         /// The text of the first node that xpath selects under node, or defaultValue.
         /// </summary>
-        public static string GetXmlValue(XmlNode node, string xpath, XmlNamespaceManager nsmgr, string defaultValue)
+        public static string GetXmlValue(XmlNode node, string xpath, XmlNamespaceManager nsmgr, string defaultValue = "")
         {
             if (node == null)
                 return defaultValue;
@@ -247,13 +247,14 @@ namespace ZALVAVIA.Automator.Globals
         }
 
         /// <summary>
-        /// Transforms doc with the stylesheet file into the target file.
+        /// Transforms doc with the stylesheet file into an HTML copy beside the target XML file,
+        /// named as the target with the ending .html.
         /// </summary>
         public static void TransformToHtml(XmlDocument doc, string target, string xsltFile)
         {
             XslCompiledTransform xsl = new XslCompiledTransform();
             xsl.Load(xsltFile, new XsltSettings(true, false), new XmlUrlResolver());
-            using (XmlWriter writer = XmlWriter.Create(target, xsl.OutputSettings))
+            using (XmlWriter writer = XmlWriter.Create(Path.ChangeExtension(target, ".html"), xsl.OutputSettings))
                 xsl.Transform(doc, null, writer);
         }
 

@@ -162,15 +162,23 @@ namespace ZALVAVIA.Automator.Tests
         /// </summary>
         public EngineContainer Run(int timeoutSeconds = 120)
         {
+            Assert.True(Start().WaitOne(TimeSpan.FromSeconds(timeoutSeconds)), "the run did not complete");
+            Container.RuntimeData.Reporting.FinalizeReport(new[] { "r_keep_raw_xml_reports", "r_compress_to_zip" });
+            return Container;
+        }
+
+        /// <summary>
+        /// Starts the loaded profile on the background worker; the event is set when it completes.
+        /// </summary>
+        public ManualResetEvent Start()
+        {
             var done = new ManualResetEvent(false);
             Container.WorkflowWorker = new WorkflowBackgroundWorker(Container);
             Container.WorkflowWorker.WorkerReportsProgress = true;
             Container.WorkflowWorker.WorkerSupportsCancellation = true;
             Container.WorkflowWorker.RunWorkerCompleted += (s, e) => done.Set();
             Container.WorkflowWorker.RunWorkerAsync();
-            Assert.True(done.WaitOne(TimeSpan.FromSeconds(timeoutSeconds)), "the run did not complete");
-            Container.RuntimeData.Reporting.FinalizeReport(new[] { "r_keep_raw_xml_reports", "r_compress_to_zip" });
-            return Container;
+            return done;
         }
 
         /// <summary>

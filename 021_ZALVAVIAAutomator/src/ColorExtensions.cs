@@ -5,6 +5,9 @@ namespace ZALVAVIA.Automator
 {
     public static class ColorExtensions
     {
+#if PRESENTATIONCORE
+        // Built only where WPF's PresentationCore is at hand (define PRESENTATIONCORE): under Mono
+        // it is missing, and MEF, reading these signatures, would fail the whole composition.
         public static Color ToSystemDrawingColor(this System.Windows.Media.Color color)
         {
             return Color.FromArgb(color.A, color.R, color.G, color.B);
@@ -14,6 +17,7 @@ namespace ZALVAVIA.Automator
         {
             return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
         }
+#endif
 
         /// <summary>
         /// Default format writes alpha first as two hex digits per channel, e.g. opaque red gives
@@ -33,15 +37,17 @@ namespace ZALVAVIA.Automator
             if (string.IsNullOrEmpty(colorString))
                 return defaultColor;
             Color color = Color.FromName(colorString);
-            // Names like "Red" resolve here; anything else is tried as hex, with "#" added if
-            // absent.
+            // Names like "Red" resolve here; anything else is tried as hex, with or without a
+            // leading "#".
             if (!color.IsKnownColor)
             {
                 try
                 {
-                    var convertFromString = System.Windows.Media.ColorConverter.ConvertFromString(colorString.StartsWith("#") ? colorString : $"#{colorString}");
-                    System.Windows.Media.Color mediaColor = (System.Windows.Media.Color)convertFromString;
-                    color = Color.FromArgb(mediaColor.A, mediaColor.R, mediaColor.G, mediaColor.B);
+                    // "#AARRGGBB" or "#RRGGBB" (opaque), parsed without WPF's ColorConverter.
+                    string hex = colorString.TrimStart('#');
+                    if (hex.Length != 6 && hex.Length != 8)
+                        throw new FormatException(colorString);
+                    color = Color.FromArgb((int)(Convert.ToUInt32(hex, 16) | (hex.Length == 6 ? 0xFF000000 : 0)));
                 }
                 catch (Exception ex)
                 {

@@ -673,9 +673,9 @@ namespace ZALVAVIA.Automator
             else
             {
                 AppName = this._applicationPath;
-                if (AppName.EndsWith("\\"))
+                if (AppName.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     AppName = AppName.Substring(0, AppName.Length - 1);
-                AppName = AppName.Substring(AppName.LastIndexOf("\\") + 1);
+                AppName = AppName.Substring(AppName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 
 
                 // A drive root such as "D:\" leaves an empty name or "D:". The sequence then
@@ -736,7 +736,7 @@ namespace ZALVAVIA.Automator
             if (!string.IsNullOrEmpty(sequence))
             {
                 AddContext("__I18N_RPT_SEQUENCE", sequence);
-                this.ReportFolder = this.ReportFolder + "\\" + sequence + "\\"; // if sequencenumber is available, write report into subfolder. sequence number will only be available if format=eCTD or format=SequenceBased
+                this.ReportFolder = this.ReportFolder + Path.DirectorySeparatorChar + sequence + Path.DirectorySeparatorChar; // if sequencenumber is available, write report into subfolder. sequence number will only be available if format=eCTD or format=SequenceBased
             }
             else
             {
@@ -744,23 +744,23 @@ namespace ZALVAVIA.Automator
                 
             }
 
-            if (!this.ReportFolder.EndsWith("\\"))
-                this.ReportFolder = this.ReportFolder + "\\";
+            if (!this.ReportFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                this.ReportFolder = this.ReportFolder + Path.DirectorySeparatorChar;
 
             if(RuntimeData.Get<bool>("r_create_datetime_folder", false))
             {
                 // shows date and time in a folder name script
-                this.ReportFolder = string.Format("{0}{1:D2}-{2:D2}-{3:D2}--{4:D2}-{5:D2}-{6:D2}\\", this.ReportFolder, DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                this.ReportFolder = string.Format("{0}{1:D2}-{2:D2}-{3:D2}--{4:D2}-{5:D2}-{6:D2}{7}", this.ReportFolder, DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, Path.DirectorySeparatorChar);
             }
             
-            // ReportFolder always ends with "\" here. Both variables are stored lower-case, one
-            // without and one with the trailing backslash.
+            // ReportFolder always ends with the directory separator here. Both variables are stored
+            // lower-case, one without and one with the trailing separator.
             Extension.SetVariable<string>("r_report_path", ReportFolder.Substring(0, ReportFolder.Length - 1).ToLower());
             Extension.SetVariable<string>("r_report_path_backslash", ReportFolder.ToLower());
             // The report URL replaces the base folder with r_report_pool_url, e.g. base "c:\rep",
             // folder "c:\rep\app\0003\" and pool url "/r" give "/r/app/0003/Report.html".
             string strPath = ReportFolder.ToLower().Replace(strTempFolder.ToLower(), Extension.GetVariable<string>("r_report_pool_url", ""));
-            if (strPath.EndsWith("\\"))
+            if (strPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 strPath = strPath.Substring(0, strPath.Length - 1);
             strPath = strPath.Replace("\\", "/");
             Extension.SetVariable<string>("r_report_url", strPath + "/" + ReportPrefix + ".html");

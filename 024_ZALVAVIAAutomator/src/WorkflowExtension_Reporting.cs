@@ -14,6 +14,7 @@ namespace ZALVAVIA.Automator
 {
     [Export(typeof(IReportingExtension))]
     [ReportingExport(Format = "HTML")]
+    [ReportingExport(Format = "SingleRule")]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class WorkflowExtension_Reporting : IReportingExtension
     {

@@ -10,7 +10,7 @@ namespace ZALVAVIA.Automator
 
 	using Globals;
 	using Zalvavia.YAPP;
-	using Zalvavia.YAPP.Tools.FontsAnalyzer;
+	using static Zalvavia.YAPP.Tools.FontsAnalyzer;
 
 	public partial class WorkflowExtension_PDF
 	{
@@ -138,29 +138,29 @@ namespace ZALVAVIA.Automator
 
 					foreach (LinkInfo link in links)
 					{
-						string targetFile = Extension.BuildFullPath(baseDir, link.TargetFile).ToLower();
+						string targetFile = Extension.BuildFullPath(baseDir, link.TargetFile).Replace('\\', Path.DirectorySeparatorChar).ToLower();
 
-						if (bM1 && targetFile.Equals(Path.Combine(baseDir, @"m1\m1-toc.pdf").ToLower()))
+						if (bM1 && targetFile.Equals(Path.Combine(baseDir, "m1", "m1-toc.pdf").ToLower()))
 						{
 							bL1Found = true;
 							ReportBrokenLink(activity, currentAction, link, file);
 						}
-						else if (bM2 && targetFile.Equals(Path.Combine(baseDir, @"m2\m2-toc.pdf").ToLower()))
+						else if (bM2 && targetFile.Equals(Path.Combine(baseDir, "m2", "m2-toc.pdf").ToLower()))
 						{
 							bL2Found = true;
 							ReportBrokenLink(activity, currentAction, link, file);
 						}
-						else if (bM3 && targetFile.Equals(Path.Combine(baseDir, @"m3\m3-toc.pdf").ToLower()))
+						else if (bM3 && targetFile.Equals(Path.Combine(baseDir, "m3", "m3-toc.pdf").ToLower()))
 						{
 							bL3Found = true;
 							ReportBrokenLink(activity, currentAction, link, file);
 						}
-						else if (bM4 && targetFile.Equals(Path.Combine(baseDir, @"m4\m4-toc.pdf").ToLower()))
+						else if (bM4 && targetFile.Equals(Path.Combine(baseDir, "m4", "m4-toc.pdf").ToLower()))
 						{
 							bL4Found = true;
 							ReportBrokenLink(activity, currentAction, link, file);
 						}
-						else if (bM5 && targetFile.Equals(Path.Combine(baseDir, @"m5\m5-toc.pdf").ToLower()))
+						else if (bM5 && targetFile.Equals(Path.Combine(baseDir, "m5", "m5-toc.pdf").ToLower()))
 						{
 							bL5Found = true;
 							ReportBrokenLink(activity, currentAction, link, file);

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Zalvavia.YAPP;
-using Zalvavia.YAPP.Tools.FontsAnalyzer;
+using static Zalvavia.YAPP.Tools.FontsAnalyzer;
 
 namespace ZALVAVIA.Automator
 {

@@ -186,7 +186,7 @@ namespace ZALVAVIA.Automator
 				}
 				if (this.Extension.GetVariable<bool>("r_bool_sort_links_before_destination_check", true))
 				{
-					linksToCheck.Sort(new Comparison<LinkInfo>(this.Sort_LinkInfo));
+					linksToCheck.Sort(new Comparison<LinkInfo>(Sort_LinkInfo));
 				}
 				foreach (LinkInfo link in linksToCheck)
 				{

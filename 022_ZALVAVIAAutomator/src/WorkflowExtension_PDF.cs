@@ -6,7 +6,7 @@ using System.IO;
 using System.Text;
 using IFilterTextReader;
 using Zalvavia.YAPP;
-using Zalvavia.YAPP.Tools.FontsAnalyzer;
+using static Zalvavia.YAPP.Tools.FontsAnalyzer;
 using ZALVAVIA.Automator.Globals;
 
 namespace ZALVAVIA.Automator

@@ -79,7 +79,7 @@ namespace ZALVAVIA.Automator
             String add_hours = Extension.GetParamResolved("add_hours", A, modParams, false,"0");
             String add_minutes = Extension.GetParamResolved("add_minutes", A, modParams, false,"0");
             String add_seconds = Extension.GetParamResolved("add_seconds", A, modParams, false,"0");
-            String format = Extension.GetParamResolved("format", A, modParams, false,"YYYY-MM-DD");
+            String format = Extension.GetParamResolved("format", A, modParams, false,"yyyy-MM-dd");
             int i_add_days;
             // Offsets that do not parse as integers count as 0. Negative values move the date into
             // the past.
@@ -499,8 +499,8 @@ namespace ZALVAVIA.Automator
             int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
             Dictionary<string, ActionParam> A = activity.Implementations[implementationIndex].ActionParameters;
             String file = Extension.GetParamResolved(P_FILE, A, modParams, false, "");
-            String format = Extension.GetParamResolved("format", A, modParams, false, "append");
-            String mode = Extension.GetParamResolved("mode", A, modParams, false, "txt");// txt or conf
+            String format = Extension.GetParamResolved("format", A, modParams, false, "txt");// txt or xml
+            String mode = Extension.GetParamResolved("mode", A, modParams, false, "append");
             String key = Extension.GetParamResolved("key", A, modParams, false, "");
             String value = Extension.GetParamResolved("value", A, modParams, false, "");
             // The value has the form "[text]prefix[xpath]expr[file]source[text]suffix". The XPath
@@ -1373,11 +1373,10 @@ namespace ZALVAVIA.Automator
                 {
                     File.WriteAllText(save_to_file, value, enc); //still a write operation -> overwrite
                 }
-                    
+                if (!string.IsNullOrEmpty(save_success_to)) Extension.SetVariable<string>(save_success_to, "true");
             }
             catch (Exception ex)
             {
-                // On success the success flag is never set to "true", so it stays "false".
                 Extension.HandleError(activity, implementationIndex, save_success_to, save_error_to, report_error, "Error saving to file", ex);
             }
 
@@ -2554,7 +2553,7 @@ namespace ZALVAVIA.Automator
            Category = CATEGORY,
            Subject = "Files and folders",
            Check = "File existence",
-           Parameters = "path,filter,check_mode,check_type,save_result_to,save_count_to,hide_finding",
+           Parameters = "path,filter,check_mode,check_type,save_result_to,save_count_to,hide_findings",
            LicKey="General")]
         public void CheckFileExistence(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
@@ -2569,16 +2568,13 @@ namespace ZALVAVIA.Automator
             {
 
                 string strFolder = Extension.GetParamResolved(P_PATH, implementation, modParams, false);
-                // The default "*" is not a valid regex on its own, so this constructor would throw
-                // with it. Callers must pass a real pattern.
-                string strPattern = Extension.GetParamResolved(P_FILTER, implementation, modParams, true, "*");
+                string strPattern = Extension.GetParamResolved(P_FILTER, implementation, modParams, true, ".*");
                 Regex rexFilter = new Regex(strPattern);
                 string strCheckType = Extension.GetParamResolved(P_CHECK_TYPE, implementation, modParams, false, "1");
 
                 string strSaveResultTo = Extension.GetParamResolved(P_SAVE_RESULT_TO, implementation, modParams, false,"").Trim();
                 string strSaveCountTo = Extension.GetParamResolved("save_count_to", implementation, modParams, false, "").Trim();
                 string strCheckMode = Extension.GetParamResolved(P_CHECK_MODE, implementation, modParams, false);
-                // The name read here is "hide_findings", while the export lists "hide_finding".
                 bool bHideFinding = Misc.BoolFromString(Extension.GetParamResolved("hide_findings", implementation, modParams,false, "false"));
                 FileCheckMode eCheckMode = FileCheckMode.notset;
                 if (!Enum.TryParse<FileCheckMode>(strCheckMode, out eCheckMode))

@@ -152,7 +152,7 @@ namespace ZALVAVIA.Automator
             }
 
             // Remember the guid in a profile setting
-            _profileData.Settings.Add("p_profile_resume_at", new ProfileSetting(LicenseLevel.ADMIN, guid));
+            _profileData.Settings["p_profile_resume_at"] = new ProfileSetting(LicenseLevel.ADMIN, guid);
         }
         #endregion
 
@@ -674,7 +674,7 @@ namespace ZALVAVIA.Automator
                 string externalGuid = linkedToNode.InnerText.Split('|')[1];
 
                 // Load the profile and find the element
-                externalProfileRaw = GetProfilePath(externalProfileRaw, _runtimeData.Get<String>("r_profile_path_orgxxx", ""));
+                externalProfileRaw = GetProfilePath(externalProfileRaw, profileInput);
                 if (!File.Exists(externalProfileRaw))
                 {
                     Extension.Finding(activity, implementationIndex, "Invalid LinkedTo reference: External profile does not exist", false, new String[] { linkedToNode.ParentNode.Attributes["guid"].Value });

@@ -109,7 +109,7 @@ namespace ZALVAVIA.Automator.Tests
                 foreach (string name in (export.Metadata.Parameters[i] ?? "").Split(','))
                 {
                     string p = name.Trim().ToLower();
-                    if (p.Length > 0 && impl.SelectSingleNode("param[@name='" + p + "']") == null)
+                    if (p.Length > 0 && p != "..." && impl.SelectSingleNode("param[@name='" + p + "']") == null)
                     {
                         XmlElement param = doc.CreateElement("param");
                         param.SetAttribute("name", p);

@@ -468,7 +468,7 @@ namespace ZALVAVIA.Automator.Globals
             return ldesc;
         }
 
-        public XmlNamespaceManager GetXmlNameSpaceManager(string file, bool parseDTD = false, string namespaces = null)
+        public XmlNamespaceManager GetXmlNameSpaceManager(string file, bool parseDTD = true, string namespaces = null)
         {
             if (String.IsNullOrEmpty(file))
                 return null;
@@ -904,11 +904,13 @@ namespace ZALVAVIA.Automator.Globals
 
             if (!String.IsNullOrEmpty(fInfo.DirectoryName))
             {
-                string check = fInfo.DirectoryName;
+                // Compared with backslashes, as the callers build their paths (Mono gives '/').
+                string check = fInfo.DirectoryName.Replace(Path.DirectorySeparatorChar, '\\');
                 if (!check.EndsWith("\\")) check += "\\";
 
                 try
                 {
+                    context = context.Replace(Path.DirectorySeparatorChar, '\\');
                     if (!context.EndsWith("\\")) context += "\\";
                     if (check.StartsWith(context, StringComparison.OrdinalIgnoreCase))
                         return true;

@@ -138,7 +138,8 @@ namespace ZALVAVIA.Automator.Globals
         }
 
         /// <summary>
-        /// Adds the document's namespaces to nsmgr: the root's default namespace as "xxx", the
+        /// Adds the document's namespaces to nsmgr: as "xxx" the namespace of the leaf elements
+        /// (eCTD leaves sit in no namespace under a prefixed root) or else of the root, the
         /// prefixes declared on the root, and "xlink".
         /// </summary>
         public static void SetNamespaces(XmlNamespaceManager nsmgr, XmlDocument doc)
@@ -150,7 +151,8 @@ namespace ZALVAVIA.Automator.Globals
                 if (a.Prefix == "xmlns")
                     nsmgr.AddNamespace(a.LocalName, a.Value);
             }
-            nsmgr.AddNamespace("xxx", doc.DocumentElement.NamespaceURI);
+            XmlNode leaf = doc.SelectSingleNode("//*[local-name()='leaf']");
+            nsmgr.AddNamespace("xxx", (leaf ?? doc.DocumentElement).NamespaceURI);
             if (string.IsNullOrEmpty(nsmgr.LookupNamespace("xlink")))
                 nsmgr.AddNamespace("xlink", "http://www.w3.org/1999/xlink");
         }

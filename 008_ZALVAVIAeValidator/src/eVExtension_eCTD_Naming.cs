@@ -856,7 +856,8 @@ namespace ZALVAVIA.eValidator
 					try
 					{
 						fullPath = Extension.BuildFullPath(indexFilePath, strHREF);
-						fullPath = Path.GetFullPath(fullPath);
+						// Back to backslashes, as the variables compared below have them (Mono gives '/').
+						fullPath = Path.GetFullPath(fullPath).Replace(Path.DirectorySeparatorChar, '\\');
 					}
 					catch
 					{

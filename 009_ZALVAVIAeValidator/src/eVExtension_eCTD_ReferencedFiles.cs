@@ -126,14 +126,14 @@ namespace ZALVAVIA.eValidator
                 }
             }
             // Alle im Verzeichnis vorhandenen Dateien mit denen im Modul vergleichen und auf Übereinstimmung prüfen
-            List<string> filesInFolder = IO.EnumerateFiles(mask, "*", SearchOption.AllDirectories, null);
+            List<string> filesInFolder = new List<string>(IO.EnumerateFiles(mask, "*", SearchOption.AllDirectories, null));
             foreach (string file in filesInFolder)
             {
                 // A file is reported when the ignore regex does not match its full path, as
                 // returned by EnumerateFiles, and its lower-cased path is in no reference. The
                 // ignore pattern therefore has to match the whole path text as listed, not just
                 // the file name.
-                if (!rxIgnore.IsMatch(file) && !fileNamesRefFromModul.Contains(file.ToLower()))
+                if (!rxIgnore.IsMatch(file) && !fileNamesRefFromModul.Contains(file.ToLower().Replace(Path.DirectorySeparatorChar, '\\')))
                 {
                     Extension.Finding(rule, index, I18N.L10N(LocalDef.I18N_TXT_RPT_REFFILES_NOT_REFERENCED), false, file);
                 }
@@ -233,10 +233,10 @@ namespace ZALVAVIA.eValidator
                 }
             }
             // Alle im Verzeichnis vorhandenen Dateien mit denen im Modul vergleichen und auf Übereinstimmung prüfen
-            List<string> filesInFolder = IO.EnumerateFiles(mask, "*", SearchOption.AllDirectories, null);
+            List<string> filesInFolder = new List<string>(IO.EnumerateFiles(mask, "*", SearchOption.AllDirectories, null));
             foreach (string file in filesInFolder)
             {
-                if (!rxIgnore.IsMatch(file) && !fileNamesRefFromModul.Contains(file.ToLower()))
+                if (!rxIgnore.IsMatch(file) && !fileNamesRefFromModul.Contains(file.ToLower().Replace(Path.DirectorySeparatorChar, '\\')))
                 {
                     Extension.Finding(rule, index, I18N.L10N(LocalDef.I18N_TXT_RPT_REFFILES_NOT_REFERENCED), false, file.Replace(Extension.GetVariable<string>("r_app_path", "?"), ""));
                 }

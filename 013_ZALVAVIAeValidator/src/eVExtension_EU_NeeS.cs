@@ -30,6 +30,7 @@ namespace ZALVAVIA.eValidator
 
         [Export("MethodExport")]
         [WorkflowExtensionExport(Id = "", Category = "NeeS", Subject = "Tables of Contents", Check = "", Parameters = "", LicKey = "NeeS")]
+        [WorkflowExtensionExport(Id = "", Category = "VNeeS", Subject = "Tables of Contents", Check = "", Parameters = "", LicKey = "NeeS")]
         public void Initialize(string context = null)
         {
             Extension = new Extension(_profileData, _runtimeData);
@@ -94,7 +95,8 @@ namespace ZALVAVIA.eValidator
             foreach (string toc in tocs)
             {
                 string fileName = Path.GetFileName(toc).ToLower();
-                string directoryName = Path.GetDirectoryName(toc).ToLower();
+                // Compared with backslashes below (Mono gives '/').
+                string directoryName = Path.GetDirectoryName(toc).ToLower().Replace(Path.DirectorySeparatorChar, '\\');
 
                 if (fileName.StartsWith("p1-") && !directoryName.EndsWith(@"\p1") ||
                     fileName.StartsWith("p2-") && !directoryName.EndsWith(@"\p2") ||

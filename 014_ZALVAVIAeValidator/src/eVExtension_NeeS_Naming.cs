@@ -290,7 +290,8 @@ namespace ZALVAVIA.eValidator
                 string relativePath = f.Replace(sequencePathWithBackSlash, "");
 
                 FileInfo fi = new FileInfo(f);
-                string folderName = fi.DirectoryName;
+                // With backslashes, as sequencePathWithBackSlash (Mono gives '/').
+                string folderName = fi.DirectoryName.Replace(Path.DirectorySeparatorChar, '\\');
 
                 string checkPath;
                 if ((folderName + "\\").Equals(sequencePathWithBackSlash))

@@ -434,6 +434,7 @@ namespace ZALVAVIA.Automator {
 				// that cannot be read as a string.
 				if (RuntimeData.Get<string>("r_app_sequence_initial", "").Equals("")) RuntimeData.Set("r_app_sequence_initial", "0000");
 			} catch { RuntimeData.Set("r_app_sequence_initial", "0000"); }
+			IdentifyBackbones(sequence);
 
 			// The trailing backslash is trimmed except after a drive, so "C:\" stays "C:\" while
 			// "C:\Rep\" becomes "c:\rep".
@@ -457,6 +458,58 @@ namespace ZALVAVIA.Automator {
 					Globals.Logg.Info("Second Restore of variables from " + repFrom);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Finds the application's backbones: for the current sequence and every earlier numbered
+		/// one, the index files of each backbone definition (IndexFiles, with {{r_sequence_path}}
+		/// standing for that sequence's folder) that exist and match the definition's IdentXPath.
+		/// Sets r_backbones_found (Sequence empty for the current one), r_backbones_found_current_sequence
+		/// ("key,key") and r_backbones_found_previous_sequences ("0000#key,...").
+		/// </summary>
+		private void IdentifyBackbones(string sequence) {
+			string seqPath = RuntimeData.Get<string>("r_sequence_path", "");
+			if (string.IsNullOrEmpty(seqPath) || !Directory.Exists(seqPath) || ProfileData.BackboneDefinitions == null)
+				return;
+			var sequences = sequence.Length == 0 ? new List<string>() : new DirectoryInfo(seqPath).Parent.GetDirectories().Select(d => d.Name)
+				.Where(n => n.IsNumeric() && string.CompareOrdinal(n, sequence) < 0).OrderBy(n => n).ToList();
+			sequences.Add(sequence);
+			var found = new List<IdentifiedBackbone>();
+			var current = new List<string>();
+			var previous = new List<string>();
+			foreach (string seq in sequences) {
+				foreach (BackboneDefinition definition in ProfileData.BackboneDefinitions.Values) {
+					if (string.IsNullOrEmpty(definition.IndexFiles))
+						continue;
+					string files = ProfileData.ResolveVariables(definition.IndexFiles.Replace("{{r_sequence_path}}", seqPath.Substring(0, seqPath.Length - sequence.Length) + seq));
+					// A '*' in the file name stands for every matching file in that folder and below it
+					// (e.g. the study tagging files stf-*.xml of a sequence).
+					int cut = files.LastIndexOfAny(new[] { '\\', '/' });
+					string[] matches = !files.Contains("*") ? new[] { files } : !Directory.Exists(files.Substring(0, cut)) ? new string[0] :
+						Directory.GetFiles(files.Substring(0, cut), files.Substring(cut + 1), SearchOption.AllDirectories).Select(f => f.Replace('/', files[cut])).OrderBy(f => f).ToArray();
+					foreach (string file in matches) {
+						if (!File.Exists(file))
+							continue;
+						try {
+							XmlDocument doc = XmlHelper.LoadXmlFile(file);
+							XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
+							XmlHelper.SetNamespaces(nsmgr, doc);
+							foreach (var ns in definition.NameSpaces)
+								nsmgr.AddNamespace(ns.Key, ns.Value);
+							if (!string.IsNullOrEmpty(definition.IdentXPath) && doc.SelectSingleNode(definition.IdentXPath, nsmgr) == null)
+								continue;
+						} catch (Exception e) {
+							Globals.Logg.Error("Cannot identify backbone " + file + ": " + e.Message);
+							continue;
+						}
+						found.Add(new IdentifiedBackbone { Id = definition.Id, FileName = file, Sequence = seq == sequence ? "" : seq });
+						if (seq == sequence) current.Add(definition.Id); else previous.Add(seq + "#" + definition.Id);
+					}
+				}
+			}
+			RuntimeData.Set("r_backbones_found", found);
+			RuntimeData.Set("r_backbones_found_current_sequence", string.Join(",", current));
+			RuntimeData.Set("r_backbones_found_previous_sequences", string.Join(",", previous));
 		}
 
 		/// <summary>

@@ -82,7 +82,7 @@ namespace ZALVAVIA.eValidator
       string xPath = Extension.GetParamResolved(P_XPATH, actionParams, modParams);
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       // The list is filled by an earlier workflow step. A null here means that step did not run or
       // found nothing, and that is reported as a processing error, not as a content issue.
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
@@ -218,7 +218,7 @@ namespace ZALVAVIA.eValidator
         return;
 
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       // Leaf IDs referenced from every selected STF are gathered first. Each index leaf is then
       // looked up in this combined list.
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
@@ -297,7 +297,7 @@ namespace ZALVAVIA.eValidator
       string backbones = Extension.GetParamResolved(P_BACKBONES, actionParams, modParams);
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)
@@ -404,7 +404,7 @@ namespace ZALVAVIA.eValidator
       bool checkTargetExists = Misc.BoolFromString(Extension.GetParamResolved("check_target_exists", actionParams, modParams));
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)
@@ -674,7 +674,7 @@ namespace ZALVAVIA.eValidator
       // names as well as the file name.
       Regex rx = new Regex(Extension.GetParamResolved("regex", actionParams, modParams, true));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)
@@ -771,7 +771,7 @@ namespace ZALVAVIA.eValidator
       string xPath = Extension.GetParamResolved("xpath_to_href", actionParams, modParams);
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)
@@ -950,7 +950,7 @@ namespace ZALVAVIA.eValidator
       string xPath = Extension.GetParamResolved(P_XPATH, actionParams, modParams);
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)
@@ -1044,7 +1044,7 @@ namespace ZALVAVIA.eValidator
       string valueXPath = Extension.GetParamResolved(P_XPATH_VV, actionParams, modParams);
       bool parseDTD = Misc.BoolFromString(Extension.GetParamResolved(P_PARSE_DTD, actionParams, modParams));
 
-      List<IBackboneDef> backboneDefs = _profileData.BackboneDefinitions;
+      var backboneDefs = _profileData.BackboneDefinitions;
       List<IdentifiedBackbone> foundBackbones = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
       if (foundBackbones == null)

@@ -8,9 +8,9 @@ namespace ZALVAVIA.eValidator.Categorization.Profiler
     {
         private readonly int _maxCount;
 
-        public TokenCountProfiler(int maxCount = 0)
+        public TokenCountProfiler(int profileSize = 0)
         {
-            _maxCount = maxCount;
+            _maxCount = profileSize;
         }
 
         public TokenCountProfile CreateProfile(string name, ITokenizer tokenizer, string text)

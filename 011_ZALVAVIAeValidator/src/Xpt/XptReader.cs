@@ -222,9 +222,9 @@ namespace ZALVAVIA.eValidator.Xpt
             document.NameStrs.ForEach(nameSt => lengthOfObservationInBytes += nameSt.Length);
             byte[] byteObservation = new byte[lengthOfObservationInBytes];
 
-            // Stops at the first short read, so trailing padding shorter than a row ends the loop,
-            // or when the handler returns false.
-            while (stream.Read(byteObservation, 0, lengthOfObservationInBytes) == lengthOfObservationInBytes && _observationHandler(document, new XptObservation(byteObservation, document.NameStrs)))
+            // Stops at the first short read or when the handler returns false; rows of blanks only
+            // are the padding to the last 80-byte record and are skipped.
+            while (stream.Read(byteObservation, 0, lengthOfObservationInBytes) == lengthOfObservationInBytes && (Array.TrueForAll(byteObservation, b => b == 0x20) || _observationHandler(document, new XptObservation(byteObservation, document.NameStrs))))
             {
             }
         }

@@ -673,9 +673,9 @@ namespace ZALVAVIA.Automator
             else
             {
                 AppName = this._applicationPath;
-                if (AppName.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                if (AppName.EndsWith("\\") || AppName.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     AppName = AppName.Substring(0, AppName.Length - 1);
-                AppName = AppName.Substring(AppName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                AppName = AppName.Substring(AppName.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar }) + 1);
                 
 
                 // A drive root such as "D:\" leaves an empty name or "D:". The sequence then

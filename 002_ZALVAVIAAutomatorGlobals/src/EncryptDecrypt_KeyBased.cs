@@ -409,7 +409,7 @@ namespace ZALVAVIA.Automator.Globals
         }
         
 		/// Convert a SecureString to a string
-        public static string SecureStringToString(SecureString input)
+        public static string SecureStringToString(this SecureString input)
         {
             string result = "";
 

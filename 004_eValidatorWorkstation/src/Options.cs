@@ -6,6 +6,7 @@ using System.Windows.Forms;
 
 using ZALVAVIA.Automator;
 using ZALVAVIA.Automator.Globals;
+using Globals = ZALVAVIA.Automator.Globals;
 
 namespace eValidatorWorkstation
 {

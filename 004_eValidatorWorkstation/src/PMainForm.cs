@@ -366,6 +366,8 @@ namespace eValidatorWorkstation
             string urlAssociation = @"HTTP\shell\open\command";
             using (RegistryKey userChoiceKey = Registry.ClassesRoot.OpenSubKey(urlAssociation, false))
             {
+                // Without that association (not Windows), the desktop's opener starts the browser.
+                if (userChoiceKey == null) return "xdg-open";
                 string browserPathKey = (string) userChoiceKey.GetValue(null, null);
 
                 // Trim parameters.
@@ -1671,7 +1673,7 @@ namespace eValidatorWorkstation
                     {
                         if (!kvp.Value.IsComposite && kvp.Value.IsVisible)
                         {
-                            var item = SelectedProfileHandler.GetItem(kvp.Key);
+                            IWorkflowItem item = SelectedProfileHandler.GetItem(kvp.Key);
                             bool isEnabled = true;
                             while (item != null)
                             {

@@ -23,8 +23,8 @@ namespace eValidatorWorkstation
     private static void Main(string[] args)
     {
       // DPI awareness must be set before any window, including the splash screen, is created. The
-      // call exists only from Windows Vista (major version 6) on.
-      if (Environment.OSVersion.Version.Major >= 6)
+      // call exists only on Windows, from Vista (major version 6) on.
+      if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
         SetProcessDPIAware();
 
       Application.EnableVisualStyles();

@@ -575,7 +575,9 @@ namespace eValidatorWorkstation
         {
             // A null value becomes "", because a setting is always written with a string value.
             if (value == null) value = "";
-            var appCfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            // The per-user system.config that StartUp points the AppDomain at, named here since Mono
+            // ignores that redirection.
+            var appCfg = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(Config.GetDefaultConfigPathForUser(), "system.config") }, ConfigurationUserLevel.None);
 
             // A missing key is added first, so the indexer below always finds it.
             if (appCfg.AppSettings.Settings[key] == null)
@@ -591,7 +593,7 @@ namespace eValidatorWorkstation
         }
 
         /// <summary>
-        /// Writes the current settings to the exe configuration, one save per key.
+        /// Writes the current settings to the user's system.config, one save per key.
         /// </summary>
         public static void SaveConfig()
         {

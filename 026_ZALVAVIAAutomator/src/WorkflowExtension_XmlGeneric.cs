@@ -89,7 +89,7 @@ namespace ZALVAVIA.Automator
             //make calculation
             if (!backbone.StartsWith("[regex]"))
             {
-                List<IdentifiedBackbone> backbonesFound = _runtimeData.Get<List<IdentifiedBackbone>>("r_backbones_found");
+                List<IdentifiedBackbone> backbonesFound = _runtimeData.Get<List<IdentifiedBackbone>>("r_backbones_found", null);
                 if (backbonesFound == null)
                 {
                     if(!hideFindings) 
@@ -369,7 +369,7 @@ namespace ZALVAVIA.Automator
             //do it
             if (!backbone.StartsWith("[regex]"))
             {
-                List<IdentifiedBackbone> backbonesFound = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found");
+                List<IdentifiedBackbone> backbonesFound = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
                 if (backbonesFound == null)
                 {
                     if (!hideFindings) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rule_error_processing"), true, new string[] { I18N.L10N("i18n_rpt_no_backbones_found") });
@@ -1668,7 +1668,7 @@ namespace ZALVAVIA.Automator
             //do calculation
             if (!backbone.StartsWith("[regex]"))
             {
-                List<IdentifiedBackbone> backbonesFound = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found");
+                List<IdentifiedBackbone> backbonesFound = Extension.GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
                 if (backbonesFound == null)
                 {
                     Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rule_error_processing"), true, new string[] { I18N.L10N("i18n_rpt_no_backbones_found") });

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Xml;
+using ZALVAVIA.Automator.Globals;
 
 namespace ZALVAVIA.Automator
 {
@@ -33,6 +36,54 @@ namespace ZALVAVIA.Automator
         internal void SaveToXml(XmlNode nParent, bool resolveLinkedTo)
         {
             base.SaveToXml(nParent, resolveLinkedTo);
+        }
+
+        /// <summary>
+        /// Writes the item's name into the profile's resx block (when asked) and its children under
+        /// nItem, unless it is still linked to another item.
+        /// </summary>
+        protected void SaveContentToXml(XmlNode nItem, bool resolveLinkedTo, bool updateResX)
+        {
+            if (updateResX)
+            {
+                var resKey = new FileInfo(ProfileData.FullName).Name;
+                // Strips the last extension: "a.b.xml" gives the resource key "a.b".
+                resKey = resKey.Contains('.') ? resKey.Substring(0, resKey.LastIndexOf(".")) : resKey;
+
+                this.ProfileData.UpdateResxData(resKey, I18N.GetI18N(this), Name);
+            }
+
+            // LinkedTo is cleared only while saving so the children are written inline. It is
+            // restored afterwards.
+            string linkedTo = LinkedTo;
+            if (resolveLinkedTo)
+            {
+                LinkedTo = "";
+            }
+
+            // A loop or group still linked to another item saves no children.
+            if (string.IsNullOrEmpty(LinkedTo))
+                // Stop here when linked to another item
+            {
+                foreach (WorkflowItem childItem in ProfileData.GetCompositeChildren(this))
+                {
+                    if (childItem is WorkflowGroup)
+                    {
+                        (childItem as WorkflowGroup).SaveToXml(nItem, resolveLinkedTo, updateResX);
+                    }
+                    else if (childItem is WorkflowLoop)
+                    {
+                        (childItem as WorkflowLoop).SaveToXml(nItem, resolveLinkedTo, updateResX);
+                    }
+                    else
+                    {
+                        (childItem as WorkflowActivity).SaveToXml(nItem, resolveLinkedTo, updateResX);
+                    }
+
+                }
+            }
+
+            LinkedTo = linkedTo;
         }
 
         protected void SetSkippedStatus(IWorkflowItem item)

@@ -161,30 +161,7 @@ namespace ZALVAVIA.Automator
             XmlNode nGroup = nParent.AppendChild(XmlHelper.Child(ProfileData.XProfile, "group", ""));
             SaveToXml(nGroup, resolveLinkedTo);
 
-            if (updateResX)
-            {
-                var resKey = new FileInfo(ProfileData.FullName).Name;
-                resKey = resKey.Contains('.') ? resKey.Substring(0, resKey.LastIndexOf(".")) : resKey;
-                this.ProfileData.UpdateResxData(resKey, I18N.GetI18N(this), Name);
-            }
-
-            // A group still linked to another item saves no children.
-            string linkedTo = LinkedTo;
-            if (resolveLinkedTo)
-                LinkedTo = "";
-            if (string.IsNullOrEmpty(LinkedTo))
-            {
-                foreach (WorkflowItem childItem in ProfileData.GetCompositeChildren(this))
-                {
-                    if (childItem is WorkflowGroup)
-                        (childItem as WorkflowGroup).SaveToXml(nGroup, resolveLinkedTo, updateResX);
-                    else if (childItem is WorkflowLoop)
-                        (childItem as WorkflowLoop).SaveToXml(nGroup, resolveLinkedTo, updateResX);
-                    else
-                        (childItem as WorkflowActivity).SaveToXml(nGroup, resolveLinkedTo, updateResX);
-                }
-            }
-            LinkedTo = linkedTo;
+            SaveContentToXml(nGroup, resolveLinkedTo, updateResX);
         }
 
         internal void LoadFromXml(XmlNode nGroupNode, int loopContextCounter)

@@ -1180,46 +1180,7 @@ namespace ZALVAVIA.Automator
             XmlHelper.Append(ProfileData.XProfile, nLoop, "@foreach", ForEach);
             XmlHelper.Append(ProfileData.XProfile, nLoop, "@initrule", InitActivity);
 
-            if (updateResX)
-            {
-                var resKey = new FileInfo(ProfileData.FullName).Name;
-                // Strips the last extension: "a.b.xml" gives the resource key "a.b".
-                resKey = resKey.Contains('.') ? resKey.Substring(0, resKey.LastIndexOf(".")) : resKey;
-
-                this.ProfileData.UpdateResxData(resKey, I18N.GetI18N(this), Name);
-            }
-
-            // LinkedTo is cleared only while saving so the children are written inline. It is
-            // restored afterwards.
-            string linkedTo = LinkedTo;
-            if (resolveLinkedTo)
-            {
-                LinkedTo = "";
-            }
-
-            // A loop still linked to another item saves no children.
-            if (string.IsNullOrEmpty(LinkedTo))
-                // Stop here when linked to another item
-            {
-                foreach (WorkflowItem childItem in ProfileData.GetCompositeChildren(this))
-                {
-                    if (childItem is WorkflowGroup)
-                    {
-                        (childItem as WorkflowGroup).SaveToXml(nLoop, resolveLinkedTo, updateResX);
-                    }
-                    else if (childItem is WorkflowLoop)
-                    {
-                        (childItem as WorkflowLoop).SaveToXml(nLoop, resolveLinkedTo, updateResX);
-                    }
-                    else
-                    {
-                        (childItem as WorkflowActivity).SaveToXml(nLoop, resolveLinkedTo, updateResX);
-                    }
-
-                }
-            }
-
-            LinkedTo = linkedTo;
+            SaveContentToXml(nLoop, resolveLinkedTo, updateResX);
         }
 
         internal void LoadFromXml(XmlNode nLoopNode, int loopContextCounter)

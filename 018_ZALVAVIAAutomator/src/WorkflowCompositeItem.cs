@@ -86,6 +86,76 @@ namespace ZALVAVIA.Automator
             LinkedTo = linkedTo;
         }
 
+        /// <summary>
+        /// Only groups, loops and activities are copied. Any other child type is dropped.
+        /// </summary>
+        protected void CopyChildren(WorkflowCompositeItem source, bool resetParent)
+        {
+            foreach (WorkflowItem item in source.Children)
+            {
+                WorkflowItem newItem =null;
+                // Parents are reassigned only when resetParent is true. Otherwise the copies keep
+                // the original children's parent.
+                if (item is WorkflowGroup) newItem = new WorkflowGroup(item as WorkflowGroup, resetParent);
+                else if (item is WorkflowLoop) newItem = new WorkflowLoop(item as WorkflowLoop, resetParent);
+                else if (item is WorkflowActivity) newItem = new WorkflowActivity((item as WorkflowActivity) as IWorkflowActivity);
+
+                if (newItem != null)
+                {
+                    Children.Add(newItem);
+                    if (resetParent)
+                    {
+                        newItem.Parent = this;
+                    }
+                }
+
+            }
+        }
+
+        /// <summary>
+        /// Saves the variables and a report snapshot, so that a suspended run resumes at this item.
+        /// </summary>
+        protected void TakeResumeSnapshot()
+        {
+            // p_profile_resume_at is set to this item's GUID only while the
+            // variables and snapshot are saved, so the snapshot resumes here. It
+            // is cleared right after.
+            if (ProfileData.Settings.ContainsKey("p_profile_resume_at"))
+                ProfileData.Settings["p_profile_resume_at"].Value = GUID;
+            else ProfileData.Settings.Add("p_profile_resume_at",
+                 new ProfileSetting(LicenseLevel.Standard, GUID));
+
+
+            RuntimeData.Set("r_is_configured_resumepoint", true); // So we can resume a non executed report from this point
+
+            RuntimeData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "RuntimeVariables.xml"));
+            ProfileData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "ProfileVariables.xml"));
+
+            RuntimeData.Reporting.SaveReportSnapshot("", true, false, false);
+            Globals.Logg.Info("Rule says: Snapshot taken (for resuming right here)");
+
+            ReportProgressMain("SnapshotInfo:" + GUID);
+
+            ProfileData.Settings["p_profile_resume_at"].Value = "";
+        }
+
+        internal bool ItemExists(string guid)
+        {
+            if (string.IsNullOrEmpty(guid))
+                return false;
+            // The end-of-workflow marker always counts as an existing target.
+            if (guid.Equals("[End Workflow]"))
+                return true;
+
+            // Only direct children are searched, not deeper descendants.
+            foreach (WorkflowItem item in Children)
+            {
+                if (item.GUID.Equals(guid))
+                    return true;
+            }
+            return false;
+        }
+
         protected void SetSkippedStatus(IWorkflowItem item)
         {
             

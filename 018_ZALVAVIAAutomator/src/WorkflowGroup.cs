@@ -20,25 +20,11 @@ namespace ZALVAVIA.Automator
         }
 
         /// <summary>
-        /// Only groups, loops and activities are copied. Parents are reassigned only when
-        /// resetParent is true.
+        /// Parents are reassigned only when resetParent is true.
         /// </summary>
         public WorkflowGroup(WorkflowGroup group, bool resetParent = false) : base(group)
         {
-            foreach (WorkflowItem item in group.Children)
-            {
-                WorkflowItem newItem = null;
-                if (item is WorkflowGroup) newItem = new WorkflowGroup(item as WorkflowGroup, resetParent);
-                else if (item is WorkflowLoop) newItem = new WorkflowLoop(item as WorkflowLoop, resetParent);
-                else if (item is WorkflowActivity) newItem = new WorkflowActivity((item as WorkflowActivity) as IWorkflowActivity);
-
-                if (newItem != null)
-                {
-                    Children.Add(newItem);
-                    if (resetParent)
-                        newItem.Parent = this;
-                }
-            }
+            CopyChildren(group, resetParent);
         }
 
         /// <summary>
@@ -69,20 +55,7 @@ namespace ZALVAVIA.Automator
             if (ProfileData.IsSuspended) return;
 
             if (IsResumePoint && !ProfileData.Get<string>("p_profile_resume_at", "").Equals("[End Workflow]"))
-            {
-                // p_profile_resume_at holds this group's GUID only while the snapshot is saved,
-                // so the snapshot resumes here.
-                if (ProfileData.Settings.ContainsKey("p_profile_resume_at"))
-                    ProfileData.Settings["p_profile_resume_at"].Value = GUID;
-                else ProfileData.Settings.Add("p_profile_resume_at", new ProfileSetting(LicenseLevel.Standard, GUID));
-                RuntimeData.Set("r_is_configured_resumepoint", true);
-                RuntimeData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "RuntimeVariables.xml"));
-                ProfileData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "ProfileVariables.xml"));
-                RuntimeData.Reporting.SaveReportSnapshot("", true, false, false);
-                Logg.Info("Group says: Snapshot taken (for resuming right here)");
-                ReportProgressMain("SnapshotInfo:" + GUID);
-                ProfileData.Settings["p_profile_resume_at"].Value = "";
-            }
+                TakeResumeSnapshot();
 
             ReportProgressMain();
 
@@ -109,7 +82,7 @@ namespace ZALVAVIA.Automator
                     (childItem as WorkflowGroup).Run(modParams);
 
                 if (!ProfileData.Get<string>("p_profile_resume_at", "").Equals("[End Workflow]")
-                    && IsChild(childItem.NextItem)
+                    && ItemExists(childItem.NextItem)
                     && (childItem.IsCompleted || (!childItem.IsEnabled && !string.IsNullOrEmpty(childItem.PreviousItem))))
                 {
                     ProfileData.Set("p_profile_resume_at", childItem.NextItem);
@@ -147,11 +120,6 @@ namespace ZALVAVIA.Automator
                 ProfileData.Set("p_progress_anchors_completed", ProfileData.Get<int>("p_progress_anchors_completed", 0) + 1);
                 IncrementCompletions();
             }
-        }
-
-        private bool IsChild(string guid)
-        {
-            return !string.IsNullOrEmpty(guid) && (guid.Equals("[End Workflow]") || Children.Any(c => c.GUID.Equals(guid)));
         }
 
         internal void SaveToXml(XmlNode nParent, bool resolveLinkedTo, bool updateResX)

@@ -62,25 +62,7 @@ namespace ZALVAVIA.Automator
             LoopParam = loop.LoopParam;
             Counter = loop.Counter;
 
-            foreach (WorkflowItem item in loop.Children)
-            {
-                WorkflowItem newItem =null;
-                // Parents are reassigned only when resetParent is true. Otherwise the copies keep
-                // the original children's parent.
-                if (item is WorkflowGroup) newItem = new WorkflowGroup(item as WorkflowGroup, resetParent);
-                else if (item is WorkflowLoop) newItem = new WorkflowLoop(item as WorkflowLoop, resetParent);
-                else if (item is WorkflowActivity) newItem = new WorkflowActivity((item as WorkflowActivity) as IWorkflowActivity);
-
-                if (newItem != null)
-                {
-                    Children.Add(newItem);
-                    if (resetParent)
-                    {
-                        newItem.Parent = this;
-                    }
-                }
-
-            }
+            CopyChildren(loop, resetParent);
         }
 
 
@@ -140,28 +122,7 @@ namespace ZALVAVIA.Automator
                     if (!ProfileData.Get<string>("p_profile_resume_at", "").Equals("[End Workflow]"))
                     {
                         if (IsResumePoint)
-                        {
-                            // p_profile_resume_at is set to this loop's GUID only while the
-                            // variables and snapshot are saved, so the snapshot resumes here. It
-                            // is cleared right after.
-                            if (ProfileData.Settings.ContainsKey("p_profile_resume_at"))
-                                ProfileData.Settings["p_profile_resume_at"].Value = GUID;
-                            else ProfileData.Settings.Add("p_profile_resume_at",
-                                 new ProfileSetting(LicenseLevel.Standard, GUID));
-
-
-                            RuntimeData.Set("r_is_configured_resumepoint", true); // So we can resume a non executed report from this point
-
-                            RuntimeData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "RuntimeVariables.xml"));
-                            ProfileData.SaveVariables(Path.Combine(RuntimeData.Reporting.GetReportPath(), "ProfileVariables.xml"));
-
-                            RuntimeData.Reporting.SaveReportSnapshot("", true, false, false);
-                            Globals.Logg.Info("Rule says: Snapshot taken (for resuming right here)");
-
-                            ReportProgressMain("SnapshotInfo:" + GUID);
-
-                            ProfileData.Settings["p_profile_resume_at"].Value = "";
-                        }
+                            TakeResumeSnapshot();
                     }
 
 
@@ -1308,22 +1269,6 @@ namespace ZALVAVIA.Automator
 
 
 
-        internal bool ItemExists(string guid)
-        {
-            if (string.IsNullOrEmpty(guid))
-                return false;
-            // The end-of-workflow marker always counts as an existing target.
-            if (guid.Equals("[End Workflow]"))
-                return true;
-
-            // Only direct children are searched, not deeper descendants.
-            foreach (WorkflowItem item in Children)
-            {
-                if (item.GUID.Equals(guid))
-                    return true;
-            }
-            return false;
-        }
 
 
 

@@ -165,7 +165,7 @@ namespace ZALVAVIA.Automator.Globals
 
 		public static string L10N(string text)
 		{
-			return L10N(text, _culture ?? DefaultCulture);
+			return L10NEx(text, text);
 		}
 
 		public static string L10N(string key, string culture)

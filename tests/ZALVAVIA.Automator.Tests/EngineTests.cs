@@ -87,6 +87,8 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(1, run.Findings("5d2e7a90-6c3b-4f18-a2d4-7e91b0c3f201"));
                 Assert.Equal(1, run.Findings("9a4c1e27-3b8d-4e6f-b015-2c7d9e8a4f32"));
                 Assert.Equal("False", run.Var<string>("r_name_is_short"));
+                foreach (string report in new[] { "Report.html", "ReportSummary.html" })
+                    Assert.DoesNotContain("i18n_", File.ReadAllText(Path.Combine(run.ReportPath, "my application", report)), StringComparison.OrdinalIgnoreCase);
             }
         }
     }

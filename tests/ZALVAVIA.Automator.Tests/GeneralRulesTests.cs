@@ -58,7 +58,7 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Null(run.Var<object>("r_bad"));
                 Assert.Equal(2.5, run.Var<double>("r_d"));
                 Assert.Equal("False", run.Var<string>("r_ok"));
-                Assert.Equal(new[] { "i18n_txt_rpt_general_expectedx / i18n_txt_rpt_general_actualN1,2" }, run.FindingTexts("check"));
+                Assert.Equal(new[] { "Expected: x / Actual: N1,2" }, run.FindingTexts("check"));
                 Assert.Equal("True", run.Var<string>("r_cmp"));
                 Assert.Equal("2020-12-31", run.Var<string>("r_conv"));
                 Assert.Equal(new[] { "N1,2", "12" }, run.FindingTexts("list"));
@@ -83,7 +83,7 @@ namespace ZALVAVIA.Automator.Tests
                     R("mode", "{DD658E37-CC7F-4A45-A6FD-C584B318E692}", "path", app, "check_mode", "everything")), "AppBased");
                 Assert.Equal("1", run.Var<string>("r_cnt"));
                 Assert.Equal(new[] { app + "a.txt" }, run.FindingTexts("exist"));
-                Assert.NotNull(run.Report.SelectSingleNode("//subject[details='i18n_txt_rpt_general_invalid_number_of_files_found - i18n_txt_rpt_general_expected2 / i18n_txt_rpt_general_found1']"));
+                Assert.NotNull(run.Report.SelectSingleNode("//subject[details='Unexpected number of files or folders - Expected: 2 / Found: 1']"));
                 Assert.Equal(new[] { app + "Bad Name.TXT" }, run.FindingTexts("syntax"));
                 Assert.Equal(new[] { app + "sub/empty" }, run.FindingTexts("empty"));
                 Assert.Equal("True", run.Var<string>("r_sum"));

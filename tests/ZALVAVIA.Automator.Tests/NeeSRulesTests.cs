@@ -21,7 +21,7 @@ namespace ZALVAVIA.Automator.Tests
                     EngineRun.Rule("1", "vnees", "{199F0B24-407C-4B77-BE93-98BCE54707AB}", P()) +
                     EngineRun.Rule("2", "nees", "{5B4E9859-7220-483B-A2F5-D849E7C4EF01}", P())), "NeeS", "0000");
                 Assert.Contains("p2", run.FindingTexts("vnees").Single());
-                Assert.Equal(new[] { "i18n_txt_rpt_missing_m3_toc" }, run.FindingTexts("nees"));
+                Assert.Equal(new[] { "Module 3 has no table of contents" }, run.FindingTexts("nees"));
             }
         }
 

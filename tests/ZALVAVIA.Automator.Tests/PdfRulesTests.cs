@@ -211,7 +211,7 @@ namespace ZALVAVIA.Automator.Tests
                 Rule("r-a", Protection, "pdf", "@/a.pdf", "check_mode", "no_print, encrypted", "save_result_to", "r_a"),
                 Rule("r-typo", Protection, "pdf", "@/enc.pdf", "check_mode", "no_printing", "save_result_to", "r_typo")))
             {
-                Assert.Equal("[Open Password]i18n_txt_rpt_pdf_document_denies_printingi18n_txt_rpt_pdf_document_denies_copycontenti18n_txt_rpt_pdf_document_is_encrypted", run.Var<string>("r_enc"));
+                Assert.Equal("[Open Password][No Printing][No Content Copying][Encrypted]", run.Var<string>("r_enc"));
                 Assert.Equal(2, run.Findings("r-enc"));
                 Assert.Equal("", run.Var<string>("r_a"));
                 Assert.Equal(0, run.Findings("r-a"));

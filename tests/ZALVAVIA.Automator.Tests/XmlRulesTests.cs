@@ -62,8 +62,8 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(new[] { "", "ABC:first", "abc1:second", "ABC:third" }, run.Var<string>("r_ret").Split(new[] { Environment.NewLine }, StringSplitOptions.None));
                 Assert.StartsWith("Method called with invalid parameters", run.Var<string>("r_e10"));
                 Assert.Equal("<item code=\"abc1\">second</item>", run.Var<string>("r_outer"));
-                Assert.Equal("i18n_rpt_no_backbones_found", run.Var<string>("r_e12"));
-                Assert.Equal("i18n_rpt_cannot_load_file:" + data + ".none", run.Var<string>("r_e13"));
+                Assert.Equal("No index files found", run.Var<string>("r_e12"));
+                Assert.Equal("Cannot load the file:" + data + ".none", run.Var<string>("r_e13"));
             }
         }
 

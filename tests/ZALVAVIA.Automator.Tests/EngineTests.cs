@@ -87,6 +87,8 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(1, run.Findings("5d2e7a90-6c3b-4f18-a2d4-7e91b0c3f201"));
                 Assert.Equal(1, run.Findings("9a4c1e27-3b8d-4e6f-b015-2c7d9e8a4f32"));
                 Assert.Equal("False", run.Var<string>("r_name_is_short"));
+                // The console's check after a configuration update looks for a severity named "Error".
+                Assert.Contains(run.Container.RuntimeData.Reporting.GetGroupResults("8b0f3c4e-2d1a-4c55-9e61-0a7f5d2c9b10"), s => s.Name == "Error" && s.Counter > 0);
                 foreach (string report in new[] { "Report.html", "ReportSummary.html" })
                     Assert.DoesNotContain("i18n_", File.ReadAllText(Path.Combine(run.ReportPath, "my application", report)), StringComparison.OrdinalIgnoreCase);
             }

@@ -280,7 +280,7 @@ namespace ZALVAVIA.eValidator
 
                 if (reportResult)
                 {
-                    Extension.Finding(rule, implId, I18N.L10N("i18n_txt_rpt_general_file_does_not_exist"), false, result);
+                    Extension.Finding(rule, implId, string.Format(I18N.L10N("i18n_txt_rpt_general_file_does_not_exist"), result), false, result);
                 }
             }
             else

@@ -855,8 +855,8 @@ namespace ZALVAVIA.Automator
             OtherActivitiesAffected = XmlHelper.ValueFromNode<string>(nRuleNode.SelectSingleNode("affected_rules"), "");
             // Any positive loop nesting counter marks the step as running inside a loop.
             IsLoopContext = loopContextCounter > 0;
-            Help = I18N.L10N("i18n_rule_" + GUID + "_help");
-            ShortText = I18N.L10N("i18n_rule_" + GUID + "_shorttext");
+            Help = I18N.L10NEx("i18n_rule_" + GUID + "_help", "");
+            ShortText = I18N.L10NEx("i18n_rule_" + GUID + "_shorttext", "");
 
             //load implementations (do this here because of the LinkedTo-Mechanism (parent profile becomes active in this method)
             Implementations = new Dictionary<int, WorkflowAction>();

@@ -57,19 +57,19 @@ namespace ZALVAVIA.Automator
             // the link paths compared against them later are lowercased too, so a case mismatch
             // would never match.
             if (File.Exists(Path.Combine(path, @"p1\p1-toc.pdf"))) 
-                targetFiles.Add(Path.Combine(path, @"p1\p1-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p1\p1-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p2\p2-toc.pdf")))
-                targetFiles.Add(Path.Combine(path, @"p2\p2-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p2\p2-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p3\p3-toc.pdf")))
-                targetFiles.Add(Path.Combine(path, @"p3\p3-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p3\p3-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p3\3e-gmo\p3e-toc.pdf"))) // 3E GMO
-                targetFiles.Add(Path.Combine(path, @"p3\3e-gmo\p3e-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p3\3e-gmo\p3e-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p4\p4-toc.pdf")))
-                targetFiles.Add(Path.Combine(path, @"p4\p4-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p4\p4-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p5\p5-toc.pdf")))
-                targetFiles.Add(Path.Combine(path, @"p5\p5-toc.pdf").ToLower());
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p5\p5-toc.pdf")).ToLower());
             if (File.Exists(Path.Combine(path, @"p6\p6-toc.pdf")))
-                targetFiles.Add(Path.Combine(path, @"p6\p6-toc.pdf").ToLower()); // it's not mandatory to have p6 rules, in which case this file will not exist at this location
+                targetFiles.Add(Path.Combine(path, SystemPath(@"p6\p6-toc.pdf")).ToLower()); // it's not mandatory to have p6 rules, in which case this file will not exist at this location
 
             // look for m2-toc.pdf and m3-toc.pdf but ignore those in add-info folders
             foreach (string f in Directory.EnumerateDirectories(path))
@@ -209,7 +209,7 @@ namespace ZALVAVIA.Automator
                 {
                     // Lowercasing the absolute path makes it comparable with the lowercased
                     // entries in targetFiles.
-                    string linkfull = Extension.BuildFullPath(path, link.TargetFile).ToLower();
+                    string linkfull = SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower();
 
                     // report any reference to module-toc-local documents (eg m3/add-info/somefile.pdf)
                     if ((linkfull.Contains("/add-info/") || linkfull.Contains("\\add-info\\")) & forbid_links_to_add_info)
@@ -243,7 +243,7 @@ namespace ZALVAVIA.Automator
                 // is not expected again here.
                 foreach (var link in listBookmarks)
                 {
-                    string linkfull = Extension.BuildFullPath(path, link.TargetFile).ToLower();
+                    string linkfull = SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower();
                     
                     // report any reference to module-toc-local documents (eg m3/add-info/somefile.pdf)
                     if ((linkfull.Contains("/add-info/") || linkfull.Contains("\\add-info\\")) & forbid_links_to_add_info)
@@ -321,7 +321,7 @@ namespace ZALVAVIA.Automator
                                  (link.LinkType & LinkType.idoc) != LinkType.idoc && 
                                  (link.LinkType & LinkType.rooted) != LinkType.rooted && 
                                  !string.IsNullOrEmpty(link.TargetFile) &&                                  
-                                 Extension.BuildFullPath(path, link.TargetFile).ToLower().Equals(f.ToLower())
+                                 SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower().Equals(SystemPath(f).ToLower())
                                 )
                             {
                                 // found link, report it as an invalid one
@@ -340,7 +340,7 @@ namespace ZALVAVIA.Automator
                                      (link.LinkType & LinkType.idoc) != LinkType.idoc &&
                                      (link.LinkType & LinkType.rooted) != LinkType.rooted &&
                                      !string.IsNullOrEmpty(link.TargetFile) &&
-                                     Extension.BuildFullPath(path, link.TargetFile).ToLower().Equals(f.ToLower())
+                                     SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower().Equals(SystemPath(f).ToLower())
                                     )
                                 {
                                     // found link, report it as an invalid one
@@ -430,13 +430,13 @@ namespace ZALVAVIA.Automator
                         // Part ToCs that do not exist are still passed to IsLinked; a file counts
                         // as covered if any one of these ToCs references it.
                         if (!IsLinked(Path.Combine(dinfo.FullName, "gtoc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p1\p1-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p2\p2-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p3\p3-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p3\3e-gmo\p3e-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p4\p4-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p5\p5-toc.pdf"), pdffile) &&
-                            !IsLinked(Path.Combine(dinfo.FullName, @"p6\p6-toc.pdf"), pdffile))
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p1\p1-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p2\p2-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p3\p3-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p3\3e-gmo\p3e-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p4\p4-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p5\p5-toc.pdf")), pdffile) &&
+                            !IsLinked(Path.Combine(dinfo.FullName, SystemPath(@"p6\p6-toc.pdf")), pdffile))
                         {
                             bool found = false;
                             // This pipe-separated list is filled by Check_VNeeS_011_CTD. If that
@@ -720,13 +720,13 @@ namespace ZALVAVIA.Automator
                          !string.IsNullOrEmpty(link.TargetFile)
                          )
                     {
-                        string linkfull = Extension.BuildFullPath(target_dir, link.TargetFile).ToLower();
+                        string linkfull = SystemPath(Extension.BuildFullPath(target_dir, link.TargetFile)).ToLower();
                         // Each target is resolved both against the ToC folder and against 3e-gmo,
                         // because links merged from p3e-toc.pdf are relative to that folder. For
                         // example, "doc.pdf" matches p3\doc.pdf or p3\3e-gmo\doc.pdf.
-                        string linkfull_3e = Extension.BuildFullPath(Path.Combine(target_dir, "3e-gmo"), link.TargetFile).ToLower();
+                        string linkfull_3e = SystemPath(Extension.BuildFullPath(Path.Combine(target_dir, "3e-gmo"), link.TargetFile)).ToLower();
 
-                        if (linkfull.Equals(pdffile.ToLower()) || linkfull_3e.Equals(pdffile.ToLower()) )
+                        if (linkfull.Equals(SystemPath(pdffile).ToLower()) || linkfull_3e.Equals(SystemPath(pdffile).ToLower()) )
                             isLinked = true;
                     }
                 }
@@ -744,10 +744,10 @@ namespace ZALVAVIA.Automator
                         {
                             // Bookmarks resolve against path while hyperlinks resolve against
                             // target_dir. The two differ only after the gtoc.pdf fallback.
-                            string linkfull = Extension.BuildFullPath(path, link.TargetFile).ToLower();
-                            string linkfull_3e = Extension.BuildFullPath(Path.Combine(target_dir, "3e-gmo"), link.TargetFile).ToLower();
+                            string linkfull = SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower();
+                            string linkfull_3e = SystemPath(Extension.BuildFullPath(Path.Combine(target_dir, "3e-gmo"), link.TargetFile)).ToLower();
 
-                            if (linkfull.Equals(pdffile.ToLower()) || linkfull_3e.Equals(pdffile.ToLower()) )
+                            if (linkfull.Equals(SystemPath(pdffile).ToLower()) || linkfull_3e.Equals(SystemPath(pdffile).ToLower()) )
                                 isLinked = true;
                         }
                     }
@@ -755,16 +755,16 @@ namespace ZALVAVIA.Automator
 
                 // ToC files themselves are not expected to be linked, and nothing is reported
                 // after the gtoc.pdf fallback.
-                if (!isLinked && use_app_path && !pdffile.EndsWith(@"\gtoc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p1\p1-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p2\p2-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p3\p3-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p3\3e-gmo\p3e-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p4\p4-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p5\p5-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"\m2-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"\m3-toc.pdf", StringComparison.InvariantCultureIgnoreCase) &&
-                    !pdffile.EndsWith(@"p6\p6-toc.pdf", StringComparison.InvariantCultureIgnoreCase)
+                if (!isLinked && use_app_path && !pdffile.EndsWith(SystemPath(@"\gtoc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p1\p1-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p2\p2-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p3\p3-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p3\3e-gmo\p3e-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p4\p4-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p5\p5-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"\m2-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"\m3-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
+                    !pdffile.EndsWith(SystemPath(@"p6\p6-toc.pdf"), StringComparison.InvariantCultureIgnoreCase)
                     )
                 {
                     Extension.FindingPDF(activity, idx, toc_file, toc_file, false, I18N.L10N("i18n_txt_rpt_pdf_missing_link_to") + pdffile);
@@ -966,7 +966,7 @@ namespace ZALVAVIA.Automator
                              (link.LinkType & LinkType.idoc) != LinkType.idoc &&
                              (link.LinkType & LinkType.rooted) != LinkType.rooted &&
                              !string.IsNullOrEmpty(link.TargetFile) &&
-                             Extension.BuildFullPath(path, link.TargetFile).ToLower().Equals(pdffile.ToLower())
+                             SystemPath(Extension.BuildFullPath(path, link.TargetFile)).ToLower().Equals(SystemPath(pdffile).ToLower())
                             )
                             isLinked = true;
                     }
@@ -980,7 +980,7 @@ namespace ZALVAVIA.Automator
                                  (link.LinkType & LinkType.idoc) != LinkType.idoc &&
                                  (link.LinkType & LinkType.rooted) != LinkType.rooted &&
                                  !string.IsNullOrEmpty(link.TargetFile) &&
-                                 Extension.BuildFullPath(target_dir, link.TargetFile).ToLower().Equals(pdffile.ToLower())
+                                 SystemPath(Extension.BuildFullPath(target_dir, link.TargetFile)).ToLower().Equals(SystemPath(pdffile).ToLower())
                                 )
                                 isLinked = true;
                         }
@@ -988,8 +988,8 @@ namespace ZALVAVIA.Automator
 
                     // The m2/m3 ToC files themselves are exempt from needing a link.
                     if (!isLinked
-                        && !pdffile.EndsWith(@"\m2-toc.pdf", StringComparison.InvariantCultureIgnoreCase) 
-                        && !pdffile.EndsWith(@"\m3-toc.pdf", StringComparison.InvariantCultureIgnoreCase))
+                        && !pdffile.EndsWith(SystemPath(@"\m2-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) 
+                        && !pdffile.EndsWith(SystemPath(@"\m3-toc.pdf"), StringComparison.InvariantCultureIgnoreCase))
                     {
                         // The finding is reported against this ToC and names the full path of the
                         // unreferenced file.

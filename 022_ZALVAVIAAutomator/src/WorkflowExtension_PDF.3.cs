@@ -53,6 +53,15 @@ namespace ZALVAVIA.Automator
 			return ignore;
 		}
 
+		/// <summary>
+		/// The path with the system's separator (Mono gives '/'), so that paths built with '\'
+		/// compare with the paths the file system lists.
+		/// </summary>
+		private static string SystemPath(string path)
+		{
+			return path.Replace('\\', Path.DirectorySeparatorChar);
+		}
+
 		[Export("MethodExport"), WorkflowExtensionExport(Id = "{5510210A-D093-4213-926B-01372E47F4A7}", Category = "PDF", Subject = "Tables of Contents", Check = "Main CTD TOC references (crit. #1.5)", Parameters = "toc_file,include_encrypted", LicKey = "PDF")]
 		public void Check_NeeS_Criterion_1_5(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
 		{
@@ -191,7 +200,7 @@ namespace ZALVAVIA.Automator
 									(link.LinkType & LinkType.idoc) != LinkType.idoc &&
 									(link.LinkType & LinkType.rooted) != LinkType.rooted &&
 									!string.IsNullOrEmpty(link.TargetFile) &&
-									Extension.BuildFullPath(baseDir, link.TargetFile).ToLower().Equals(s.ToLower()))
+									SystemPath(Extension.BuildFullPath(baseDir, link.TargetFile)).ToLower().Equals(SystemPath(s).ToLower()))
 								{
 									bMissing = true;
 									ReportBrokenLink(activity, currentAction, link, file);
@@ -227,11 +236,11 @@ namespace ZALVAVIA.Automator
 					if (!s.Equals(Path.Combine(sequenceDirectory.FullName, "ctd-toc.pdf"), StringComparison.InvariantCultureIgnoreCase) &&
 						!IgnoreThisDocument(activity, currentAction, s, ignoreList) &&
 						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"ctd-toc.pdf"), s) &&
-						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"m1\m1-toc.pdf"), s) &&
-						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"m2\m2-toc.pdf"), s) &&
-						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"m3\m3-toc.pdf"), s) &&
-						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"m4\m4-toc.pdf"), s) &&
-						!IsLinked(Path.Combine(sequenceDirectory.FullName, @"m5\m5-toc.pdf"), s))
+						!IsLinked(Path.Combine(sequenceDirectory.FullName, SystemPath(@"m1\m1-toc.pdf")), s) &&
+						!IsLinked(Path.Combine(sequenceDirectory.FullName, SystemPath(@"m2\m2-toc.pdf")), s) &&
+						!IsLinked(Path.Combine(sequenceDirectory.FullName, SystemPath(@"m3\m3-toc.pdf")), s) &&
+						!IsLinked(Path.Combine(sequenceDirectory.FullName, SystemPath(@"m4\m4-toc.pdf")), s) &&
+						!IsLinked(Path.Combine(sequenceDirectory.FullName, SystemPath(@"m5\m5-toc.pdf")), s))
 					{
 						Extension.FindingPDF(activity, currentAction, file, I18N.L10N("i18n_txt_rpt_pdf_nees_missing_link"), false, new string[] { I18N.L10N("i18n_txt_rpt_pdf_missing_link_to") + s });
 					}
@@ -331,20 +340,20 @@ namespace ZALVAVIA.Automator
 									(link.LinkType & LinkType.rooted) != LinkType.rooted &&
 									!string.IsNullOrEmpty(link.TargetFile))
 								{
-									string f = Extension.BuildFullPath(baseDir, link.TargetFile).ToLower();
+									string f = SystemPath(Extension.BuildFullPath(baseDir, link.TargetFile)).ToLower();
 									if (!Path.GetDirectoryName(f).StartsWith(Path.GetDirectoryName(file), StringComparison.InvariantCultureIgnoreCase) && !mfiles.Contains(f) && !f.Equals(Path.Combine(d.Parent.FullName, "ctd-toc.pdf"), StringComparison.InvariantCultureIgnoreCase))
 									{
 										Extension.FindingPDF(activity, currentAction, file, file, false, new string[] { string.Format(I18N.L10N("i18n_txt_rpt_pdf_incorrect_link_to"), link.TargetFile) });
 										mfiles.Add(f);
 									}
-									if (f.Equals(s.ToLower()))
+									if (f.Equals(SystemPath(s).ToLower()))
 									{
 										found = true;
 									}
 								}
 							}
 
-							if (!found && !s.EndsWith(@"m1\m1-toc.pdf") && !s.EndsWith(@"m2\m2-toc.pdf") && !s.EndsWith(@"m3\m3-toc.pdf") && !s.EndsWith(@"m4\m4-toc.pdf") && !s.EndsWith(@"m5\m5-toc.pdf"))
+							if (!found && !s.EndsWith(SystemPath(@"m1\m1-toc.pdf")) && !s.EndsWith(SystemPath(@"m2\m2-toc.pdf")) && !s.EndsWith(SystemPath(@"m3\m3-toc.pdf")) && !s.EndsWith(SystemPath(@"m4\m4-toc.pdf")) && !s.EndsWith(SystemPath(@"m5\m5-toc.pdf")))
 							{
 								Extension.FindingPDF(activity, currentAction, file, file, false, new string[] { I18N.L10N("i18n_txt_rpt_pdf_missing_link_to") + s });
 							}

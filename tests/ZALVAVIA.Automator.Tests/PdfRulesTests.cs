@@ -318,6 +318,43 @@ namespace ZALVAVIA.Automator.Tests
             }
         }
 
+        /// <summary>
+        /// Writes a one-page PDF under the application folder with a GoToR link to each target.
+        /// </summary>
+        static string Toc(EngineRun run, string relativePath, params string[] targets)
+        {
+            return Pdf(run.AppFile(relativePath), "1.4", "", "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+                "<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]/Annots[" + string.Concat(targets.Select(t => "<</Subtype/Link/Rect[0 0 9 9]/A<</S/GoToR/F(" + t + ")/D[0/Fit]>>>>")) + "]>>");
+        }
+
+        /// <summary>
+        /// NeeS 1.6/1.7, VNeeS 010, 011 and 011 for CTD sections under Mono: link targets match the
+        /// files listed, so only unlinked documents are reported, and never a ToC itself.
+        /// </summary>
+        [Fact]
+        public void TocRulesMatchLinksWithTheFilesOfAnApplicationInWindowsForm()
+        {
+            using (var run = new EngineRun())
+            {
+                foreach (string doc in new[] { "m1/doc1", "m1/doc3", "p1/doc1", "p1/doc2", "p2/m2/doc" })
+                    Toc(run, "0000/" + doc + ".pdf");
+                Toc(run, "0000/m1/m1-toc.pdf", "doc1.pdf");
+                Toc(run, "0000/gtoc.pdf", "p1/p1-toc.pdf", "p2/p2-toc.pdf");
+                Toc(run, "0000/p1/p1-toc.pdf", "doc1.pdf");
+                Toc(run, "0000/p2/p2-toc.pdf");
+                Toc(run, "0000/p2/m2/m2-toc.pdf", "doc.pdf");
+                ECTDRulesTests.Run(run, EngineRun.Group("1", "g-pdf", Rule("r-init", Init) +
+                    Rule("r-16", "{227B7EA2-06A1-49E5-9C91-E9077FED5311}", "toc_file", @"{{r_sequence_path}}\m1\m1-toc.pdf") +
+                    Rule("r-010", "{16E269BF-6198-4698-8005-0A70ADF1A5E1}", "toc_file", @"{{r_sequence_path}}\gtoc.pdf") +
+                    Rule("r-011", "{5DA3C4F4-7376-40DE-9261-C8C779D6372B}", "toc_file", @"{{r_sequence_path}}\p1\p1-toc.pdf") +
+                    Rule("r-ctd", "{131A78DC-9044-4DE7-99F3-3453001ED189}", "toc_file", "m2-toc.pdf")), "NeeS", "0000");
+                Assert.EndsWith("doc3.pdf", run.FindingTexts("r-16").Single());
+                Assert.Empty(run.FindingTexts("r-010"));
+                Assert.EndsWith("doc2.pdf", run.FindingTexts("r-011").Single());
+                Assert.Empty(run.FindingTexts("r-ctd"));
+            }
+        }
+
         [Fact]
         public void TextIsExtractedAndShortTextReported()
         {

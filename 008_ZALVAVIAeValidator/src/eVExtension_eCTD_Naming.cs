@@ -203,7 +203,7 @@ namespace ZALVAVIA.eValidator
 
                 //Determine if the file is defined within the same eCTD sequence or is an attachment of another sequence
 
-                var isInSameIndexFileScope = IsInSameIndexFileScope(strHREF, Path.GetFullPath(indexFile), false);
+                var isInSameIndexFileScope = IsInSameIndexFileScope(strHREF, Path.GetFullPath(indexFile).Replace(Path.DirectorySeparatorChar, '\\'), false);
 
                 //determine if the file is in the same application
 

@@ -164,7 +164,8 @@ namespace ZALVAVIA.eValidator
             // Folder mode checks leaf folders only; a leaf that matches no item path is reported.
             if (checkMode.Equals(FileCheckMode.folders_recursively))
             {
-                foreach (string d in IO.EnumerateDirectories(folder, "*.*", SearchOption.AllDirectories, (string)null))
+                // Whole paths with backslashes, as sequencePathWithBackSlash (Mono lists them mixed, with '/').
+                foreach (string d in IO.EnumerateDirectories(folder, "*.*", SearchOption.AllDirectories, (string)null).Select(x => new DirectoryInfo(x).FullName.Replace(Path.DirectorySeparatorChar, '\\')))
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(d);
 
@@ -258,7 +259,7 @@ namespace ZALVAVIA.eValidator
                     {
                         FileInfo fInfo0 = new FileInfo(f);
                         string comparer = fInfo0.DirectoryName.EndsWith("\\") ? fInfo0.DirectoryName : fInfo0.DirectoryName + "\\";
-                        comparer = comparer.ToLower();
+                        comparer = comparer.Replace(Path.DirectorySeparatorChar, '\\').ToLower();
 
                         if (s.Equals("[root]") && comparer.Equals(sequencePathWithBackSlash))
                         {
@@ -274,7 +275,7 @@ namespace ZALVAVIA.eValidator
                             doContinue = true;
                             break;
                         }
-                        else if (f.ToLower().Contains(path + s))
+                        else if (fInfo0.FullName.Replace(Path.DirectorySeparatorChar, '\\').ToLower().Contains(path + s))
                         {
                             doContinue = true;
                             break;

@@ -52,7 +52,7 @@ namespace ZALVAVIA.Automator.Tests
                 WriteConfig(run, "report", "/nowhere", "culture", "de", "profile", "Sample.xml", "p_colour", "red",
                     "set_param_" + Short + "_value_regex", "^.{1,3}$");
                 string printed = RunConsole("/config=" + run.ConfigPath, "/report=" + run.ReportPath, "/batch_mode", "/p_colour=blue",
-                    "/set_param_" + NoSpaces + "_value_regex=^x", "/disable_item=" + NoSpaces, "/enable_item=" + Note, "/set_severity_" + Short + "=1");
+                    "/set_param_" + NoSpaces + "_value_regex=^x", "/disable_item=" + NoSpaces, "/enable_item=" + Note, "/set_severity_" + Short + "=2");
                 Assert.Contains("Error checking EngineContainer authorization", printed);
                 Assert.Equal(1, Environment.ExitCode);
                 Environment.ExitCode = 0;
@@ -70,7 +70,7 @@ namespace ZALVAVIA.Automator.Tests
                 ProfileData profile = run.Container.ProfileData;
                 Assert.False(profile.GetItem(NoSpaces).IsEnabled);
                 Assert.True(profile.GetItem(Note).IsEnabled);
-                Assert.Equal(1, profile.GetActivity(Short).Severity);
+                Assert.Equal(2, profile.GetActivity(Short).Severity);
                 Assert.Equal("^x", profile.GetActivity(NoSpaces).Implementations[0].ActionParameters["value_regex"].Value);
                 Assert.Equal("^.{1,3}$", profile.GetActivity(Short).Implementations[0].ActionParameters["value_regex"].Value);
                 Assert.Equal("blue", profile.Settings["p_colour"].Value);

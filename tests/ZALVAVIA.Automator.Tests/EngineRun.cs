@@ -75,7 +75,8 @@ namespace ZALVAVIA.Automator.Tests
 
         /// <summary>
         /// Writes a profile into the config's Profiles folder: the given groups in a profile of
-        /// the given format, with severities 1 (Error, Red) and 2 (Warning, Orange).
+        /// the given format, with severities 1 (Warning, Orange) and 2 (Error, Red), the higher
+        /// level the worse.
         /// </summary>
         public string WriteProfile(string groupsXml, string format = "None", string settingsXml = "", string name = "test.xml")
         {
@@ -83,8 +84,8 @@ namespace ZALVAVIA.Automator.Tests
             var doc = new XmlDocument();
             doc.LoadXml("<profile name=\"Test\" format=\"" + format + "\" version=\"1.0\">" +
                 "<settings>" + settingsXml + "</settings>" +
-                "<severities default_color=\"Green\"><severity level=\"1\" name=\"error\" reportcolor=\"Red\"/>" +
-                "<severity level=\"2\" name=\"warning\" reportcolor=\"Orange\"/></severities>" +
+                "<severities default_color=\"Green\"><severity level=\"1\" name=\"warning\" reportcolor=\"Orange\"/>" +
+                "<severity level=\"2\" name=\"error\" reportcolor=\"Red\"/></severities>" +
                 groupsXml + "</profile>");
             AddMissingParameters(doc);
             doc.Save(path);

@@ -78,15 +78,19 @@ namespace ZALVAVIA.Automator.Tests
         [Fact]
         public void RunsTheShippedSampleProfile()
         {
+            foreach (string name in new[] { "ab", "my folder" })
             using (var run = new EngineRun())
             {
-                string app = Path.Combine(run.Root, "my application");
+                string app = Path.Combine(run.Root, name);
                 Directory.CreateDirectory(app);
                 run.Load(Path.Combine(run.ConfigPath, "Profiles", "Sample.xml"), "", app);
                 run.Run();
-                Assert.Equal(1, run.Findings("5d2e7a90-6c3b-4f18-a2d4-7e91b0c3f201"));
-                Assert.Equal(1, run.Findings("9a4c1e27-3b8d-4e6f-b015-2c7d9e8a4f32"));
-                Assert.Equal("False", run.Var<string>("r_name_is_short"));
+                int found = name == "ab" ? 0 : 1;
+                Assert.Equal(found, run.Findings("5d2e7a90-6c3b-4f18-a2d4-7e91b0c3f201"));
+                Assert.Equal(found, run.Findings("9a4c1e27-3b8d-4e6f-b015-2c7d9e8a4f32"));
+                Assert.Equal(found == 0 ? "True" : "False", run.Var<string>("r_name_is_short"));
+                // An error and a warning: the report takes the error's colour.
+                Assert.Equal(found == 0 ? "Green" : "Red", run.Report.SelectSingleNode("//results/@reportcolor_toplevel").Value);
             }
         }
     }

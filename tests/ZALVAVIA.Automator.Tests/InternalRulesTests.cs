@@ -91,7 +91,7 @@ namespace ZALVAVIA.Automator.Tests
         {
             using (var run = new EngineRun())
             {
-                string v = run.Root + "/verify.xml";
+                string v = run.Root + "/verify.xml", sample = run.ConfigPath + "/Profiles/Sample.xml";
                 File.WriteAllText(run.Root + "/other.xml", "<profile><group guid=\"X1\"><rule guid=\"X2\"/></group></profile>");
                 File.WriteAllText(v, "<profile><settings><setting name=\"p_report_stylesheet_main\">" + v + "</setting><setting name=\"p_report_stylesheet_summary\">nostyle.xslt</setting></settings>" +
                     "<severities><severity level=\"1\"/><severity level=\"3\"/></severities><group guid=\"G1\">" +
@@ -103,7 +103,9 @@ namespace ZALVAVIA.Automator.Tests
                     R("sev", "{35C50DAA-C1FB-4085-89C6-F776DE566D85}", "profile", v) +
                     R("dep", "{4F2105A2-A9F6-402F-92BC-165EAAF00ADF}", "profile", v) +
                     R("style", "{9C3364A5-423E-49FD-8486-A6A649730A8C}", "profile", v) +
-                    R("link", "{7C885552-94FF-49A3-AEA2-3A809251BDAA}", "profile", v)));
+                    R("link", "{7C885552-94FF-49A3-AEA2-3A809251BDAA}", "profile", v) +
+                    R("dep-sample", "{4F2105A2-A9F6-402F-92BC-165EAAF00ADF}", "profile", sample) +
+                    R("style-sample", "{9C3364A5-423E-49FD-8486-A6A649730A8C}", "profile", sample)));
                 string[] subjects = run.Report.SelectNodes("//subject/details").Cast<System.Xml.XmlNode>().Select(n => n.InnerText + ":" + n.NextSibling.InnerText).ToArray();
                 Assert.Equal(new[] {
                     "Unknown Extension Id: {DEAD-BEEF}:R2",

@@ -60,7 +60,7 @@ namespace ZALVAVIA.Automator.Tests
                 xml.Load(Path.Combine(folder, "Report.xml"));
                 Assert.Equal("1", xml.SelectSingleNode("/eValidatorReport/results/severity[@level='1']/@count").Value);
                 Assert.Equal("1", xml.SelectSingleNode("/eValidatorReport/results/severity[@level='2']/@count").Value);
-                Assert.Equal("Orange", xml.SelectSingleNode("/eValidatorReport/results/@reportcolor_toplevel").Value);
+                Assert.Equal("Red", xml.SelectSingleNode("/eValidatorReport/results/@reportcolor_toplevel").Value);
                 Assert.Equal(0, run.Findings("r-info"));
 
                 string html = File.ReadAllText(Path.Combine(folder, "Report.html"));

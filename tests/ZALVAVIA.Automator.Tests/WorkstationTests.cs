@@ -54,13 +54,13 @@ namespace ZALVAVIA.Automator.Tests
                     Assert.Equal(sample, p.SelectedProfile);
 
                     Assert.True(p.DisableEnableItem(NoSpaces, false, false));
-                    p.ChangeRuleSeverity(IsShort, 1);
+                    p.ChangeRuleSeverity(IsShort, 2);
                     string saved = Path.Combine(run.Root, "saved.xml");
                     p.SaveProfile(saved, false, false, false);
                     var doc = new XmlDocument();
                     doc.Load(saved);
                     Assert.Equal("false", doc.SelectSingleNode("//rule[@guid='" + NoSpaces + "']/@enabled").Value.ToLower());
-                    Assert.Equal("1", doc.SelectSingleNode("//rule[@guid='" + IsShort + "']/@severity").Value);
+                    Assert.Equal("2", doc.SelectSingleNode("//rule[@guid='" + IsShort + "']/@severity").Value);
 
                     Util.ApplicationPath = Path.Combine(run.AppPath, "my application");
                     Directory.CreateDirectory(Util.ApplicationPath);
@@ -73,10 +73,10 @@ namespace ZALVAVIA.Automator.Tests
                         Thread.Sleep(20);
                     }
                     Assert.True(p.IsValidationCompleted, "the run did not complete");
-                    Assert.Equal(1, p.GetTotalsBySeverity(1));
-                    Assert.Equal(0, p.GetTotalsBySeverity(2));
+                    Assert.Equal(1, p.GetTotalsBySeverity(2));
+                    Assert.Equal(0, p.GetTotalsBySeverity(1));
                     Assert.Equal(2, p.GetTotalsBySeverity(-1));
-                    Assert.Equal(1, p.GetResultSeverityForItem(IsShort));
+                    Assert.Equal(2, p.GetResultSeverityForItem(IsShort));
                     Assert.StartsWith(run.ReportPath, p.GetReportFile());
                     Assert.True(File.Exists(p.GetReportFile()), p.GetReportFile());
                     form.Close();

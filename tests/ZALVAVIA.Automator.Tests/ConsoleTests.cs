@@ -78,7 +78,7 @@ namespace ZALVAVIA.Automator.Tests
         }
 
         [Fact]
-        public void UpdateFindsTheNewerPackageInALocalFolder()
+        public void UpdateInstallsTheNewerPackageFromALocalFolder()
         {
             using (var run = new EngineRun())
             {
@@ -100,6 +100,17 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("5.0.2", found.Single().Item1.ToString());
                 Assert.Equal("newer", found.Single().Item2);
                 Assert.Equal(run.ConfigPath, Config.ConfigPath);
+
+                // What DoStuff then runs: the shipped update profile on the config folder.
+                string package = Path.Combine(run.Root, "package");
+                Directory.CreateDirectory(Path.Combine(package, "Profiles"));
+                File.WriteAllText(Path.Combine(package, "Profiles", "Updated.xml"), "<profile/>");
+                ZipUnzip.ZipFiles(package, Path.Combine(updates, "5.0.2.zip"), null, null);
+                run.Load(Path.Combine(Config.ConfigPath, "Profiles", "Profile_ConfigurationUpdate.xml"), "", Config.ConfigPath);
+                run.Run();
+                Assert.True(File.Exists(Path.Combine(run.ConfigPath, "Profiles", "Updated.xml")));
+                Assert.Empty(UpdateProfileUtils.CheckForConfigurationUpdates(eVConsole.UpdateProfilesTo));
+                Assert.Equal("5.0.2", Config.GetAppSetting("profile_package_version"));
             }
         }
     }

@@ -52,7 +52,7 @@ namespace ZALVAVIA.Automator.Tests
                 WriteConfig(run, "report", "/nowhere", "culture", "de", "profile", "Sample.xml", "p_colour", "red",
                     "set_param_" + Short + "_value_regex", "^.{1,3}$");
                 string printed = RunConsole("/config=" + run.ConfigPath, "/report=" + run.ReportPath, "/batch_mode", "/p_colour=blue",
-                    "/set_param_" + NoSpaces + "_value_regex=^x", "/disable_item=" + NoSpaces, "/enable_item=" + Note, "/set_severity_" + Short + "=1");
+                    "/set_param_" + NoSpaces + "_value_regex=^x", "/disable_item=" + NoSpaces, "/enable_item=" + Note, "/set_severity_" + Short + "=2");
                 Assert.Contains("Error checking EngineContainer authorization", printed);
                 Assert.Equal(1, Environment.ExitCode);
                 Environment.ExitCode = 0;
@@ -70,7 +70,7 @@ namespace ZALVAVIA.Automator.Tests
                 ProfileData profile = run.Container.ProfileData;
                 Assert.False(profile.GetItem(NoSpaces).IsEnabled);
                 Assert.True(profile.GetItem(Note).IsEnabled);
-                Assert.Equal(1, profile.GetActivity(Short).Severity);
+                Assert.Equal(2, profile.GetActivity(Short).Severity);
                 Assert.Equal("^x", profile.GetActivity(NoSpaces).Implementations[0].ActionParameters["value_regex"].Value);
                 Assert.Equal("^.{1,3}$", profile.GetActivity(Short).Implementations[0].ActionParameters["value_regex"].Value);
                 Assert.Equal("blue", profile.Settings["p_colour"].Value);
@@ -78,7 +78,7 @@ namespace ZALVAVIA.Automator.Tests
         }
 
         [Fact]
-        public void UpdateFindsTheNewerPackageInALocalFolder()
+        public void UpdateInstallsTheNewerPackageFromALocalFolder()
         {
             using (var run = new EngineRun())
             {
@@ -100,6 +100,17 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("5.0.2", found.Single().Item1.ToString());
                 Assert.Equal("newer", found.Single().Item2);
                 Assert.Equal(run.ConfigPath, Config.ConfigPath);
+
+                // What DoStuff then runs: the shipped update profile on the config folder.
+                string package = Path.Combine(run.Root, "package");
+                Directory.CreateDirectory(Path.Combine(package, "Profiles"));
+                File.WriteAllText(Path.Combine(package, "Profiles", "Updated.xml"), "<profile/>");
+                ZipUnzip.ZipFiles(package, Path.Combine(updates, "5.0.2.zip"), null, null);
+                run.Load(Path.Combine(Config.ConfigPath, "Profiles", "Profile_ConfigurationUpdate.xml"), "", Config.ConfigPath);
+                run.Run();
+                Assert.True(File.Exists(Path.Combine(run.ConfigPath, "Profiles", "Updated.xml")));
+                Assert.Empty(UpdateProfileUtils.CheckForConfigurationUpdates(eVConsole.UpdateProfilesTo));
+                Assert.Equal("5.0.2", Config.GetAppSetting("profile_package_version"));
             }
         }
     }

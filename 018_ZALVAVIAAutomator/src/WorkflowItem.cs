@@ -232,9 +232,10 @@ namespace ZALVAVIA.Automator
                 if (workflowItem == null)
                     return true;
 
-                // Busy-waits in 100 ms steps until the dependency completes or aborts. There is no
-                // timeout, so a dependency that never runs blocks this thread forever.
-                while (!workflowItem.IsCompleted && !workflowItem.IsAborted)
+                // Busy-waits in 100 ms steps until the dependency completes, aborts or is skipped;
+                // a disabled dependency is not waited for. There is no timeout, so an enabled
+                // dependency that never runs blocks this thread forever.
+                while (!workflowItem.IsCompleted && !workflowItem.IsAborted && !workflowItem.Skipped && workflowItem.IsEnabled)
                 {
                     Thread.Sleep(100);
                 }
@@ -275,9 +276,7 @@ namespace ZALVAVIA.Automator
             AssertProfileData();
 
             XmlHelper.Append(ProfileData.XProfile, nItem, "@name", XmlHelper.ReplaceNonXmlChars(Name));
-            // Dependencies are joined with ',' here but split on ';' in LoadFromXml, so a list
-            // with several entries loads back as one entry.
-            XmlHelper.Append(ProfileData.XProfile, nItem, "@depends_on", string.Join(",", DependsOn));
+            XmlHelper.Append(ProfileData.XProfile, nItem, "@depends_on", string.Join(";", DependsOn));
             XmlHelper.Append(ProfileData.XProfile, nItem, "@parallel", RunParallel ? "true" : "false");
             // GetWBSNumber also changes Id into the dotted path, so saving changes Id.
             XmlHelper.Append(ProfileData.XProfile, nItem, "@id", GetWBSNumber());

@@ -3436,9 +3436,7 @@ namespace ZALVAVIA.Automator
 
             using (Stream sourceStream = resp.GetResponseStream())
             {
-                // OpenWrite does not truncate, so an existing longer file keeps its old trailing
-                // bytes.
-                using (Stream targetStream = File.OpenWrite(strFile))
+                using (Stream targetStream = File.Create(strFile))
                 {
                     byte[] buffer = new byte[4096];
                     int read = sourceStream.Read(buffer, 0, 4096);

@@ -111,6 +111,7 @@ namespace ZALVAVIA.Automator.Tests
                     R("out2", "{767D5017-144F-495D-9935-7D66ACD94889}", "file", o + "o.txt", "format", "txt", "mode", "append", "value", "[text]code=[xpath]//item[2]/@code[file]" + app + "data.xml") +
                     R("attr", "{29969A86-D906-4C39-B583-740D665251EB}", "path", o + "w.txt", "attributes", "ReadOnly,Hiddenx", "save_error_to", "r_attr_err") +
                     R("dl", "{153DE618-82AD-4BA5-83CD-274D5A63E209}", "uri", "file://" + app + "data.xml", "save_to", o + "dl.xml", "save_destination_to", "r_dl") +
+                    R("dlover", "{153DE618-82AD-4BA5-83CD-274D5A63E209}", "uri", "file://" + app + "a.txt", "save_to", o + "copy/data.xml") +
                     R("move", "{A3CBBA89-4573-4F38-8676-8FFF18A89A2A}", "path_from", o + "dl.xml", "path_to", o + "moved.xml", "save_success_to", "r_move") +
                     R("del", "{15BE0DA3-91FA-4021-809B-299A873F4DC9}", "path", o + "moved.xml", "save_success_to", "r_del") +
                     R("delmiss", "{15BE0DA3-91FA-4021-809B-299A873F4DC9}", "path", o + "nope", "save_error_to", "r_del_err")), "AppBased");
@@ -118,6 +119,7 @@ namespace ZALVAVIA.Automator.Tests
                     Assert.True("true" == run.Var<string>(v), v);
                 Assert.Equal(new[] { "copy", "copy/data.xml", "o.txt", "w.txt" }, Directory.GetFileSystemEntries(o, "*", SearchOption.AllDirectories).Select(f => f.Substring(o.Length)).OrderBy(f => f).ToArray());
                 Assert.Equal("w1", File.ReadAllText(o + "w.txt"));
+                Assert.Equal("hello\n", File.ReadAllText(o + "copy/data.xml"));
                 Assert.Equal("line1\ncode=abc1\n", File.ReadAllText(o + "o.txt"));
                 Assert.Equal("Invalid attribute name: Hiddenx", run.Var<string>("r_attr_err"));
                 Assert.True(File.GetAttributes(o + "w.txt").HasFlag(FileAttributes.ReadOnly));

@@ -949,6 +949,7 @@ namespace ZALVAVIA.Automator
             try
             {
                 XmlNode nodeCurrent = (XmlNode)modParams[loopVariable].Value;
+                Extension.GetXmlDocument(xmlFile, parseDTD, activity, namespaces);
                 XmlNamespaceManager nsmgr = Extension.GetXmlNameSpaceManager(xmlFile, parseDTD, namespaces);
                 //result output
                 if (!string.IsNullOrEmpty(saveToVar))
@@ -1125,7 +1126,7 @@ namespace ZALVAVIA.Automator
             doc.DocumentElement.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
 
             XmlWriterSettings ws = new XmlWriterSettings();
-            ws.Indent = true;
+            ws.Indent = !preserveWhiteSpace;
             ws.NewLineHandling = NewLineHandling.None;
             ws.Encoding = new UTF8Encoding(false);
             XmlWriter writer = XmlWriter.Create(SignedFileName, ws);
@@ -1308,12 +1309,12 @@ namespace ZALVAVIA.Automator
                 if (!string.IsNullOrEmpty(result_file))
                 {
                     result.Seek(0, SeekOrigin.Begin);
-                    File.WriteAllText(result_file, new StreamReader(result).ReadToEnd(), writeSettings.Encoding);
+                    File.WriteAllText(result_file, new StreamReader(result, writeSettings.Encoding).ReadToEnd(), writeSettings.Encoding);
                 }
                 if (!string.IsNullOrEmpty(result_variable))
                 {
                     result.Seek(0, SeekOrigin.Begin);
-                    Extension.SetVariable<string>(result_variable, new StreamReader(result).ReadToEnd());
+                    Extension.SetVariable<string>(result_variable, new StreamReader(result, writeSettings.Encoding).ReadToEnd());
                 }
                 result.Close();
 
@@ -1434,8 +1435,9 @@ namespace ZALVAVIA.Automator
                     string documentPreamble = "";
                     if (xmlDocumentDTD.DocumentType != null && string.IsNullOrEmpty(schemaLocation))
                     {
-                        //just fall back to replacing in the doctype declaration
-                        documentPreamble = xmlDocumentDTD.DocumentType.OuterXml.Replace(xmlDocumentDTD.DocumentType.Name, nde.Name);
+                        //the document's own DTD, declared for the fragment's node
+                        XmlDocumentType docType = xmlDocumentDTD.DocumentType;
+                        documentPreamble = "<!DOCTYPE " + nde.Name + (docType.PublicId != null ? " PUBLIC \"" + docType.PublicId + "\" \"" : " SYSTEM \"") + docType.SystemId + "\">";
                     }
                     else if (!string.IsNullOrEmpty(schemaLocation))
                     {
@@ -1842,7 +1844,7 @@ namespace ZALVAVIA.Automator
                     }
                     if (!string.IsNullOrEmpty(saveTo))
                     {
-                        Extension.SetVariable<bool>(saveTo, true);
+                        Extension.SetVariable<bool>(saveTo, (bool)navigator.Evaluate(expr.Expression, nsmgr));
                     }
                     break;
                 case XPathResultType.NodeSet:

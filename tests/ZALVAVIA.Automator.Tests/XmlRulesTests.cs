@@ -40,7 +40,7 @@ namespace ZALVAVIA.Automator.Tests
                 run.RunProfile(EngineRun.Group("1", "g1",
                     R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", "^[A-Z]{3}$", "custom_relation", "match", "save_error_to", "r_e1") +
                     R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", ".", "custom_relation", "concat", "concat_chars", ",", "save_result_to", "r_concat") +
-                    R(Check, "xml_file", data, "xpath", "count(//item)=2") +
+                    R(Check, "xml_file", data, "xpath", "count(//item)=2", "save_result_to", "r_bool") +
                     R(Check, "xml_file", data, "xpath", "count(//item)", "custom_value", "^3$", "save_result_to", "r_count") +
                     R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", "[custom_enum]" + codes, "custom_relation", "match") +
                     R(Helper, "id", "h", "xpath", "[{0}]") +
@@ -57,6 +57,7 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(new[] { "[01] code=\"abc1\" ===> <item code=\"abc1\">second</item>" }, run.FindingTexts("r5"));
                 Assert.Equal("ABC,abc1,ABC", run.Var<string>("r_concat"));
                 Assert.Equal("3", run.Var<string>("r_count"));
+                Assert.False(run.Var<bool>("r_bool", true));
                 Assert.Equal("[ABC] at third", run.Var<string>("r_e7"));
                 Assert.Equal("first=ABC=first,second=abc1=second,third=ABC=third", run.Var<string>("r_cat"));
                 Assert.Equal(new[] { "", "ABC:first", "abc1:second", "ABC:third" }, run.Var<string>("r_ret").Split(new[] { Environment.NewLine }, StringSplitOptions.None));
@@ -111,7 +112,11 @@ namespace ZALVAVIA.Automator.Tests
                     R(Verify, "xml_file", data + ".none", "public_key", pub, "save_success_to", "r_v3", "save_error_to", "r_e4", "report_error", "true") +
                     R(Transform, "xml_file", data, "xslt_string", "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/><xsl:param name=\"prefix\"/>" +
                         "<xsl:template match=\"/\"><xsl:value-of select=\"concat($prefix, count(//item))\"/></xsl:template></xsl:stylesheet>", "prefix", "count=", "save_result_to_variable", "r_t1", "save_success_to", "r_t1_ok") +
-                    R(Transform, "xml_file", data, "save_result_to_variable", "r_t2", "save_success_to", "r_t2_ok", "save_error_to", "r_e6")));
+                    R(Transform, "xml_file", data, "save_result_to_variable", "r_t2", "save_success_to", "r_t2_ok", "save_error_to", "r_e6") +
+                    R(Sign, "xml_file", data, "xml_file_out", signedFile + "2", "private_key_file", key, "preserve_whitespace", "true") +
+                    R(Verify, "xml_file", signedFile + "2", "public_key", pub, "preserve_whitespace", "true", "save_success_to", "r_v8") +
+                    R(Transform, "xml_file", data, "xslt_string", "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/>" +
+                        "<xsl:template match=\"/\">Müller</xsl:template></xsl:stylesheet>", "output_encoding", "iso-8859-1", "save_result_to_variable", "r_t9", "save_result_to_file", signedFile + ".txt")));
 
                 Assert.Equal(new object[] { true, true, false, "false" }, new[] { "r_signed", "r_v1", "r_v2", "r_v3" }.Select(v => run.Var<object>(v)));
                 Assert.Contains("<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\">", File.ReadAllText(signedFile));
@@ -121,6 +126,9 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("true", run.Var<string>("r_t1_ok"));
                 Assert.Equal("false", run.Var<string>("r_t2_ok"));
                 Assert.Equal("Missing XSLT.", run.Var<string>("r_e6"));
+                Assert.True(run.Var<bool>("r_v8"));
+                Assert.Equal("Müller", run.Var<string>("r_t9"));
+                Assert.Equal("Müller", File.ReadAllText(signedFile + ".txt", System.Text.Encoding.GetEncoding("iso-8859-1")));
             }
         }
 
@@ -131,8 +139,8 @@ namespace ZALVAVIA.Automator.Tests
             {
                 string xsd = run.AppFile("schemas/items.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"items\"><xs:complexType><xs:sequence><xs:element ref=\"item\" maxOccurs=\"unbounded\"/></xs:sequence></xs:complexType></xs:element>" +
                     "<xs:element name=\"item\"><xs:complexType><xs:simpleContent><xs:extension base=\"xs:string\"><xs:attribute name=\"code\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:pattern value=\"[A-Z]{3}\"/></xs:restriction></xs:simpleType></xs:attribute></xs:extension></xs:simpleContent></xs:complexType></xs:element></xs:schema>");
-                run.AppFile("list.dtd", "<!ELEMENT items (item+)><!ELEMENT item (#PCDATA)><!ATTLIST item code CDATA #REQUIRED>");
-                string data = run.AppFile("data.xml", Data), dtdData = run.AppFile("dtd.xml", "<!DOCTYPE items SYSTEM \"list.dtd\"><items><item>x</item><item code=\"A\">y</item></items>"),
+                run.AppFile("items.dtd", "<!ELEMENT items (item+)><!ELEMENT item (#PCDATA)><!ATTLIST item code CDATA #REQUIRED>");
+                string data = run.AppFile("data.xml", Data), dtdData = run.AppFile("dtd.xml", "<!DOCTYPE items SYSTEM \"items.dtd\"><items><item>x</item><item code=\"A\">y</item></items>"),
                     ok = run.AppFile("ok.xml", "<items><item code=\"XYZ\">z</item></items>");
                 run.RunProfile(EngineRun.Group("1", "g1",
                     R(Validate, "xml_file", data, "use_schema", "true", "dtd_or_schema_location", xsd, "save_success_to", "r_ok1", "save_errors_to", "r_e1") +
@@ -145,7 +153,7 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(new[] { "False", "False", "True", "True", "False", "False" }, Enumerable.Range(1, 6).Select(i => run.Var<string>("r_ok" + i)));
                 Assert.Equal(new[] { 1, 1, 0, 0, 1, 0 }, Findings(run, 6));
                 Assert.Equal("Line 1, column 43: The 'code' attribute is invalid - The value 'abc1' is invalid according to its datatype 'String' - The Pattern constraint failed.", run.Var<string>("r_e1"));
-                Assert.Equal("Line 1, column 43: The required attribute 'code' is missing.", run.Var<string>("r_e2"));
+                Assert.Equal("Line 1, column 44: The required attribute 'code' is missing.", run.Var<string>("r_e2"));
                 Assert.Equal("", run.Var<string>("r_e3"));
                 Assert.Equal("The required attribute 'code' is missing. (in " + dtdData + ")", run.Var<string>("r_e5"));
                 Assert.Equal("File not found: " + data + ".none", run.Var<string>("r_e6"));
@@ -157,20 +165,20 @@ namespace ZALVAVIA.Automator.Tests
         {
             using (var run = new EngineRun())
             {
-                string data = run.AppFile("data.xml", Data);
+                string data = run.AppFile("data.xml", "<items xmlns:x=\"urn:x\">" + Data.Replace("\">", "\"><x:t>").Replace("</item>", "</x:t></item>").Substring(7));
                 const string Set = "{F17195AD-44F0-4B71-B1F9-4ED579C79877}";
                 run.RunProfile(EngineRun.Group("1", "g0", R(Set, "variable", "r_all", "value", "-")) + EngineRun.Group("2", "g1",
                     "<loop id=\"1\" guid=\"l-items\" name=\"items\" enabled=\"true\" foreach=\"item=[xmlnode]" + data + "[xpath]//item\" initrule=\"r2\">" +
                     RA("loopinit=\"true\"", LoopAttribute, "attribute_name", "code", "loop_var_name", "item", "save_result_to_variable", "r_code") +
                     R(LoopName, "loop_var_name", "item", "save_result_to_variable", "r_name") +
                     R(LoopInnerOuter, "loop_var_name", "item", "get_innerxml", "false", "add_root_element", "false", "save_result_to_variable", "r_xml") +
-                    R(LoopXPath, "xml_file", data, "loop_var_name", "item", "xpath", "text()", "save_result_to_variable", "r_text") +
+                    R(LoopXPath, "xml_file", data, "loop_var_name", "item", "xpath", "x:t", "namespaces", "x=urn:x", "save_result_to_variable", "r_text") +
                     R(Set, "variable", "r_all", "value", "{{r_all}}{{r_code}}:{{r_name}}:{{r_text}};") +
                     "</loop>") +
                     EngineRun.Group("3", "g2", R(LoopAttribute, "attribute_name", "code", "save_result_to_variable", "r_outside", "save_error_to", "r_error")));
 
                 Assert.Equal("-ABC:item:first;abc1:item:second;ABC:item:third;", run.Var<string>("r_all"));
-                Assert.Equal("<item code=\"ABC\">third</item>", run.Var<string>("r_xml"));
+                Assert.Equal("<item code=\"ABC\"><x:t xmlns:x=\"urn:x\">third</x:t></item>", run.Var<string>("r_xml"));
                 Assert.Null(run.Var<string>("r_outside"));
                 Assert.NotEmpty(run.Var<string>("r_error"));
             }

@@ -159,10 +159,8 @@ namespace ZALVAVIA.eValidator
             Regex rxIgnore;
             try
             {
-                // Unlike FindUnreferencedFiles, no "^$" default is passed here. A resolved empty
-                // pattern builds a regex that matches every string, so every file would be
-                // ignored.
-                rxIgnore = new Regex(Extension.GetParamResolved(P_FILTER_IGNORE, paramValues, modParams, true));
+                string filterIgnore = Extension.GetParamResolved(P_FILTER_IGNORE, paramValues, modParams, true);
+                rxIgnore = new Regex(string.IsNullOrEmpty(filterIgnore) ? "^$" : filterIgnore);
             }
             catch 
             {

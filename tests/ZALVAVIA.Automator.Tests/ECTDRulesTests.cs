@@ -177,5 +177,20 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Contains("eu-regional.xml", errors);
             }
         }
+
+        [Fact]
+        public void UnreferencedFilesWithAnEmptyIgnoreFilterIgnoreNothing()
+        {
+            using (var run = new EngineRun())
+            {
+                Sequence(run, "0001", Regional("3.0", ""), Leaf("a", "m2/summary.pdf"));
+                run.AppFile("0001/m2/summary.pdf", "x");
+                run.AppFile("0001/m2/old.pdf", "x");
+                Run(run, EngineRun.Group("1", "g1",
+                    EngineRun.Rule("1", "unref-bb", "{66BB8224-0895-4EDC-AAE6-F5A52B199DC5}", P("path", "{{r_sequence_path}}", "backbones", "ich"))));
+                Assert.Equal(new[] { "index.xml", "m1/eu/eu-regional.xml", "m2/old.pdf", "util/dtd/ich-ectd-3-2.dtd" },
+                    run.FindingTexts("unref-bb").Select(t => t.Substring(t.IndexOf("0001/") + 5)).OrderBy(t => t));
+            }
+        }
     }
 }

@@ -209,16 +209,15 @@ namespace eValidatorWorkstation
         }
 
         /// <summary>
-        /// Shows the results in the tree (one node, or all, with their enabled state, when guid is
-        /// null) and the totals by severity.
+        /// Shows the results of all nodes in the tree (with their enabled state when guid is null)
+        /// and the totals by severity.
         /// </summary>
         public void SetResults(string guid, string newGuid)
         {
             _isUpdating = true;
             foreach (TreeNode node in AllNodes(treeProfile.Nodes))
             {
-                if (guid == null || node.Name == guid)
-                    node.ImageKey = node.SelectedImageKey = _presenter.GetResultSeverityForItem(node.Name).ToString();
+                node.ImageKey = node.SelectedImageKey = _presenter.GetResultSeverityForItem(node.Name).ToString();
                 IWorkflowItem item = guid == null && node.Parent != null ? _presenter.GetItem(node.Name) : null;
                 if (item != null)
                     node.Checked = item.IsEnabled;

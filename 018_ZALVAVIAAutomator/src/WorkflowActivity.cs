@@ -940,7 +940,7 @@ namespace ZALVAVIA.Automator
             ReportName = XmlHelper.ValueFromNode<string>(nRuleNode.SelectSingleNode("report/@name"), "");
             string titleFallback = XmlHelper.ValueFromNode<string>(nRuleNode.SelectSingleNode("report/@title"), "");
             string titleRes = I18N.L10N(titleFallback);
-            string report = I18N.L10N(string.Format("i18n_rule_{0}_report", GUID));
+            string report = I18N.L10NEx(string.Format("i18n_rule_{0}_report", GUID), "");
             report = report.Replace("\n", "").Trim();
             // The title resource keyed by GUID is preferred; when empty, the report/@title value
             // is used as a resource key instead.

@@ -178,6 +178,9 @@ namespace ZALVAVIA.Automator.Tests
             Container.WorkflowWorker.WorkerReportsProgress = true;
             Container.WorkflowWorker.WorkerSupportsCancellation = true;
             Container.WorkflowWorker.RunWorkerCompleted += (s, e) => done.Set();
+            // A window opened on this thread leaves its context, to which the worker would post its
+            // completion with no one to pump it.
+            SynchronizationContext.SetSynchronizationContext(null);
             Container.WorkflowWorker.RunWorkerAsync();
             return done;
         }

@@ -1834,7 +1834,8 @@ namespace ZALVAVIA.Automator
             switch (expr.ReturnType)
             {
                 case XPathResultType.Boolean:
-                    if (!(bool)navigator.Evaluate(expr.Expression, nsmgr))
+                    bool isTrue = (bool)navigator.Evaluate(expr.Expression, nsmgr);
+                    if (!isTrue)
                     {
                         string appPath = Extension.GetVariable<string>("r_app_path", "?");
                         if (string.IsNullOrEmpty(appPath)) appPath = "?";
@@ -1844,7 +1845,7 @@ namespace ZALVAVIA.Automator
                     }
                     if (!string.IsNullOrEmpty(saveTo))
                     {
-                        Extension.SetVariable<bool>(saveTo, (bool)navigator.Evaluate(expr.Expression, nsmgr));
+                        Extension.SetVariable<bool>(saveTo, isTrue);
                     }
                     break;
                 case XPathResultType.NodeSet:

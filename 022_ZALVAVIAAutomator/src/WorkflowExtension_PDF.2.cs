@@ -292,14 +292,14 @@ namespace ZALVAVIA.Automator
                     {
                         // This runs before the ignore-list filter, so forbidden links into
                         // add-info are reported even for files that are ignored afterwards.
-                        if (f.ToLower().Contains(@"\add-info\") && IsLinked(Path.Combine(path, "gtoc.pdf"), f) && forbid_links_to_add_info)
+                        if (SystemPath(f).ToLower().Contains(SystemPath(@"\add-info\")) && IsLinked(Path.Combine(path, "gtoc.pdf"), f) && forbid_links_to_add_info)
                             Extension.FindingPDF(activity, idx, Path.GetFileName(toc_file), "gtoc.pdf should not have a link or bookmark to files in add-info", true, f);
                         
                         // With no ignore list, add-info files are skipped. With a list, only the
                         // list decides, so add-info files are no longer skipped automatically.
                         if (string.IsNullOrEmpty(ignore_file_list))
                         {
-                            if (f.ToLower().Contains(@"\add-info\"))
+                            if (SystemPath(f).ToLower().Contains(SystemPath(@"\add-info\")))
                                 continue;
                         }
                         else
@@ -407,7 +407,7 @@ namespace ZALVAVIA.Automator
 
                     // Files in add-info never get a missing-link finding here; they are checked
                     // only for forbidden links from gtoc.pdf.
-                    if (pdffile.ToLower().Contains(@"\add-info\"))
+                    if (SystemPath(pdffile).ToLower().Contains(SystemPath(@"\add-info\")))
                     {
                         if (IsLinked(Path.Combine(dinfo.FullName, "gtoc.pdf"), pdffile) && forbid_links_to_add_info)
                             Extension.FindingPDF(activity, idx, Path.GetFileName(toc_file), "gtoc.pdf should not have a link or bookmark to files in add-info", true, pdffile);
@@ -419,7 +419,7 @@ namespace ZALVAVIA.Automator
                         // can skip them.
                         if (string.IsNullOrEmpty(ignore_file_list))
                             {
-                                if (pdffile.ToLower().Contains(@"\add-info\"))
+                                if (SystemPath(pdffile).ToLower().Contains(SystemPath(@"\add-info\")))
                                     continue;
                             }
                             else

@@ -1054,11 +1054,13 @@ namespace ZALVAVIA.Automator
 		private bool IsLinked(string tocFile, string file)
 		{
 			string directoryName = new FileInfo(tocFile).DirectoryName;
+			// The earlier rules cached the ToC under the path their profile gave (Mono lists '/').
+			tocFile = this._listHyperlinks.Keys.Concat(this._listBookmarks.Keys).FirstOrDefault(k => SystemPath(k).Equals(SystemPath(tocFile))) ?? tocFile;
 			if (this._listHyperlinks.ContainsKey(tocFile))
 			{
 				foreach (LinkInfo hyperlink in this._listHyperlinks[tocFile])
 				{
-					if (file.ToLower().EndsWith(this.Extension.BuildFullPath(directoryName, hyperlink.TargetFile, false).ToLower()))
+					if (SystemPath(file).ToLower().EndsWith(SystemPath(this.Extension.BuildFullPath(directoryName, hyperlink.TargetFile, false)).ToLower()))
 					{
 						return true;
 					}
@@ -1068,7 +1070,7 @@ namespace ZALVAVIA.Automator
 			{
 				foreach (LinkInfo bookmark in this._listBookmarks[tocFile])
 				{
-					if (file.ToLower().EndsWith(this.Extension.BuildFullPath(directoryName, bookmark.TargetFile, false).ToLower()))
+					if (SystemPath(file).ToLower().EndsWith(SystemPath(this.Extension.BuildFullPath(directoryName, bookmark.TargetFile, false)).ToLower()))
 					{
 						return true;
 					}

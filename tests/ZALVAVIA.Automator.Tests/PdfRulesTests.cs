@@ -355,6 +355,40 @@ namespace ZALVAVIA.Automator.Tests
             }
         }
 
+        /// <summary>
+        /// VNeeS 011 with no toc_file and VNeeS 010 on a gtoc.pdf with no part ToCs, on ToC paths
+        /// written with '\': only the unlinked document is missing, and a link into add-info is
+        /// reported instead of a missing link.
+        /// </summary>
+        [Fact]
+        public void TocRulesCheckTheWholeSequenceAndTheAddInfoFolders()
+        {
+            using (var run = new EngineRun())
+            {
+                foreach (string doc in new[] { "p1/doca", "p2/docb", "p2/docc", "add-info/extra" })
+                    Toc(run, "vnees/" + doc + ".pdf");
+                Toc(run, "vnees/gtoc.pdf", "p1/p1-toc.pdf", "p2/p2-toc.pdf");
+                Toc(run, "vnees/p1/p1-toc.pdf", "doca.pdf");
+                Toc(run, "vnees/p2/p2-toc.pdf", "docb.pdf");
+                run.Load(run.WriteProfile(EngineRun.Group("1", "g-pdf", Rule("r-init", Init) +
+                    Rule("r-010", "{16E269BF-6198-4698-8005-0A70ADF1A5E1}", "toc_file", @"{{r_sequence_path_backslash}}gtoc.pdf") +
+                    Rule("r-p1", "{5DA3C4F4-7376-40DE-9261-C8C779D6372B}", "toc_file", @"{{r_sequence_path_backslash}}p1\p1-toc.pdf") +
+                    Rule("r-p2", "{5DA3C4F4-7376-40DE-9261-C8C779D6372B}", "toc_file", @"{{r_sequence_path_backslash}}p2\p2-toc.pdf") +
+                    Rule("r-011", "{5DA3C4F4-7376-40DE-9261-C8C779D6372B}")), "AppBased"), "", Path.Combine(run.AppPath, "vnees"));
+                run.Run();
+                Assert.EndsWith("docc.pdf", run.FindingTexts("r-011").Single());
+            }
+            using (var run = new EngineRun())
+            {
+                Toc(run, "doc1.pdf");
+                Toc(run, "add-info/x.pdf");
+                Toc(run, "gtoc.pdf", "doc1.pdf", "add-info/x.pdf");
+                run.RunProfile(EngineRun.Group("1", "g-pdf", Rule("r-init", Init) + Rule("r-010", "{16E269BF-6198-4698-8005-0A70ADF1A5E1}",
+                    "toc_file", @"{{r_sequence_path_backslash}}gtoc.pdf", "forbid_links_to_add_info", "true")), "AppBased");
+                Assert.Equal(Path.Combine(run.AppPath, "add-info", "x.pdf"), run.FindingTexts("r-010").Single());
+            }
+        }
+
         [Fact]
         public void TextIsExtractedAndShortTextReported()
         {

@@ -1055,7 +1055,8 @@ namespace ZALVAVIA.Automator
 		{
 			string directoryName = new FileInfo(tocFile).DirectoryName;
 			// The earlier rules cached the ToC under the path their profile gave (Mono lists '/').
-			tocFile = this._listHyperlinks.Keys.Concat(this._listBookmarks.Keys).FirstOrDefault(k => SystemPath(k).Equals(SystemPath(tocFile))) ?? tocFile;
+			if (!this._listHyperlinks.ContainsKey(tocFile) && !this._listBookmarks.ContainsKey(tocFile))
+				tocFile = this._listHyperlinks.Keys.Concat(this._listBookmarks.Keys).FirstOrDefault(k => SystemPath(k).Equals(SystemPath(tocFile))) ?? tocFile;
 			if (this._listHyperlinks.ContainsKey(tocFile))
 			{
 				foreach (LinkInfo hyperlink in this._listHyperlinks[tocFile])

@@ -153,12 +153,13 @@ namespace ZALVAVIA.Automator.Globals
             if (xDoc == null) throw new ArgumentNullException("Decrypt: xDoc Parameter must not be null!");
             if (theKey == null) throw new ArgumentNullException("Decrypt: key Parameter must not be null!");
 
+            RSACryptoServiceProvider rsaProvider = null;
             try
             {
                 // read RSA key from the given secure string
                 CspParameters cspParams = new CspParameters();
                 cspParams.KeyContainerName = Guid.NewGuid().ToString();
-                RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider(cspParams);
+                rsaProvider = new RSACryptoServiceProvider(cspParams);
                 rsaProvider.FromXmlString(EncryptDecrypt_KeyBased.SecureStringToString(theKey));
 
                 // Create a new EncryptedXml object over the xml document.
@@ -176,6 +177,14 @@ namespace ZALVAVIA.Automator.Globals
             {
                 Logg.Exc(ex);
                 throw ex;
+            }
+            finally
+            {
+                if (rsaProvider != null)
+                {
+                    rsaProvider.PersistKeyInCsp = false;
+                    rsaProvider.Clear();
+                }
             }
         }
 

@@ -108,6 +108,9 @@ namespace ZALVAVIA.Automator.Globals
 
                         }
                     }
+
+                    if (_i18nCultures.Count == 0)
+                        _i18nCultures.Add(new System.Globalization.CultureInfo(I18N.DefaultCulture));
                 }
 
                 // Now build the fault reason

@@ -1122,9 +1122,9 @@ namespace ZALVAVIA.Automator.Globals
                         if (String.IsNullOrEmpty(runpath))
                             continue;
 
-                        file = file.Replace(appPath, runpath);
-                        if (System.IO.File.Exists(file))
-                            return file;
+                        string check = file.Replace(appPath, runpath);
+                        if (System.IO.File.Exists(check))
+                            return check;
                     }
                 }
             }

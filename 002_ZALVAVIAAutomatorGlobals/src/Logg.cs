@@ -58,13 +58,13 @@ namespace ZALVAVIA.Automator.Globals
 
 		public static void ClearLogDebug()
 		{
-			LogDebug.Clear();
+			lock (_thisLock) { LogDebug.Clear(); }
 		}
 
 		public static List<string> GetLogDebug(int startIndex = 0)
 		{
 			// startIndex lets a caller read only entries added since an earlier count.
-			return LogDebug.GetRange(startIndex,LogDebug.Count - startIndex);
+			lock (_thisLock) { return LogDebug.GetRange(startIndex,LogDebug.Count - startIndex); }
 		}
 
 		private static void Log(string text, bool isError)

@@ -28,9 +28,6 @@ namespace ZALVAVIA.Automator.Globals
 	public static class WCF
 	{
 
-		private static AutoResetEvent _waitHandle;
-		private static Thread _currentPendingWorkerThread;
-
 		public static T GetProxy<T>(int timeout, string serverEndpointName)
 		{
 			return GetProxyWithCredentials<T>(timeout, serverEndpointName,null,null);
@@ -52,18 +49,19 @@ namespace ZALVAVIA.Automator.Globals
 
 			
 
-			// Shared static fields, so two GetProxy calls running at once overwrite each other's
+			// Per-call locals, so two GetProxy calls running at once keep their own
 			// wait handle and worker thread.
-			_waitHandle = new AutoResetEvent(false);
+			var waitHandle = new AutoResetEvent(false);
+			Thread currentPendingWorkerThread = null;
 
 			WaitCallback workerthread = delegate(object oProxy)
 			{
-				_currentPendingWorkerThread = Thread.CurrentThread;
+				currentPendingWorkerThread = Thread.CurrentThread;
 				var openProxy = (T)oProxy;
 				try
 				{
 					((ICommunicationObject)openProxy).Open();
-					_waitHandle.Set();
+					waitHandle.Set();
 				}
 				catch (Exception ex)
 				{
@@ -77,25 +75,25 @@ namespace ZALVAVIA.Automator.Globals
 					{
 					}
 				}
-				_currentPendingWorkerThread = null;
+				currentPendingWorkerThread = null;
 			};
 
 			// Open runs on a pool thread so a hanging open can be bounded by the timeout.
 			ThreadPool.QueueUserWorkItem(workerthread, proxy);
 
 			// timeout is in seconds.
-			_waitHandle.WaitOne(timeout * 1000);
+			waitHandle.WaitOne(timeout * 1000);
 
 			if (!((ICommunicationObject)proxy).State.Equals(CommunicationState.Opened))
 			{
 
-				if (_currentPendingWorkerThread != null)
+				if (currentPendingWorkerThread != null)
 				{
 					try
 					{
 						// The stuck opening thread is aborted before the caller is told the
 						// service is unavailable.
-						_currentPendingWorkerThread.Abort();
+						currentPendingWorkerThread.Abort();
 					}
 					catch
 					{

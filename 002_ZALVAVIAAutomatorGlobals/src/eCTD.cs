@@ -22,8 +22,10 @@ namespace ZALVAVIA.Automator.Globals
 				{
 					file = file.Replace(myAppPath, "");
 					// The first folder below the matching application path is the sequence; a file
-					// lying directly in that folder has no further backslash, so Substring throws.
-					return file.Substring(0, file.IndexOf(@"\"));
+					// lying directly in that folder has no further backslash and has no sequence.
+					var slash = file.IndexOf(@"\");
+					if (slash < 0) return "????";
+					return file.Substring(0, slash);
 				}
 			}
 

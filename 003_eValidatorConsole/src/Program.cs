@@ -398,7 +398,9 @@ namespace eValidatorConsole
         // The return value is ignored. The file name holds this process id, so in normal runs no
         // other process competes for it.
         CreateLockFile(ProfileLockFilePath);
-        return ExecuteProfile(Profile, jobId);
+        bool started = ExecuteProfile(Profile, jobId);
+        if (!started) RemoveLockFile(ProfileLockFilePath);
+        return started;
     }
 
     /// <summary>
@@ -552,12 +554,12 @@ namespace eValidatorConsole
         {
                 if (!IsBatchMode) // Interactive Mode
                 {
-                    if (!Directory.Exists(ApplicationPath))
+                    if (!Directory.Exists(GetAppFolder(appFormat)))
                     {
                         Console.Write("Application:"); ApplicationPath = Console.ReadLine();
                     }
 
-                    if (!Directory.Exists(ApplicationPath))
+                    if (!Directory.Exists(GetAppFolder(appFormat)))
                     {
                         PrintError("!Missing application to validate");
                         return false;
@@ -845,7 +847,8 @@ namespace eValidatorConsole
         return true;
     }
     /// <summary>
-    /// Checks ApplicationPath, not the parameter, which is not read. For folder formats it also
+    /// Checks ApplicationPath (its folder when an eCTD path names index.xml), not the parameter,
+    /// which is not read. For folder formats it also
     /// rejects a report folder that collides with the application.
     /// </summary>
     private static bool CheckAppFolder(string appPathWithoutSequence, string format)
@@ -860,19 +863,28 @@ namespace eValidatorConsole
       }
       if (!format.Equals("File"))
       {
-        if (!Directory.Exists(ApplicationPath))
+        string appFolder = GetAppFolder(format);
+        if (!Directory.Exists(appFolder))
         {
           PrintError("!" + I18N.L10N("i18n_application_does_not_exist"));
           return false;
         }
 
-        if (!Misc.IsReportFolderCollision(ApplicationPath, ReportFolder))
+        if (!Misc.IsReportFolderCollision(appFolder, ReportFolder))
         {
           PrintError("!" + I18N.L10N("i18n_report_folder_collision"));
           return false;
         }
       }
       return true;
+    }
+    /// <summary>
+    /// The application folder: for eCTD, the sequence folder when ApplicationPath names its
+    /// index.xml.
+    /// </summary>
+    private static string GetAppFolder(string format)
+    {
+      return (format.Equals("eCTD") && (ApplicationPath ?? "").EndsWith(@"\index.xml", StringComparison.InvariantCultureIgnoreCase)) ? ApplicationPath.Substring(0, ApplicationPath.LastIndexOf('\\')) : ApplicationPath;
     }
     
     // PROGRESS EVENT

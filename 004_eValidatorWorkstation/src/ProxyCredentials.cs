@@ -82,7 +82,7 @@ namespace eValidatorWorkstation
                 // was.
                 if (!string.IsNullOrEmpty(txtProxyPassword.Text))
                     EncryptPassword();//uses _certThumbprint
-            } catch (Exception ex) {Logg.Exc(ex);}
+            } catch (Exception ex) {Logg.Exc(ex); if (checkBoxEncryptPassword.Checked) return;}
 
             Util.ProxyUrl = txtProxyUrl.Text;
             Util.ProxyDomain = txtProxyDomain.Text;
@@ -255,6 +255,10 @@ namespace eValidatorWorkstation
                         txtProxyPassword.Text = "";
                     }
                 }
+            }
+            else if (checkBoxEncryptPassword.Checked)
+            {
+                txtProxyPassword.Text = Util.ProxyPassword;
             }
             // The SecureString holds the final text, which is the encrypted string when encryption
             // ran above.

@@ -36,8 +36,8 @@ namespace ZALVAVIA.eValidator.Categorization.Profiles
         public TokenProbabilityProfile(SerializationInfo info, StreamingContext context)
         {
             Name = info.GetString(SERIAL_NAME);
-            // TokenProbability carries no Serializable attribute, so the Serializable flag alone
-            // on this class may not be enough for binary serialization of the list.
+            // TokenProbability carries the Serializable attribute, so the list can be binary
+            // serialized along with this class.
             Tokens = (List<TokenProbability>)info.GetValue(SERIAL_TOKENS, typeof(List<TokenProbability>));
         }
 
@@ -73,6 +73,7 @@ namespace ZALVAVIA.eValidator.Categorization.Profiles
     /// <summary>
     /// Token paired with its probability.
     /// </summary>
+    [System.Serializable]
     public class TokenProbability
     {
         public string Token { get; set; }

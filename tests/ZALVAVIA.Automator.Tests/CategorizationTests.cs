@@ -26,7 +26,8 @@ namespace ZALVAVIA.Automator.Tests
                     Cvm("1", "r-en", "en", "shortwords", English, "", "r_ranking", "r_valid_en", "") +
                     Cvm("2", "r-de", "de", "shortwords", "", file, "", "r_valid_de", "") +
                     Cvm("3", "r-fr", "fr", "shortwords", English, "", "", "r_valid_fr", "") +
-                    Cvm("4", "r-ngram", "de", "ngram", "die Studie und der Patient in der Studie", "", "", "r_valid_ngram", "r_rank_ngram")));
+                    Cvm("4", "r-ngram", "de", "ngram", "die Studie und der Patient in der Studie", "", "", "r_valid_ngram", "r_rank_ngram") +
+                    Cvm("5", "r-parent", "en", "shortwords", English, "", "", "r_valid_parent", "").Replace("</implementation>", "<param name=\"parent_category\">none\\</param></implementation>")));
                 Assert.Equal("1;en;0.857142857142857;2;de;0.142857142857143;", run.Var<string>("r_ranking"));
                 Assert.True(run.Var<bool>("r_valid_en"));
                 Assert.Equal(0, run.Findings("r-en"));
@@ -36,6 +37,9 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Contains(run.FindingTexts("r-fr"), t => t.Contains("\"fr\" is unknown"));
                 Assert.True(run.Var<bool>("r_valid_ngram"));
                 Assert.Equal(1, run.Var<int>("r_rank_ngram"));
+                // An unknown parent category is reported as the rule's error.
+                Assert.Equal("false", run.Var<string>("r_valid_parent"));
+                Assert.Equal(new[] { "The parent category \"none\\\" is unknown" }, run.FindingTexts("r-parent"));
             }
         }
 

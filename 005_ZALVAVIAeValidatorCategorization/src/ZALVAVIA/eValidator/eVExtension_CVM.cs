@@ -215,13 +215,27 @@ namespace ZALVAVIA.eValidator
                     // The parent category must exactly match a loaded key: an empty string for the
                     // top-level directory, or a relative path with a trailing backslash such as
                     // "A\\B\\". Any other value has no entry in the dictionary.
-                    rankings = Compare(NgramProfiles[parentCategory], documentText, ngramTokenizer, ngramProfiler, ngramRanker);
+                    List<TokenProbabilityProfile> ngramCategoryProfiles;
+                    if (parentCategory == null || !NgramProfiles.TryGetValue(parentCategory, out ngramCategoryProfiles))
+                    {
+                        Extension.HandleError(activity, currentIndex, varValid, varError, reportError,
+                            string.Format("The parent category \"{0}\" is unknown", parentCategory));
+                        return;
+                    }
+                    rankings = Compare(ngramCategoryProfiles, documentText, ngramTokenizer, ngramProfiler, ngramRanker);
                     break;
                 case ALGORITHM_SHORT_WORDS:
                     WordTokenizer shortWordsTokenizer = new WordTokenizer(maxTokenLength, new char[0], new char[0]);
                     TokenCountProfiler shortWordsProfiler = new TokenCountProfiler(profileSize: tokenCount);
                     PercentageContainedRanker shortWordsRanker = new PercentageContainedRanker();
-                    rankings = Compare(ShortWordsProfiles[parentCategory], documentText, shortWordsTokenizer, shortWordsProfiler, shortWordsRanker);
+                    List<TokenCountProfile> shortWordsCategoryProfiles;
+                    if (parentCategory == null || !ShortWordsProfiles.TryGetValue(parentCategory, out shortWordsCategoryProfiles))
+                    {
+                        Extension.HandleError(activity, currentIndex, varValid, varError, reportError,
+                            string.Format("The parent category \"{0}\" is unknown", parentCategory));
+                        return;
+                    }
+                    rankings = Compare(shortWordsCategoryProfiles, documentText, shortWordsTokenizer, shortWordsProfiler, shortWordsRanker);
                     break;
                 default:
                     Extension.HandleError(activity, currentIndex, varValid, varError, reportError, 

@@ -21,6 +21,9 @@ namespace ZALVAVIA.Automator.Tests
                 string xpt = run.AppFile("dm.xpt");
                 File.WriteAllBytes(xpt, Xpt(new object[] { "S-001", 45.0, "F" }, new object[] { "S-002", 61.5, "M" }, new object[] { "S-003", 30.25, "F" }));
                 string csv = Path.Combine(run.Root, "dm.csv"), xml = Path.Combine(run.Root, "dm.xml");
+                // A SAS missing value: the marker '.' followed by zero bytes.
+                string missing = run.AppFile("missing.xpt");
+                File.WriteAllBytes(missing, Xpt(new object[] { "S-004", new byte[] { 0x2E, 0, 0, 0, 0, 0, 0, 0 }, "M" }));
                 run.RunProfile(EngineRun.Group("1", "g1",
                     Get(xpt, "1", "r-age", "USUBJID", "S-002", "AGE", "r_age") +
                     Get(xpt, "2", "r-sex", "SEX", "F", "USUBJID", "r_females") +
@@ -29,7 +32,8 @@ namespace ZALVAVIA.Automator.Tests
                     Get(xpt, "5", "r-number", "AGE", "old", "USUBJID", "r_none") +
                     EngineRun.Rule("6", "r-csv", Convert, new Dictionary<string, string> { { "xpt_file", xpt }, { "output_format", "csv" }, { "output_file", csv }, { "csv_separator", ";" } }) +
                     EngineRun.Rule("7", "r-xml", Convert, new Dictionary<string, string> { { "xpt_file", xpt }, { "output_format", "xml" }, { "output_file", xml } }) +
-                    EngineRun.Rule("8", "r-bad", Convert, new Dictionary<string, string> { { "xpt_file", csv }, { "output_format", "xml" }, { "output_file", xml + ".bad" }, { "report_error", "true" } })));
+                    EngineRun.Rule("8", "r-bad", Convert, new Dictionary<string, string> { { "xpt_file", csv }, { "output_format", "xml" }, { "output_file", xml + ".bad" }, { "report_error", "true" } }) +
+                    Get(missing, "9", "r-missing", "USUBJID", "S-004", "AGE", "r_missing")));
                 Assert.Equal("61.5", run.Var<string>("r_age"));
                 Assert.Equal("S-001|S-003", run.Var<string>("r_females"));
                 Assert.Equal("S-003", run.Var<string>("r_subject"));
@@ -41,6 +45,7 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("dm S-001 S-002 S-003", doc.SelectSingleNode("//DataSetName").InnerText + " " +
                     string.Join(" ", doc.SelectNodes("//Observation/USUBJID").Cast<System.Xml.XmlNode>().Select(n => n.InnerText)));
                 Assert.Equal(new[] { "Can not convert the file \"" + csv + "\"", "Unable to read library header" }, run.FindingTexts("r-bad"));
+                Assert.Equal("NaN", run.Var<string>("r_missing"));
             }
         }
 
@@ -85,7 +90,7 @@ namespace ZALVAVIA.Automator.Tests
             record(string.Format(header, "OBS", new string('0', 30)));
             foreach (var row in rows)
                 for (int i = 0; i < columns.Length; i++)
-                    bytes.AddRange(row[i] is double ? Ibm((double)row[i]) : Encoding.ASCII.GetBytes(((string)row[i]).PadRight(columns[i].Item3)));
+                    bytes.AddRange(row[i] is byte[] ? (byte[])row[i] : row[i] is double ? Ibm((double)row[i]) : Encoding.ASCII.GetBytes(((string)row[i]).PadRight(columns[i].Item3)));
             pad();
             return bytes.ToArray();
         }

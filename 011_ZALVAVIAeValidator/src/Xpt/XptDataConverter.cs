@@ -62,6 +62,9 @@ namespace ZALVAVIA.eValidator.Xpt
 
             // IBM base-16 layout: sign bit, 7-bit exponent biased by 64, 56-bit fraction. For
             // example bytes 41 10 00.. give exponent 1 and fraction 1/16, so 16 * 1/16 = 1.
+            // SAS missing values: a '.', '_' or 'A'-'Z' marker byte followed by zero bytes.
+            if ((helper[0] == 0x2E || helper[0] == 0x5F || (helper[0] >= 0x41 && helper[0] <= 0x5A)) && helper.Skip(1).All(b => b == 0))
+                return double.NaN;
             int sign = ((helper[0] >> 7) == 1) ? -1 : 1;
             int exponent = (helper[0] & 0x7F) - 64;
             // Clearing the sign and exponent byte leaves only the fraction bits for the integer

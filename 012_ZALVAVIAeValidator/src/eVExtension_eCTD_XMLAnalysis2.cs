@@ -126,9 +126,9 @@ namespace ZALVAVIA.eValidator
                 return;
             }
             if (options.Contains("check_against_previous_sequence"))
-                CheckPreviousElement(rule, actionParamIx, indexFile, xPath, funcCustomRelation, false, namespacePrefix, false);
+                CheckPreviousElement(rule, actionParamIx, indexFile, xPath, funcCustomRelation, false, namespacePrefix, parseDTD);
             if (options.Contains("check_against_initial_sequence"))
-                CheckPreviousElement(rule, actionParamIx, indexFile, xPath, funcCustomRelation, true, namespacePrefix, true);
+                CheckPreviousElement(rule, actionParamIx, indexFile, xPath, funcCustomRelation, true, namespacePrefix, parseDTD);
         }
 
         /// <summary>

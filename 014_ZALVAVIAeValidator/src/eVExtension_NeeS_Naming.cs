@@ -395,7 +395,7 @@ namespace ZALVAVIA.eValidator
                 pathPattern = pathPattern.Replace("???", ".*");
                 // For a lowest-level pattern the regex is left open at the end, so deeper folders
                 // below it match too.
-                if (IsLowestLevelInStructure(nItem, pathPattern))
+                if (IsLowestLevelInStructure(nItem, nItem.Attributes["path"].Value))
                 {
                     rx = new Regex("^" + pathPattern);
                 }
@@ -422,11 +422,11 @@ namespace ZALVAVIA.eValidator
             path = path.Replace("/", "\\");
 
             // "//@path" searches the whole document, not only the siblings of nItem. Paths are
-            // compared after wildcard expansion and backslash conversion.
+            // compared as written in the naming file, after backslash conversion.
             XmlNodeList nList = nItem.ParentNode.SelectNodes("//@path");
             foreach (XmlNode node in nList)
             {
-                if (node.InnerText.StartsWith(path) && node.InnerText.Length > path.Length)
+                if (node.InnerText.Replace("/", "\\").StartsWith(path) && node.InnerText.Length > path.Length)
                 {
                     return false;
                 }

@@ -114,7 +114,10 @@ namespace ZALVAVIA.Automator
 				foreach(XmlNode groupNode in XProfileOrg.SelectNodes("//group"))
 				{
 					var xmlValue1 = groupNode.SelectSingleNode("@enabled").InnerText;
-					var xmlValue2 = xprofileFromDirtyProfile.SelectSingleNode("//group[@guid='" + groupNode.SelectSingleNode("@guid").InnerText + "']/@enabled").InnerText;
+					var xnDirtyEnabled = xprofileFromDirtyProfile.SelectSingleNode("//group[@guid='" + groupNode.SelectSingleNode("@guid").InnerText + "']/@enabled");
+					if (xnDirtyEnabled == null)
+						continue;
+					var xmlValue2 = xnDirtyEnabled.InnerText;
 					var foundGuid = groupNode.SelectSingleNode("@guid").InnerText;
 					if (!xmlValue1.Equals(xmlValue2))
 					{
@@ -130,7 +133,10 @@ namespace ZALVAVIA.Automator
 				{
 					var xmlValue1 = loopNode.SelectSingleNode("@enabled").InnerText;
 					var foundGuid = loopNode.SelectSingleNode("@guid").InnerText;
-					var xmlValue2 = xprofileFromDirtyProfile.SelectSingleNode("//loop[@guid='" + foundGuid + "']/@enabled").InnerText;
+					var xnDirtyEnabled = xprofileFromDirtyProfile.SelectSingleNode("//loop[@guid='" + foundGuid + "']/@enabled");
+					if (xnDirtyEnabled == null)
+						continue;
+					var xmlValue2 = xnDirtyEnabled.InnerText;
 					if (!xmlValue1.Equals(xmlValue2))
 					{
 						var v1 = I18N.L10N<WorkflowLoop>((WorkflowLoop)GetItem(foundGuid), foundGuid);
@@ -145,7 +151,7 @@ namespace ZALVAVIA.Automator
 				string ruleGUID = xnRule.SelectSingleNode("@guid").InnerText;
 				var retRuleName = xnRule.SelectSingleNode("@name").InnerText + " (" + I18N.L10N<WorkflowActivity>((WorkflowActivity) GetItem(ruleGUID), ruleGUID) +")";
 				var xnRuleDirty = xprofileFromDirtyProfile.SelectSingleNode("//rule[@guid='" + ruleGUID + "']");
-				if (fullCompare)
+				if (fullCompare && xnRuleDirty != null)
 				{
 					var xmlValue1 = xnRule.SelectSingleNode("@enabled").InnerText;
 					var xmlValue2 = xnRuleDirty.SelectSingleNode("@enabled").InnerText;
@@ -1467,8 +1473,11 @@ namespace ZALVAVIA.Automator
 				return false;
 			foreach (XmlNode n in this.XProfile.SelectNodes("//profile/settings/setting"))
 			{
-				// Every saved setting must still exist in Settings, otherwise the lookup throws.
-				if (!n.InnerText.Equals(this.Settings[XmlHelper.GetXmlValue(n, "@name", "")].Value.ToString()))
+				// Saved settings that are not held in Settings (such as runtime ones) are skipped.
+				ProfileSetting ps;
+				if (!this.Settings.TryGetValue(XmlHelper.GetXmlValue(n, "@name", "").ToLower(), out ps))
+					continue;
+				if (!n.InnerText.Equals(ps.Value.ToString()))
 					return true;
 			}
 			return false;

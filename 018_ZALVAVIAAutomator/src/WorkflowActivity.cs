@@ -254,8 +254,8 @@ namespace ZALVAVIA.Automator
                         (p.Parent as WorkflowLoop).Counter++;
                     }
                 }
-                // The thread slot is released only on success; on an exception the id stays
-                // registered with the thread manager.
+                // The thread slot is released here on success and in the catch block on an
+                // exception.
                 RuntimeData.Container.ThreadManager.RemoveThreadId(p.ThreadId);
             }
             catch (Exception ex)
@@ -264,6 +264,7 @@ namespace ZALVAVIA.Automator
                 // caught here; the loop counter is still advanced so the loop sees this iteration
                 // as done.
                 IsAborted = true;
+                RuntimeData.Container.ThreadManager.RemoveThreadId(p.ThreadId);
                 if (p.Parent is WorkflowLoop && IsLoopInit)
                 {
                     Logg.Error(ex.Message);
@@ -371,12 +372,12 @@ namespace ZALVAVIA.Automator
                 }
 
                 // An implementation with a predecessor only runs after that predecessor completed
-                // earlier in this run; a PreviousImpl id that matches no implementation makes
-                // GetImpl return null and throws here.
+                // earlier in this run; a PreviousImpl id that matches no implementation is
+                // tolerated, as in CanExecute.
                 if (!string.IsNullOrEmpty(item.Value.PreviousImpl))
                 {
                     WorkflowAction prev = GetImpl(item.Value.PreviousImpl);
-                    if (!prev.IsCompleted)
+                    if (prev != null && !prev.IsCompleted)
                         continue;//this is a way to prevent that implementations are executed prior to the one they are dependent on
                     //this is ensured by checking the implementation completion status. 
                 }
@@ -610,7 +611,7 @@ namespace ZALVAVIA.Automator
             if (!string.IsNullOrEmpty(impl.PreviousImpl))
             {
                 WorkflowAction prevImpl = GetImpl(impl.PreviousImpl);
-                // Unlike the caller, an unknown PreviousImpl id is tolerated here.
+                // As in the caller, an unknown PreviousImpl id is tolerated here.
                 if (prevImpl != null && !prevImpl.IsCompleted)
                     return false;
             }

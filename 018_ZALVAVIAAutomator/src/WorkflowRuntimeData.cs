@@ -327,7 +327,8 @@ namespace ZALVAVIA.Automator
 
             xdoc.AppendChild(XmlHelper.Child(xdoc, "variables"));
             XmlNode varn;
-            // This loop reads Settings without taking the lock.
+            // This loop reads Settings under the lock.
+            lock (this.Container.ThisLock)
             foreach (var kvp in this.Settings)
             {
                 if (kvp.Value == null)
@@ -355,8 +356,8 @@ namespace ZALVAVIA.Automator
                     continue;
                 }
 
-                // The element is added before serializing, so a value that fails to serialize
-                // leaves an empty "variable" element with no name attribute.
+                // The element is added before serializing and removed again if the value fails
+                // to serialize.
                 varn = xdoc.DocumentElement.AppendChild(XmlHelper.Child(xdoc, "variable"));
                 try
                 {
@@ -371,6 +372,7 @@ namespace ZALVAVIA.Automator
                 }
                 catch (Exception e)
                 {
+                    xdoc.DocumentElement.RemoveChild(varn);
                     Logg.Error("Error serializing runtime variable " + kvp.Key);
                     Logg.Exc(e);
                 }

@@ -584,7 +584,7 @@ namespace ZALVAVIA.Automator
             foreach (XmlNode ruleNode in outputDoc.SelectNodes("//rule"))
             {
                 // Check the rule definition
-                string stylesheet = ruleNode.SelectSingleNode("report/@style").Value;
+                string stylesheet = ruleNode.SelectSingleNode("report/@style") != null ? ruleNode.SelectSingleNode("report/@style").Value : "";
                 if (!string.IsNullOrEmpty(stylesheet))
                 {
                     // A stylesheet counts as found either at the given path or under the Styles

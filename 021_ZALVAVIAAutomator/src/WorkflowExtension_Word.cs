@@ -167,7 +167,7 @@ namespace ZALVAVIA.Automator
 					contentXml.Root.Add(XElement.Parse(splBuilder.ToString()));
 				}
 				
-				if (numberingProperties != null)
+				if (numberingProperties != null && numberingProperties.NumberingId != null)
 				{
 					Level numberingStyle = GetNumberingStyle(numberingProperties);
 					contentXml.Root.Add(new XElement("numbering",
@@ -318,7 +318,7 @@ namespace ZALVAVIA.Automator
 													&& String.Equals(limitToStyle, (paragraph.ParagraphProperties.ParagraphStyleId.Val.Value));
 						}
 
-						WalkThroughElement(element, paragraphPredicate, AppendParagraphText, result);
+						WalkThroughElement(element, paragraphPredicate, (p, sb) => { AppendParagraphText(p, sb); sb.AppendLine(); }, result);
 					}
 				}
 			}
@@ -336,7 +336,7 @@ namespace ZALVAVIA.Automator
 
 		private void AppendParagraphText(Paragraph paragraph, StringBuilder resultBuilder)
 		{
-			foreach (var run in paragraph.ChildElements.OfType<Run>())
+			foreach (var run in paragraph.Descendants<Run>())
 			{
 				foreach (var text in run.ChildElements.OfType<Text>())
 				{
@@ -390,7 +390,7 @@ namespace ZALVAVIA.Automator
 		{
 			// Property and bookmark elements carry no text. Any other element type that is not
 			// handled is written into the output text as a debug line.
-			if (element is TableProperties || element is TableCellProperties || element is ParagraphProperties
+			if (element is TableProperties || element is TableCellProperties || element is ParagraphProperties || element is TableRowProperties
 				|| element is SectionProperties || element is BookmarkStart || element is BookmarkEnd)
 			{
 				return;
@@ -481,15 +481,15 @@ namespace ZALVAVIA.Automator
 			{
 				if (knownProperties != null)
 				{
-					if (knownProperties.NumberingId == null)
-						knownProperties.NumberingId = style.StyleParagraphProperties.NumberingProperties.NumberingId;
-					if (knownProperties.NumberingLevelReference == null)
-						knownProperties.NumberingLevelReference =
-							style.StyleParagraphProperties.NumberingProperties.NumberingLevelReference;
+					if (knownProperties.NumberingId == null && style.StyleParagraphProperties.NumberingProperties.NumberingId != null)
+						knownProperties.NumberingId = (NumberingId) style.StyleParagraphProperties.NumberingProperties.NumberingId.CloneNode(true);
+					if (knownProperties.NumberingLevelReference == null && style.StyleParagraphProperties.NumberingProperties.NumberingLevelReference != null)
+						knownProperties.NumberingLevelReference = (NumberingLevelReference)
+							style.StyleParagraphProperties.NumberingProperties.NumberingLevelReference.CloneNode(true);
 				}
 				else
 				{
-					knownProperties = style.StyleParagraphProperties.NumberingProperties;
+					knownProperties = (NumberingProperties) style.StyleParagraphProperties.NumberingProperties.CloneNode(true);
 				}
 
 				// When both parts are known, this style's own numbering element is returned rather

@@ -209,8 +209,8 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("", run.Var<string>("r_err_11", ""));
                 Assert.Equal("The document \"" + f + "\" was not open", run.Var<string>("r_err_12"));
                 Assert.StartsWith("Unable to load the document \"" + Path.Combine(run.AppPath, "none.docx") + "\"", run.Var<string>("r_err_13"));
-                Assert.Equal("TitleDEBUG: Unknonwn Element type: DocumentFormat.OpenXml.Wordprocessing.SdtBlock" + System.Environment.NewLine + "End", run.Var<string>("r_t1"));
-                Assert.StartsWith("TitleHi thereItemAB", run.Var<string>("r_t2"));
+                Assert.Equal(string.Join(System.Environment.NewLine, "Title", "DEBUG: Unknonwn Element type: DocumentFormat.OpenXml.Wordprocessing.SdtBlock", "End", ""), run.Var<string>("r_t1"));
+                Assert.StartsWith(string.Join(System.Environment.NewLine, "Title", "Hi there", "Item", "A", "B", ""), run.Var<string>("r_t2"));
                 Assert.StartsWith("Unable to extract the text from the word document.", run.Var<string>("r_err_16"));
                 Assert.Equal("", run.Var<string>("r_t3"));
             }

@@ -833,10 +833,9 @@ namespace ZALVAVIA.Automator
                     try
                     {
                         PDIDocument pdidoc = TryLoadPDF(f);
-                        // break leaves the foreach over toc_files, so one unloadable ToC stops the
-                        // checks of every remaining ToC as well.
+                        // continue skips only this ToC, so the remaining ToCs are still checked.
                         if (pdidoc == null) // cannot load file, eg corrupted
-                            break;
+                            continue;
 
                         try
                         {
@@ -886,9 +885,9 @@ namespace ZALVAVIA.Automator
                     try
                     {
                         PDIDocument pdidoc = TryLoadPDF(f);
-                        // This also leaves the loop over all ToCs.
+                        // This also skips only this ToC.
                         if (pdidoc == null) // cannot load file, eg corrupted
-                            break;
+                            continue;
 
                         try
                         {

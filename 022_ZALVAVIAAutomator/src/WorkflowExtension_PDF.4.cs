@@ -93,10 +93,11 @@ namespace ZALVAVIA.Automator
                         // The file is marked as examined before loading, so a load that throws is
                         // not retried on later calls.
                         _examinedFiles_ev5_549.Add(file);
+                        PDIDocument pdi = null;
                         try
                         {
                             bool corrupted = false;
-                            PDIDocument pdi = PDIDocument.Load(file, false, false);
+                            pdi = PDIDocument.Load(file, false, false);
                             if (pdi == null) corrupted = true;
                             // An invalid document counts as corrupted only when it has no user
                             // password and is not encrypted. Encrypted or password-protected files
@@ -127,6 +128,10 @@ namespace ZALVAVIA.Automator
                             // A load exception is treated the same as a corrupted document.
                             this.AddToListOfCorruptedPDFs(file);
                             return true;
+                        }
+                        finally
+                        {
+                            try { if (pdi != null) pdi.Close(); } catch { }
                         }
                     }
 

@@ -258,7 +258,7 @@ namespace ZALVAVIA.Automator
                 // backslashes, they match when they contain the file path with the r_app_path
                 // prefix removed. For example, with r_app_path "c:\app" and file
                 // "c:\app\doc\a.pdf", any link containing "\doc\a.pdf" matches.
-                if ((columnNode.InnerText.Contains("//")) && (columnNode.InnerText.ToLower().Replace("/", "\\").Contains(file.ToLower().Replace(_runtimeData.Get<string>("r_app_path",""), "").ToLower())))
+                if ((columnNode.InnerText.Contains("//")) && (columnNode.InnerText.ToLower().Replace("/", "\\").Contains(file.ToLower().Replace(_runtimeData.Get<string>("r_app_path","").ToLower(), "").ToLower())))
                   bIsFileInFinding = true;
 
               }
@@ -277,7 +277,7 @@ namespace ZALVAVIA.Automator
               if ((findingNode.InnerText != null) && (findingNode.InnerText.ToLower().Equals(file.ToLower())))
                 Extension.FindingPDF(activity, 0, file, findingNode.ParentNode.SelectSingleNode("details").InnerText, false, new string[] { findingNode.InnerText });
 
-              if ((findingNode.InnerText != null) && (findingNode.InnerText.Contains("//")) && (findingNode.InnerText.ToLower().Replace("/","\\").Contains(file.ToLower().Replace(_runtimeData.Get<string>("r_app_path", ""), "").ToLower())))
+              if ((findingNode.InnerText != null) && (findingNode.InnerText.Contains("//")) && (findingNode.InnerText.ToLower().Replace("/","\\").Contains(file.ToLower().Replace(_runtimeData.Get<string>("r_app_path", "").ToLower(), "").ToLower())))
                 Extension.FindingPDF(activity, 0, file, findingNode.ParentNode.SelectSingleNode("details").InnerText, false, new string[] { findingNode.InnerText });
               
             }

@@ -366,7 +366,8 @@ namespace ZALVAVIA.Automator
 
 			string _fonts;
 			string _fonts_none_standard;
-			// The font list is cached per file name. The document is read and closed only when the
+			bool _userPasswordSet = _checkType.Equals("no_fonts") && _pdf.IsUserPasswordSet;
+			// The font list is cached per file name. The document is read only when the
 			// file is not yet cached, so later checks on the same file reuse the list without
 			// reading the document.
 			if (!_listFonts.ContainsKey(_fName))
@@ -384,19 +385,19 @@ namespace ZALVAVIA.Automator
 				catch
 				{
 				}
+			}
 
-				//Close
-				try
-				{
-					if (needsClose) _pdf.Close();
-				}
-				catch
-				{
-				}
+			//Close
+			try
+			{
+				if (needsClose) _pdf.Close();
+			}
+			catch
+			{
 			}
 
 			// Report documents without any fonts (no text)
-			if (_checkType.Equals("no_fonts") && !_pdf.IsUserPasswordSet)
+			if (_checkType.Equals("no_fonts") && !_userPasswordSet)
 			{
 				if (!_listFonts.ContainsKey(_fName) || (_listFonts[_fName].Count == 0))
 				{

@@ -131,9 +131,8 @@ namespace ZALVAVIA.Automator
                         var tuples = new List<Tuple<int, int>>();
                         // Each pass draws a skip length and an excerpt length, both in [min, max];
                         // the last excerpt is trimmed so the excerpts sum to exactly textLength.
-                        // The loop ends because min is checked to be no more than max, though a
-                        // minimum of zero or less can draw zero-length excerpts and keep it
-                        // spinning.
+                        // The loop ends because min is checked to be no more than max and every
+                        // excerpt takes at least one character.
                         while (totrem_textLength > 0)
                         {
                             // Random.Next has an exclusive upper bound, hence the +1 so the
@@ -141,7 +140,7 @@ namespace ZALVAVIA.Automator
                             var arlength = random.Next(random_text_min_length, random_text_max_length + 1);
                             tmplength = tmplength + arlength;
 
-                            var textlength = random.Next(random_text_min_length, random_text_max_length + 1);
+                            var textlength = Math.Max(1, random.Next(random_text_min_length, random_text_max_length + 1));
                             if (textlength > totrem_textLength)
                             {
                                 textlength = totrem_textLength;
@@ -598,9 +597,8 @@ namespace ZALVAVIA.Automator
                 Extension.FindingPDF(activity, iActionParamsIndex, pdf,
                     Globals.I18N.L10N("i18n_txt_rpt_pdf_protection_found"), false, new string[] { pdf, perms });
             }
-            // With a report text, one finding is raised unless the only result was the open
-            // password, even when no permission restriction was found.
-            if (!(errortemp.Equals("[Open Password]")) && !hide_err_found && !string.IsNullOrEmpty(report_text))
+            // With a report text, one finding is raised when a permission restriction was found.
+            if (!string.IsNullOrEmpty(perms) && !hide_err_found && !string.IsNullOrEmpty(report_text))
             {
                 Extension.FindingPDF(activity, iActionParamsIndex, pdf,
                     Globals.I18N.L10N("i18n_txt_rpt_pdf_protection_found"), false, new string[] { report_text });

@@ -566,7 +566,7 @@ namespace ZALVAVIA.Automator
 
             // A named destination combined with a GoToR action is also treated as internal here,
             // so remote named jumps do not get the noinheritzoom flag.
-            isInternalLink |= (docDestname.IsName() || docDestname.IsString()) && actionKind.GetName().Equals("GoToR");
+            isInternalLink |= (docDestname.IsName() || docDestname.IsString()) && !actionKind.IsNull() && actionKind.GetName().Equals("GoToR");
 
             // Launch actions are always treated as internal for the zoom rule; the null check
             // guards GetName on an absent action kind.

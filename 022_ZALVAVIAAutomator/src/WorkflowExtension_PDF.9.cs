@@ -141,10 +141,11 @@ namespace ZALVAVIA.Automator
 				{
 					document = (PDIDocument)modParams["pdidocument"].Value;
 				}
+				bool cacheLinks = !totalsOnly && (includeEncrypted || !document.Encrypted);
 				this.GetHyperlinks(document, pdfFile, typesToInclude | typesRequired, totalsOnly, deepTreeScan, ref hyperlinks, includeEncrypted);
 				try
 				{
-					if (closeDocument)
+					if (closeDocument && !typeList.Contains("destproblem"))
 					{
 						document.Close();
 					}
@@ -152,10 +153,13 @@ namespace ZALVAVIA.Automator
 				catch
 				{
 				}
-				this.AddFileToCachedHyperlinkList(pdfFile);
-				foreach (LinkInfo info in hyperlinks)
+				if (cacheLinks)
 				{
-					this.UpdateCachedHyperlinkList(pdfFile, info);
+					this.AddFileToCachedHyperlinkList(pdfFile);
+					foreach (LinkInfo info in hyperlinks)
+					{
+						this.UpdateCachedHyperlinkList(pdfFile, info);
+					}
 				}
 			}
 			// Checking destinations needs an open document. When the links came from the cache,
@@ -308,7 +312,7 @@ namespace ZALVAVIA.Automator
 				{
 					// The per-file total is only reported when the file's entry in _linkTotals has
 					// a second slot, which is the slot that UpdateLinkTotals increments.
-					if (hyperlinks.Count > linkThreshold && this._linkTotals.ContainsKey(pdfFile) && this._linkTotals[pdfFile].Length > 1)
+					if (this._linkTotals.ContainsKey(pdfFile) && this._linkTotals[pdfFile].Length > 1 && this._linkTotals[pdfFile][1] > linkThreshold)
 					{
 						this.Extension.FindingPDF(activity, actionParamsIndex, pdfFile, string.Format(I18N.L10N("i18n_txt_rpt_pdf_link_threshold"), linkThreshold.ToString()), false, new string[]
 						{
@@ -327,7 +331,7 @@ namespace ZALVAVIA.Automator
 			}
 			if (!string.IsNullOrEmpty(saveCountTo))
 			{
-				this.Extension.SetVariable<string>(saveCountTo, hyperlinks.Count.ToString());
+				this.Extension.SetVariable<string>(saveCountTo, (totalsOnly && this._linkTotals.ContainsKey(pdfFile) && this._linkTotals[pdfFile].Length > 1) ? this._linkTotals[pdfFile][1].ToString() : hyperlinks.Count.ToString());
 			}
 			if (!string.IsNullOrEmpty(saveMatchingCountTo))
 			{
@@ -588,6 +592,9 @@ namespace ZALVAVIA.Automator
 					return;
 				}
 			}
+			// A file counted before, in totals-only mode where its links are not cached, is not
+			// counted again.
+			bool counted = this._linkTotals != null && this._linkTotals.ContainsKey(file) && this._linkTotals[file][1] > 0;
 			int pageCount = 0;
 			try
 			{
@@ -612,7 +619,8 @@ namespace ZALVAVIA.Automator
 							PDObject subtype = annotation.GetDict().Lookup("Subtype");
 							if (subtype.IsName() && subtype.GetName() == "Link")
 							{
-								this.UpdateLinkTotals(file, 0, 1);
+								if (!counted)
+									this.UpdateLinkTotals(file, 0, 1);
 								if (!totalsOnly)
 								{
 									this.ProcessHyperlink(file, inputPDF, annotation, i, typesToLookFor, deepTreeScan, ref hyperlinks);

@@ -209,7 +209,8 @@ namespace ZALVAVIA.Automator.Tests
             using (var run = RunRules(
                 Rule("r-enc", Protection, "pdf", "@/enc.pdf", "check_mode", "no_print, no_copy_content, encrypted, cannot_open", "save_result_to", "r_enc"),
                 Rule("r-a", Protection, "pdf", "@/a.pdf", "check_mode", "no_print, encrypted", "save_result_to", "r_a"),
-                Rule("r-typo", Protection, "pdf", "@/enc.pdf", "check_mode", "no_printing", "save_result_to", "r_typo")))
+                Rule("r-typo", Protection, "pdf", "@/enc.pdf", "check_mode", "no_printing", "save_result_to", "r_typo"),
+                Rule("r-text", Protection, "pdf", "@/a.pdf", "check_mode", "no_print, encrypted", "report_text", "protected")))
             {
                 Assert.Equal("[Open Password][No Printing][No Content Copying][Encrypted]", run.Var<string>("r_enc"));
                 Assert.Equal(2, run.Findings("r-enc"));
@@ -218,6 +219,8 @@ namespace ZALVAVIA.Automator.Tests
                 // An unknown check mode ends the rule without a result.
                 Assert.Equal("", run.Var<string>("r_typo"));
                 Assert.Equal(0, run.Findings("r-typo"));
+                // With a report text, an unprotected file still gives no finding.
+                Assert.Equal(0, run.Findings("r-text"));
             }
         }
 
@@ -280,11 +283,16 @@ namespace ZALVAVIA.Automator.Tests
         public void HyperlinksAreFoundByTypeAndActionAndCounted()
         {
             using (var run = RunRules(
+                Rule("r-usage", "{CB5B5E4A-D1C0-4BFF-90ED-64E5C91D6F64}", "pdf", "@/a.pdf", "type_list", "excessiveusage", "threshold", "2", "save_count_to", "r_usage"),
                 Rule("r-broken", "{CB5B5E4A-D1C0-4BFF-90ED-64E5C91D6F64}", "pdf", "@/a.pdf", "type_list", "broken", "save_count_to", "r_count", "save_matching_count_to", "r_matching", "save_result_to", "r_links"),
                 Rule("r-action", "{AA192E35-AE3B-4032-ABC5-BC2CE2E75C09}", "pdf", "@/a.pdf", "action_types", "launch"),
                 Rule("r-total", "{DF390977-E759-43B4-AF24-2972EBADA845}", "threshold", "2", "save_result_to", "r_total"),
                 Rule("r-www", "{DF390977-E759-43B4-AF24-2972EBADA845}", "link_type", "extwww", "threshold", "0", "save_result_to", "r_www")))
             {
+                // Counting the links alone reports the threshold and leaves the file's links to be
+                // found by the next search, which counts them once.
+                Assert.Equal("3", run.Var<string>("r_usage"));
+                Assert.Equal(1, run.Findings("r-usage"));
                 Assert.Equal("3", run.Var<string>("r_count"));
                 Assert.Equal("1", run.Var<string>("r_matching"));
                 Assert.Contains("<target>(broken)</target>", run.Var<string>("r_links_"));

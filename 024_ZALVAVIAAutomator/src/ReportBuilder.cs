@@ -544,7 +544,7 @@ namespace ZALVAVIA.Automator
                     bool keepInfoFindings = ProfileData.Get<bool>("p_report_keep_info", false);
                     if (!string.IsNullOrEmpty(strMinSev))
                     {
-                        foreach (XmlNode n in Report.SelectNodes("//check"))
+                        foreach (XmlNode n in Report.SelectNodes("//check").Cast<XmlNode>().ToList())
                         {
                             string strLevel = n.SelectSingleNode("result/@level").Value;
                             // Severity levels are compared as text, not as numbers, against
@@ -1835,7 +1835,7 @@ namespace ZALVAVIA.Automator
             }
             else
             {
-                SetGroupResults(Report.SelectSingleNode("group[id='" + guid + "']"));
+                SetGroupResults(Report.DocumentElement.SelectSingleNode("group[id='" + guid + "']"));
             }
         }
 
@@ -2098,10 +2098,10 @@ namespace ZALVAVIA.Automator
                 { 
                     // insert id, title etc. optionally (fromXML might be written by user with attributes or without)
                     if(!string.IsNullOrEmpty(panelId))
-                        nPanel.Attributes["id"].Value=panelId;
+                        ((XmlElement)nPanel).SetAttribute("id", panelId);
                     if (!string.IsNullOrEmpty(title))   
-                        nPanel.SelectSingleNode("title").InnerText=title;
-                    nPanel.Attributes["is_expanded"].Value= isExpanded.ToString().ToLower();
+                        (nPanel.SelectSingleNode("title") ?? nPanel.PrependChild(XmlHelper.Child(Report, "title", ""))).InnerText=title;
+                    ((XmlElement)nPanel).SetAttribute("is_expanded", isExpanded.ToString().ToLower());
                 }
 
                 return true;
@@ -2236,9 +2236,9 @@ namespace ZALVAVIA.Automator
             {
                 // insert id, title etc. optionally (fromXML might be written by user with attributes or without)
                 if (!string.IsNullOrEmpty(sectionId))
-                    nSection.Attributes["id"].Value = sectionId;
+                    ((XmlElement)nSection).SetAttribute("id", sectionId);
                 if (!string.IsNullOrEmpty(title))
-                    nSection.SelectSingleNode("title").InnerText = title;
+                    (nSection.SelectSingleNode("title") ?? nSection.PrependChild(XmlHelper.Child(Report, "title", ""))).InnerText = title;
             }
 
             return true;

@@ -219,7 +219,7 @@ namespace ZALVAVIA.Automator
                 return false;
 
             // Attach all finding data to the subject
-            XmlNode subNode = Report.SelectSingleNode(string.Format("//subject[details={0}]", XPathLiteral(strSubject)));
+            XmlNode subNode = Report.SelectSingleNode(string.Format("//subject[details={0}]", XPathLiteral(I18N.L10N(strSubject))));
             // A new subject cannot hold a duplicate.
             if (subNode == null)
                 return false;
@@ -288,13 +288,13 @@ namespace ZALVAVIA.Automator
             XmlElement subject;
             // Subjects are looked up by their details text, so findings with the same subject
             // share one element.
-            XmlNode subNode = Report.SelectSingleNode(string.Format("//subject[details={0}]", XPathLiteral(strSubject)));
+            XmlNode subNode = Report.SelectSingleNode(string.Format("//subject[details={0}]", XPathLiteral(I18N.L10N(strSubject))));
             if (subNode == null)
             {
                 subject = Report.CreateElement("subject");
                 XmlElement details = Report.CreateElement("details");
-                // The details text is localised, while the lookup above uses the raw subject, so a
-                // subject whose translation differs is not found again.
+                // The details text is localised, matching the localised subject used in the lookup
+                // above.
                 Report.DocumentElement.AppendChild(subject).AppendChild(details).InnerText = I18N.L10N(strSubject);
                 subNode = subject;
 

@@ -469,7 +469,10 @@ namespace ZALVAVIA.Automator
         {
             title = L10N(title);
 
-            return _reportBuilder.AddPanel(panelId, parentPanelId, title, isExpanded, fromXml);
+            lock (_runtimeData.ThisLock)
+            {
+                return _reportBuilder.AddPanel(panelId, parentPanelId, title, isExpanded, fromXml);
+            }
         }
 
         public bool AddSection(string panelId, string sectionId, string title, string fromXml, string[] headers)
@@ -480,7 +483,10 @@ namespace ZALVAVIA.Automator
                 headers[a] = L10N(headers[a]);
             }
 
-            return _reportBuilder.AddSection(panelId, sectionId, title, fromXml, headers);
+            lock (_runtimeData.ThisLock)
+            {
+                return _reportBuilder.AddSection(panelId, sectionId, title, fromXml, headers);
+            }
         }
 
         public bool AddSectionItems(string sectionId, bool borderTop, string[] items)
@@ -490,7 +496,10 @@ namespace ZALVAVIA.Automator
                 items[a] = L10N(items[a]);
             }
 
-            return _reportBuilder.AddSectionItems(sectionId, borderTop, items);
+            lock (_runtimeData.ThisLock)
+            {
+                return _reportBuilder.AddSectionItems(sectionId, borderTop, items);
+            }
         }
 
         public void EvaluateResults()

@@ -253,18 +253,18 @@ namespace ZALVAVIA.Automator
             DoExtraction(file, extractPath, password, ref findings);
 
             string ErrorMessages = "";
-            // Error messages are collected only when reportError is set. Without it, saveErrorTo
-            // is still written, but with an empty string.
-            if (reportError)
+            // Findings are reported only when reportError is set. Error messages for saveErrorTo
+            // are collected either way.
+            foreach (string finding in findings)
             {
-                foreach (string finding in findings)
+                if (reportError)
                 {
                     Extension.Finding(activity, workflowActionIndex, I18N.L10N("i18n_rpt_cannot_process_file"), true, new string[] { finding });
+                }
 
-                    if (!string.IsNullOrEmpty(saveErrorTo))
-                    {
-                        ErrorMessages += I18N.L10N("i18n_rpt_cannot_process_file") + ": " + finding + Environment.NewLine;
-                    }
+                if (!string.IsNullOrEmpty(saveErrorTo))
+                {
+                    ErrorMessages += I18N.L10N("i18n_rpt_cannot_process_file") + ": " + finding + Environment.NewLine;
                 }
             }
 
@@ -513,6 +513,11 @@ namespace ZALVAVIA.Automator
                 filter = ".*";
             }
 
+            if (activity.IsTest)
+            {
+                return;
+            }
+
             // Preset
             if (!string.IsNullOrEmpty(saveSuccessTo))
             {
@@ -600,11 +605,12 @@ namespace ZALVAVIA.Automator
             }
 
             // Check whether destination folder for ZIP-archive exists and otherwise create it
-            if (!Directory.Exists(Path.GetDirectoryName(directoryPath)))
+            string zipFolder = Path.GetDirectoryName(zipName);
+            if (!string.IsNullOrEmpty(zipFolder) && !Directory.Exists(zipFolder))
             {
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(directoryPath));
+                    Directory.CreateDirectory(zipFolder);
                 }
                 catch (Exception ex)
                 {
@@ -677,6 +683,11 @@ namespace ZALVAVIA.Automator
             if (string.IsNullOrEmpty(filter))
             {
                 filter = ".*";
+            }
+
+            if (activity.IsTest)
+            {
+                return;
             }
 
             // Preset
@@ -752,11 +763,12 @@ namespace ZALVAVIA.Automator
             }
 
             // Check whether destination folder for the archive exists and otherwise create it
-            if (!Directory.Exists(Path.GetDirectoryName(directoryPath)))
+            string archiveFolder = Path.GetDirectoryName(archive_name);
+            if (!string.IsNullOrEmpty(archiveFolder) && !Directory.Exists(archiveFolder))
             {
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(directoryPath));
+                    Directory.CreateDirectory(archiveFolder);
                 }
                 catch (Exception ex)
                 {

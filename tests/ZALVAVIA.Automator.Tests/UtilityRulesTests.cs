@@ -31,7 +31,10 @@ namespace ZALVAVIA.Automator.Tests
                     R(Extract, "file", outDir + "/in.tar.gz", "extract_to", outDir, "save_success_to", "r_x2_ok") +
                     R(ProcessZip, "file", outDir + "/in.zip", "extract_to", outDir + "/zip2", "save_success_to", "r_x3_ok") +
                     R(Extract, "file", inDir + "/sub/data.xml", "extract_to", outDir, "save_success_to", "r_x4_ok", "save_error_to", "r_x4_error", "report_error", "true") +
-                    R(Extract, "file", outDir + "/in.zip", "extract_to", outDir + "/none", "save_success_to", "r_x5_ok", "save_error_to", "r_x5_error")));
+                    R(Extract, "file", outDir + "/in.zip", "extract_to", outDir + "/none", "save_success_to", "r_x5_ok", "save_error_to", "r_x5_error") +
+                    R(Zip, "path", inDir, "zip_name", outDir + "/new/in.zip", "save_success_to", "r_zip2_ok") +
+                    R(TarGz, "path", inDir, "archive_name", outDir + "/new2/in.tar.gz", "save_success_to", "r_tgz2_ok") +
+                    R(Extract, "file", run.AppFile("bad.zip", "no zip"), "extract_to", outDir, "save_success_to", "r_x6_ok", "save_error_to", "r_x6_error")));
 
                 Assert.Equal(new[] { "true", "true", "true", "true", "true", "false", "false" },
                     new[] { "r_zip_ok", "r_x1_ok", "r_tgz_ok", "r_x2_ok", "r_x3_ok", "r_x4_ok", "r_x5_ok" }.Select(v => run.Var<string>(v)));
@@ -45,6 +48,12 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal(new[] { "Unsupported compression format" }, run.FindingTexts("r6"));
                 Assert.EndsWith(": " + outDir + "/none", run.Var<string>("r_x5_error"));
                 Assert.Equal(0, run.Findings("r7"));
+                // An archive goes into a folder that is created for it, and an extraction error is
+                // saved without report_error.
+                Assert.Equal(new[] { "true", "true", "false" }, new[] { "r_zip2_ok", "r_tgz2_ok", "r_x6_ok" }.Select(v => run.Var<string>(v)));
+                Assert.True(File.Exists(outDir + "/new/in.zip") && File.Exists(outDir + "/new2/in.tar.gz"));
+                Assert.StartsWith("Cannot process the file: ", run.Var<string>("r_x6_error"));
+                Assert.Equal(0, run.Findings("r10"));
             }
         }
 

@@ -170,7 +170,7 @@ namespace ZALVAVIA.eValidator
                     DirectoryInfo dirInfo = new DirectoryInfo(d);
 
                     // Folders that cannot be listed are skipped instead of ending the whole run.
-                    try //VS kann sonst beim Nachladen aussteigen (s20049)
+                    try //VS kann sonst beim Nachladen aussteigen
                     {
                         if (dirInfo.GetDirectories().Length != 0)
                         {
@@ -407,7 +407,7 @@ namespace ZALVAVIA.eValidator
 
             // Without the trailing slash a pattern could match a folder that only shares a name
             // prefix.
-            folderName = folderName.EndsWith("/") ? folderName : folderName + "/";	//when otherwise comparing with a folder that contains more files that matched our filter, a false positive would be given (s20047)
+            folderName = folderName.EndsWith("/") ? folderName : folderName + "/";	//when otherwise comparing with a folder that contains more files that matched our filter, a false positive would be given
             return rx.Match(folderName).Success;
         }
 

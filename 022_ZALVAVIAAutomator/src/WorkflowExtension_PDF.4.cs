@@ -73,7 +73,7 @@ namespace ZALVAVIA.Automator
         /// <summary>
         /// Reports whether a file is known or found to be corrupted. Without openFileIfNecessary it
         /// is only a lookup in the corrupted list. With it, a file is opened at most once per run,
-        /// tracked in _examinedFiles_ev5_549. Any failure in the lookup itself reports false, so an
+        /// tracked in _examinedFiles. Any failure in the lookup itself reports false, so an
         /// uninitialized list never marks a file corrupted.
         /// </summary>
         private bool IsCorruptedPDF(string file, bool openFileIfNecessary = false)
@@ -89,10 +89,10 @@ namespace ZALVAVIA.Automator
                     // A file is probed only if every condition holds: it has no hyperlink entry
                     // yet, it has not been examined before, it lies in the sequence context
                     // folder, and it ends in ".pdf". Files outside the context are never opened.
-                    if (openFileIfNecessary && !this._listHyperlinks.ContainsKey(file) && !_examinedFiles_ev5_549.Contains(file) && this.Extension.IsFileInContextFolder(file, this.Extension.GetVariable<string>("r_sequence_path_backslash", "???"), false) && file.ToLower().EndsWith(".pdf")) {
+                    if (openFileIfNecessary && !this._listHyperlinks.ContainsKey(file) && !_examinedFiles.Contains(file) && this.Extension.IsFileInContextFolder(file, this.Extension.GetVariable<string>("r_sequence_path_backslash", "???"), false) && file.ToLower().EndsWith(".pdf")) {
                         // The file is marked as examined before loading, so a load that throws is
                         // not retried on later calls.
-                        _examinedFiles_ev5_549.Add(file);
+                        _examinedFiles.Add(file);
                         PDIDocument pdi = null;
                         try
                         {
@@ -245,7 +245,7 @@ namespace ZALVAVIA.Automator
                 if (this._cachedPDIDocuments == null) this._cachedPDIDocuments = new Dictionary<int, Queue<PDICache>>(); else this._cachedPDIDocuments.Clear();
                 if (this._linkTotals == null) this._linkTotals = new Dictionary<string, long[]>(); else this._linkTotals.Clear();
                 if (this._corruptedOrInvalidPDFs == null) this._corruptedOrInvalidPDFs = new List<string>(); else this._corruptedOrInvalidPDFs.Clear();
-                if (this._examinedFiles_ev5_549 == null) this._examinedFiles_ev5_549 = new List<string>(); else this._examinedFiles_ev5_549.Clear();
+                if (this._examinedFiles == null) this._examinedFiles = new List<string>(); else this._examinedFiles.Clear();
                 if (this._ignoredFilesFilters == null) this._ignoredFilesFilters = new Dictionary<string, string>(); else this._ignoredFilesFilters.Clear();
                 if (this._ignoredFilesCounters == null) this._ignoredFilesCounters = new Dictionary<string, int>(); else this._ignoredFilesCounters.Clear();
             }

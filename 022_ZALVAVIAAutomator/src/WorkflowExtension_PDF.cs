@@ -46,7 +46,7 @@ namespace ZALVAVIA.Automator
 		private Dictionary<string, List<LinkInfo>> _listAnnotations = new Dictionary<string, List<LinkInfo>>();
 		private Dictionary<string, int> _ignoredFilesCounters = new Dictionary<string, int>();
 		private Dictionary<string, string> _ignoredFilesFilters = new Dictionary<string, string>();
-		private List<string> _examinedFiles_ev5_549 = new List<string>();
+		private List<string> _examinedFiles = new List<string>();
 		private static Job _job;
 		private Dictionary<string, List<FontInfo>> _listFonts = new Dictionary<string, List<FontInfo>>();
 

@@ -1,5 +1,5 @@
 // Stand-in for the IFilterTextReader library (text extraction through Windows IFilter), with only
-// the members the PDF rules (022) call. The text of a PDF file is read with PdfPig: the words of
+// the members the PDF rules (ZALVAVIA.Automator.PDF) call. The text of a PDF file is read with PdfPig: the words of
 // each page joined by spaces, pages separated by new lines.
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for the font analyser of the vendor's PDF library Zalvavia.YAPP, with only the members
-// the PDF rules (022) call: the fonts a document uses, read from the font resources of its pages
+// the PDF rules (ZALVAVIA.Automator.PDF) call: the fonts a document uses, read from the font resources of its pages
 // and of the form XObjects they draw.
 using System.Collections.Generic;
 using System.Linq;

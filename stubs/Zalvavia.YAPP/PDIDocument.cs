@@ -1,5 +1,5 @@
 // Stand-in for the document class of the vendor's PDF library Zalvavia.YAPP, with only the
-// members the PDF rules (022) call. The file is read with PdfPig; everything reported comes from
+// members the PDF rules (ZALVAVIA.Automator.PDF) call. The file is read with PdfPig; everything reported comes from
 // that reading: info dictionary, version, encryption and permissions, pages, outlines, link
 // actions and destinations (through the navigator paths of PDObject.GetObject).
 using System;

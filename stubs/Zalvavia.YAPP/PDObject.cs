@@ -1,6 +1,6 @@
 // Stand-in for the object model of the vendor's PDF library Zalvavia.YAPP (PDObject and its
 // dictionary, array, stream, reference, page and form-field kinds), with only the members the PDF
-// rules (022) call. Every object wraps a PdfPig token of the document read by PDIDocument.
+// rules (ZALVAVIA.Automator.PDF) call. Every object wraps a PdfPig token of the document read by PDIDocument.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

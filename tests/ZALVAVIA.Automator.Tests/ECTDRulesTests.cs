@@ -6,7 +6,8 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// eCTD rules (007, 008, 009, 012) on a small application with sequences 0000 and 0001, run
+    /// eCTD rules (ZALVAVIA.eValidator: eCTD_LOCAL, eCTD_Naming, eCTD_ReferencedFiles, eCTD_XML)
+    /// on a small application with sequences 0000 and 0001, run
     /// with the application path written the Windows way (backslashes, which Mono maps), as the
     /// rules build their paths with backslashes.
     /// </summary>

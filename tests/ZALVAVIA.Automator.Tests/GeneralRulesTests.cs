@@ -8,7 +8,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The General rules (019), run by the engine on small profiles over a small application folder.
+    /// The General rules (ZALVAVIA.Automator.General), run by the engine on small profiles over a small application folder.
     /// </summary>
     public class GeneralRulesTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The Internal rules (020), run by the engine on small profiles.
+    /// The Internal rules (ZALVAVIA.Automator.Internal), run by the engine on small profiles.
     /// </summary>
     public class InternalRulesTests
     {

@@ -5,7 +5,7 @@ using static ZALVAVIA.Automator.Tests.ECTDRulesTests;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// NeeS rules (013, 014) on a small NeeS sequence 0000.
+    /// NeeS rules (ZALVAVIA.eValidator.EU_NeeS, ZALVAVIA.eValidator.NeeS_Naming) on a small NeeS sequence 0000.
     /// </summary>
     public class NeeSRulesTests
     {
@@ -45,7 +45,8 @@ namespace ZALVAVIA.Automator.Tests
         }
 
         /// <summary>
-        /// eCTD naming (008) of the leaves of the EU regional backbone, and NeeS naming (014) of
+        /// eCTD naming (ZALVAVIA.eValidator.eCTD_Naming) of the leaves of the EU regional backbone,
+        /// and NeeS naming (ZALVAVIA.eValidator.NeeS_Naming) of
         /// leaf folders and of the files of one module or of the root, with the paths Mono lists.
         /// </summary>
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The Office plug-in (021): Excel (EPPlus) and Word (Open XML) rules run by the engine on
+    /// The Office plug-in (ZALVAVIA.Automator.Office): Excel (EPPlus) and Word (Open XML) rules run by the engine on
     /// small profiles over .xlsx and .docx files the tests make.
     /// </summary>
     public class OfficeRulesTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The PDF rules (022) on the PDF stand-in: small PDF files written here as bytes, checked by
+    /// The PDF rules (ZALVAVIA.Automator.PDF) on the PDF stand-in: small PDF files written here as bytes, checked by
     /// the engine running profiles whose first step is a "PDF/Initialization" rule.
     /// </summary>
     public class PdfRulesTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The Processes plug-in (023): start an OS process and check it, run by the engine.
+    /// The Processes plug-in (ZALVAVIA.Automator.Processes): start an OS process and check it, run by the engine.
     /// </summary>
     public class ProcessRulesTests : NumberedRules
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The report (024) of runs of the engine: files, contents, results, snapshot and restore.
+    /// The report (ZALVAVIA.Automator.Reporting) of runs of the engine: files, contents, results, snapshot and restore.
     /// </summary>
     public class ReportingTests
     {

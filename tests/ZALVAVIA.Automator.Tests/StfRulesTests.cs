@@ -6,7 +6,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The STF rules (010) on an application whose sequence 0001 replaces the study tagging file of
+    /// The STF rules (ZALVAVIA.eValidator.eCTD_STF) on an application whose sequence 0001 replaces the study tagging file of
     /// 0000; the STF files are found as backbones stf_2.2 of the shipped Definitions.xml. The
     /// application path is written the Windows way, as the rules build their paths with backslashes.
     /// </summary>

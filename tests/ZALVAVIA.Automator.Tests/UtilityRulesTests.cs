@@ -7,7 +7,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The Utilities plug-in (025): archives, checksums and the decryption test, run by the engine.
+    /// The Utilities plug-in (ZALVAVIA.Automator.Utilities): archives, checksums and the decryption test, run by the engine.
     /// </summary>
     public class UtilityRulesTests : NumberedRules
     {

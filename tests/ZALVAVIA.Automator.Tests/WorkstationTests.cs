@@ -14,7 +14,7 @@ using ZALVAVIA.Automator.Globals;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The workstation (004) and its isolated-storage tool (017), from behind the licence check:
+    /// The workstation and its isolated-storage tool (Iso), from behind the licence check:
     /// the real main window under Xvfb on the shipped sample profile.
     /// </summary>
     public class WorkstationTests
@@ -135,7 +135,7 @@ namespace ZALVAVIA.Automator.Tests
         [Fact]
         public void IsoAllClearsTheProfileLock()
         {
-            // The free licence records the profiles it loads in 017's isolated store.
+            // The free licence records the profiles it loads in Iso's isolated store.
             Config.ConfigPath = Path.Combine(EngineRun.RepoRoot, "config");
             Config.ReadConfig(Path.Combine(Config.ConfigPath, "system.config"));
             EngineContainer.LicenseData.IsMockup = false;

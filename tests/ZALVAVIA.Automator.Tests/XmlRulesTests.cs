@@ -7,7 +7,7 @@ using Xunit;
 namespace ZALVAVIA.Automator.Tests
 {
     /// <summary>
-    /// The XmlGeneric plug-in (026) run by the engine on small XML files.
+    /// The XmlGeneric plug-in (ZALVAVIA.Automator.XmlGeneric) run by the engine on small XML files.
     /// </summary>
     public class XmlRulesTests : NumberedRules
     {

@@ -163,33 +163,33 @@ namespace eValidatorWorkstation
                 // The store name comes from the "proxy_password_cert_store" app setting and falls
                 // back to My when it is missing or not a StoreName.
                 StoreName pasStore = StoreName.My;                if (!Enum.TryParse(ZALVAVIA.Automator.Globals.Config.GetAppSetting("proxy_password_cert_store", "My"), out pasStore)) pasStore = StoreName.My;
-                X509Store store8 = new X509Store(pasStore, StoreLocation.LocalMachine);
-                store8.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection col8 = store8.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
+                X509Store store = new X509Store(pasStore, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.OpenExistingOnly);
+                X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
                 // The Local Machine store is searched first, then the Current User store with the
                 // same store name.
-                if (col8.Count==0)
+                if (certificates.Count==0)
                 {
-                    store8.Close();
+                    store.Close();
                     Logg.Error("Certificate not found in Local Machine store:" + certThumbprint);
                     Logg.Info("... now looking in Current User store");
-                    store8 = new X509Store(pasStore, StoreLocation.CurrentUser);
-                    store8.Open(OpenFlags.OpenExistingOnly);
-                    col8 = store8.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
+                    store = new X509Store(pasStore, StoreLocation.CurrentUser);
+                    store.Open(OpenFlags.OpenExistingOnly);
+                    certificates = store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, false);
                 }
-                if (col8.Count > 0)
+                if (certificates.Count > 0)
                 {
                     var decodedCipher = new EnvelopedCms();
                     decodedCipher.Decode(Convert.FromBase64String(encrypted));
-                    // Decryption needs the private key of a matching certificate in col8.
-                    decodedCipher.Decrypt(col8);
+                    // Decryption needs the private key of a matching certificate in certificates.
+                    decodedCipher.Decrypt(certificates);
                     result = Encoding.UTF8.GetString(decodedCipher.ContentInfo.Content);
                 }
                 else
                 {
                     Logg.Error("Certificate not found:" + certThumbprint);
                 }
-                store8.Close();  
+                store.Close();  
                                 
             } catch (Exception ex)
             {
@@ -234,16 +234,16 @@ namespace eValidatorWorkstation
 
                     var content = new ContentInfo(Encoding.UTF8.GetBytes(txtProxyPassword.Text));
                     var cipher = new EnvelopedCms(content);
-                    X509Store certStore11 = new X509Store(pasStore, StoreLocation.CurrentUser);
-                    certStore11.Open(OpenFlags.OpenExistingOnly);
-                    X509Certificate2Collection certCollection11 = certStore11.Certificates;
+                    X509Store certStore = new X509Store(pasStore, StoreLocation.CurrentUser);
+                    certStore.Open(OpenFlags.OpenExistingOnly);
+                    X509Certificate2Collection storeCertificates = certStore.Certificates;
                     // Encryption always looks in the Current User store, while decryption also
                     // looks in Local Machine.
-                    X509Certificate2Collection col11 = certCollection11.Find(X509FindType.FindByThumbprint, _certThumbprint, false);
-                    certStore11.Close();
-                    if (col11.Count > 0)
+                    X509Certificate2Collection certificates = storeCertificates.Find(X509FindType.FindByThumbprint, _certThumbprint, false);
+                    certStore.Close();
+                    if (certificates.Count > 0)
                     {
-                        cipher.Encrypt(new CmsRecipient(col11[0]));
+                        cipher.Encrypt(new CmsRecipient(certificates[0]));
                         txtProxyPassword.Text = Convert.ToBase64String(cipher.Encode());
                         // The thumbprint is appended so DecryptPassword can find the certificate
                         // later.

@@ -219,13 +219,13 @@ namespace eValidatorWorkstation
                     X509Certificate2Collection collection = store.Certificates;
                     // Only certificates from the Current User store that are valid now are
                     // offered.
-                    X509Certificate2Collection fcollection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
-                    X509Certificate2Collection scollection = X509Certificate2UI.SelectFromCollection(fcollection, "Certificate Select",
+                    X509Certificate2Collection validCertificates = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+                    X509Certificate2Collection selectedCertificates = X509Certificate2UI.SelectFromCollection(validCertificates, "Certificate Select",
                                                             "Select a certificate from the following list", X509SelectionFlag.SingleSelection);
 
-                    if (scollection.Count > 0)
+                    if (selectedCertificates.Count > 0)
                     {
-                        _certThumbprint = scollection[0].Thumbprint;
+                        _certThumbprint = selectedCertificates[0].Thumbprint;
                     }
                     store.Close();
                 }

@@ -114,13 +114,13 @@ namespace eValidatorWorkstation
         {
             // Keys.Add and Keys.Subtract are the numeric keypad keys. KeyPreview lets the form see
             // them while a child control has focus.
-            if (((Keys)ModifierKeys).HasFlag(Keys.Control) && e.KeyCode.Equals(Keys.Add))
+            if (ModifierKeys.HasFlag(Keys.Control) && e.KeyCode.Equals(Keys.Add))
             {
                 // A synthetic wheel event with Delta 1 or -1 reuses the zoom path; sender is not
                 // read.
                 Options_MouseWheel(null, new MouseEventArgs(MouseButtons.Left, 0, 0, 0, 1));
             }
-            else if (((Keys)ModifierKeys).HasFlag(Keys.Control) && e.KeyCode.Equals(Keys.Subtract))
+            else if (ModifierKeys.HasFlag(Keys.Control) && e.KeyCode.Equals(Keys.Subtract))
             {
                 Options_MouseWheel(null, new MouseEventArgs(MouseButtons.Left, 0, 0, 0, -1));
             }

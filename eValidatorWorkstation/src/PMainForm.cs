@@ -537,11 +537,11 @@ namespace eValidatorWorkstation
                 _images.Add(kvpSev.Key, bm);
             }
             // add a n/a circle (gray, severity -1)
-            Bitmap bm1 = new Bitmap(16, 16);
-            Graphics g1 = Graphics.FromImage(bm1);
-            g1.FillEllipse(Brushes.LightGray, 0, 0, 16, 16);
-            _images.Add(-1, bm1);
-            _images.Add(-2, bm1);
+            Bitmap grayBitmap = new Bitmap(16, 16);
+            Graphics grayGraphics = Graphics.FromImage(grayBitmap);
+            grayGraphics.FillEllipse(Brushes.LightGray, 0, 0, 16, 16);
+            _images.Add(-1, grayBitmap);
+            _images.Add(-2, grayBitmap);
         }
 
         internal Image GetImage(int severity)

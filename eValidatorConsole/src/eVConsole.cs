@@ -1077,14 +1077,14 @@ namespace eValidatorConsole
       }
       
       string resultstring = "";
-      string resultstring2 = "";
+      string namedResultString = "";
       foreach (KeyValuePair<int, int> pair in mergedResults) resultstring += pair.Key + ":" + pair.Value + ";";
-      foreach (KeyValuePair<int, int> pair in mergedResults) resultstring2 += _eVContainer.ProfileData.GetSeverity(pair.Key).Name + ":" + pair.Value + ";";
+      foreach (KeyValuePair<int, int> pair in mergedResults) namedResultString += _eVContainer.ProfileData.GetSeverity(pair.Key).Name + ":" + pair.Value + ";";
       
-      resultstring2 += "|";
-      foreach (KeyValuePair<int, int> pair in mergedResults) resultstring2 += _eVContainer.ProfileData.GetSeverity(pair.Key).Color + ";";
+      namedResultString += "|";
+      foreach (KeyValuePair<int, int> pair in mergedResults) namedResultString += _eVContainer.ProfileData.GetSeverity(pair.Key).Color + ";";
       Console.WriteLine("Results:" + resultstring);
-      string l10nstring = resultstring2.Replace(";|", "|");
+      string l10nstring = namedResultString.Replace(";|", "|");
       if (l10nstring.EndsWith(";")) l10nstring = l10nstring.Substring(0,l10nstring.Length-1);
       Console.WriteLine("L10NResults:" + l10nstring);
     }

@@ -268,11 +268,11 @@ namespace eValidatorWorkstation
         //proxy_mode
         try
         {
-          string proxyVUID = xdocUserConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value;
-          string proxyVTMP = xdocSystemConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value;
-          if (!string.IsNullOrEmpty(proxyVTMP) && !proxyVTMP.Equals(proxyVUID))
+          string userTrackingMode = xdocUserConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value;
+          string systemTrackingMode = xdocSystemConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value;
+          if (!string.IsNullOrEmpty(systemTrackingMode) && !systemTrackingMode.Equals(userTrackingMode))
           {
-            xdocUserConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value = proxyVTMP;
+            xdocUserConfig.SelectSingleNode("//appSettings/add[@key='p_ectd_tracking_mode']/@value").Value = systemTrackingMode;
             xdocUserConfig.Save(Path.Combine(Config.GetDefaultConfigPathForUser(), fileName));
           }
         }

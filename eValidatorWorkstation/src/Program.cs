@@ -229,8 +229,8 @@ namespace eValidatorWorkstation
           // when that value is non-empty, so a blank shared value never wipes a user setting.
           foreach (XmlNode nd in xdocSystemConfig.SelectNodes("//appSettings/add"))
           {
-            XmlNode nTmp = xdocUserConfig.SelectSingleNode(string.Format("//appSettings/add[@key='{0}']", nd.Attributes["key"].Value));
-            if( nTmp == null)
+            XmlNode userNode = xdocUserConfig.SelectSingleNode(string.Format("//appSettings/add[@key='{0}']", nd.Attributes["key"].Value));
+            if( userNode == null)
             {
               // A shallow import copies the add element with its attributes, which is all an
               // appSettings entry carries.
@@ -239,9 +239,9 @@ namespace eValidatorWorkstation
             }
             else
             {
-              if (!string.IsNullOrEmpty(nd.Attributes["value"].Value) && !nTmp.Attributes["value"].Value.Equals(nd.Attributes["value"].Value))
+              if (!string.IsNullOrEmpty(nd.Attributes["value"].Value) && !userNode.Attributes["value"].Value.Equals(nd.Attributes["value"].Value))
               {
-                nTmp.Attributes["value"].Value = nd.Attributes["value"].Value;
+                userNode.Attributes["value"].Value = nd.Attributes["value"].Value;
               }
             }
           }
@@ -279,16 +279,16 @@ namespace eValidatorWorkstation
         catch  {   }
         try
         {
-          XmlNode xmlEx = xdocUserConfig.SelectSingleNode("//system.net");
-          if (xmlEx == null)
+          XmlNode userSystemNet = xdocUserConfig.SelectSingleNode("//system.net");
+          if (userSystemNet == null)
           {
             XmlNode xml_remove = xdocUserConfig.SelectSingleNode("//system.net");
             if (xml_remove != null)
               xml_remove.ParentNode.RemoveChild(xml_remove);
-            XmlNode xmlA = xdocSystemConfig.SelectSingleNode("//system.net");
+            XmlNode sharedSystemNet = xdocSystemConfig.SelectSingleNode("//system.net");
             // The shared system.net section is deep-imported so its proxy and child settings come
             // along as a whole.
-            XmlNode xmlNode = xdocUserConfig.ImportNode(xmlA, true);
+            XmlNode xmlNode = xdocUserConfig.ImportNode(sharedSystemNet, true);
             xdocUserConfig.SelectSingleNode("//configuration").AppendChild(xmlNode);
             xdocUserConfig.Save(Path.Combine(Config.GetDefaultConfigPathForUser(), fileName));
 

@@ -1424,7 +1424,7 @@ namespace ZALVAVIA.Automator
 			{
 				// A group counts as a progress anchor when its ProgressAnchor is 0 or higher and
 				// it is enabled.
-				if (((WorkflowGroup)group).ProgressAnchor > -1 && ((WorkflowGroup)group).IsEnabled)
+				if (group.ProgressAnchor > -1 && group.IsEnabled)
 					anchorCount = anchorCount + 1;
 				anchorCount = anchorCount + GetProgressAnchorCount(group);
 			}

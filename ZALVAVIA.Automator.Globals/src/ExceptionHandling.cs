@@ -177,9 +177,7 @@ namespace ZALVAVIA.Automator.Globals
                     }
                 }
 
-                System.ServiceModel.FaultReason reason = new System.ServiceModel.FaultReason(reasons);
-
-                return reason;
+                return new System.ServiceModel.FaultReason(reasons);
             }
         }
     }

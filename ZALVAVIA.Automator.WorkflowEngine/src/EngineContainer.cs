@@ -189,8 +189,7 @@ namespace ZALVAVIA.Automator {
 				{
 					foreach (var subDir in di.GetDirectories())
 					{
-						var extensions = new DirectoryCatalog(Path.Combine(di.FullName, subDir.Name));
-						catalog.Catalogs.Add(extensions);
+						catalog.Catalogs.Add(new DirectoryCatalog(Path.Combine(di.FullName, subDir.Name)));
 					}
 				}
 			}

@@ -515,14 +515,13 @@ namespace ZALVAVIA.Automator
 			{
 				if (sev.Level == level)
 				{
-					var s = new Severity
+					return new Severity
 					{
 						Color = sev.Color,
 						Counter = 0,
 						Level = sev.Level,
 						Name = sev.Name
 					};
-					return s;
 				}
 			}
 			return null;
@@ -534,14 +533,13 @@ namespace ZALVAVIA.Automator
 			{
 				if (sev.Name == name)
 				{
-					var s = new Severity
+					return new Severity
 					{
 						Color = sev.Color,
 						Counter = 0,
 						Level = sev.Level,
 						Name = sev.Name
 					};
-					return s;
 				}
 			}
 			return null;

@@ -1222,13 +1222,13 @@ namespace ZALVAVIA.Automator.Globals
         {
             if (String.IsNullOrEmpty(backboneKeyOrFile))
                 return null;
-            List<IdentifiedBackbone> lb = GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
+            List<IdentifiedBackbone> backbonesFound = GetVariable<List<IdentifiedBackbone>>("r_backbones_found", null);
 
             int fileLength = 0;
             string resultFileName = backboneKeyOrFile;
-            if (lb != null && !resultFileName.Contains(">"))
+            if (backbonesFound != null && !resultFileName.Contains(">"))
             {
-                foreach (IdentifiedBackbone bdef in lb)
+                foreach (IdentifiedBackbone bdef in backbonesFound)
                 {
                     if (!String.IsNullOrEmpty(bdef.Sequence))
                         continue;
@@ -1943,19 +1943,19 @@ namespace ZALVAVIA.Automator.Globals
         {
             string appPath = GetVariable<string>("r_app_path");
             string appPaths = GetVariable<string>("r_alternative_root_paths", "");
-            string[] vec = (appPath + "|" + appPaths).ToLower().Split(new char[] { '|' });
+            string[] rootPaths = (appPath + "|" + appPaths).ToLower().Split(new char[] { '|' });
             file = file.ToLower();
-            foreach (string s in vec)
+            foreach (string rootPath in rootPaths)
             {
-                if (String.IsNullOrEmpty(s))
+                if (String.IsNullOrEmpty(rootPath))
                     continue;
 
-                if (file.StartsWith(s))
+                if (file.StartsWith(rootPath))
                 {
-                    if (s.EndsWith("\\"))
-                        file = file.Replace(s, "");
+                    if (rootPath.EndsWith("\\"))
+                        file = file.Replace(rootPath, "");
                     else
-                        file = file.Replace(s + "\\", "");
+                        file = file.Replace(rootPath + "\\", "");
 
                     int it = file.IndexOf("\\");
                     return it >= 0 ? file.Substring(0, it) : file;
@@ -2177,10 +2177,10 @@ namespace ZALVAVIA.Automator.Globals
         {
             if (!String.IsNullOrEmpty(saveErrorTo))
             {
-                string x = errorText;
+                string errorMessage = errorText;
                 if (exc != null)
-                    x = x + " " + exc.Message;
-                SetVariable(saveErrorTo, x);
+                    errorMessage = errorMessage + " " + exc.Message;
+                SetVariable(saveErrorTo, errorMessage);
             }
 
             if (!String.IsNullOrEmpty(saveSuccessTo))

@@ -74,14 +74,14 @@ namespace ZALVAVIA.Automator.Globals
 				// Checked inside the lock so a concurrent disable is seen before writing.
 				if (!IsLogFileEnabled) return;
 
-				var l = DateTime.Now.ToLocalTime() + ";" + (isError ? "!;" : " ;");
+				var linePrefix = DateTime.Now.ToLocalTime() + ";" + (isError ? "!;" : " ;");
 
 				var LogTarget = LogFile;
 				var splitSize = LogSplitSize;
 
 				if (IsLogDebug)
 				{
-					LogDebug.Add(l + ";" + text);
+					LogDebug.Add(linePrefix + ";" + text);
 					// Keeps at most 10000 in-memory debug entries, dropping the oldest.
 					if (LogDebug.Count > 10000) LogDebug.RemoveAt(0);
 				}
@@ -106,7 +106,7 @@ namespace ZALVAVIA.Automator.Globals
 
 
 
-						var s = l + AppDomain.CurrentDomain.FriendlyName + ":" + Process.GetCurrentProcess().Id + ";" + text + ";";
+						var s = linePrefix + AppDomain.CurrentDomain.FriendlyName + ":" + Process.GetCurrentProcess().Id + ";" + text + ";";
 
 						if (isError)
 						{

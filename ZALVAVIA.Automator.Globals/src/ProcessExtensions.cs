@@ -32,33 +32,33 @@ namespace ZALVAVIA.Automator
 
     public static Process ParentProcess(this Process process)
     {
-      var res = 0;
+      var parentId = 0;
       var id = process.Id;
       const uint procFlags = 0x00000002;
       // The flag value asks for a snapshot of all processes; the second argument is ignored for
       // this kind of snapshot.
-      var hwnd = System.IntPtr.Zero;
+      var snapshot = System.IntPtr.Zero;
       // Without kernel32 (e.g. under Mono on Linux) the call throws; that counts as a failed snapshot.
-      try { hwnd = CreateToolhelp32Snapshot(procFlags, 0); } catch (System.Exception) { }
+      try { snapshot = CreateToolhelp32Snapshot(procFlags, 0); } catch (System.Exception) { }
       // A failed snapshot is reported as null rather than an exception, the same as when no parent
       // is found.
-      if (hwnd == System.IntPtr.Zero) return null;
+      if (snapshot == System.IntPtr.Zero) return null;
       var procInfo = new PROCESSENTRY32();
       // dwSize must be set to the struct's marshalled size before Process32First, or the API
       // rejects the call; the 260-char szExeFile field is part of that size.
       procInfo.dwSize = (uint) Marshal.SizeOf(typeof (PROCESSENTRY32));
-      if (Process32First(hwnd, ref procInfo) == false) return null;
+      if (Process32First(snapshot, ref procInfo) == false) return null;
       // The loop stops at the first entry whose parent id is non-zero, so a process whose recorded
       // parent id is 0 makes the scan run to the end and return null.
       do
       {
         if (id == procInfo.th32ProcessID)
-          res = (int) procInfo.th32ParentProcessID;
-      } while (res == 0 && Process32Next(hwnd, ref procInfo));
+          parentId = (int) procInfo.th32ParentProcessID;
+      } while (parentId == 0 && Process32Next(snapshot, ref procInfo));
 
       // GetProcessById throws if the parent has already exited, and the id may by then belong to
       // an unrelated process.
-      if (res > 0) return Process.GetProcessById(res);
+      if (parentId > 0) return Process.GetProcessById(parentId);
 
       return null;
     }

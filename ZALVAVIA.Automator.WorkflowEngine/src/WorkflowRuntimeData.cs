@@ -323,10 +323,10 @@ namespace ZALVAVIA.Automator
         internal void SaveVariables(string file)
         {
             XmlDocument xdoc = new XmlDocument();
-            XmlDocument xdocs = new XmlDocument();
+            XmlDocument valueDoc = new XmlDocument();
 
             xdoc.AppendChild(XmlHelper.Child(xdoc, "variables"));
-            XmlNode varn;
+            XmlNode variableNode;
             // This loop reads Settings under the lock.
             lock (this.Container.ThisLock)
             foreach (var kvp in this.Settings)
@@ -339,11 +339,11 @@ namespace ZALVAVIA.Automator
                 bool excludeVal = false;
 
                 //exclude parameters listed in config as key prefix
-                foreach (string allowedKeyPrefix in Config.GetAppSetting<string>("jobhandler_svc_persistence_exclude_list", "").Split(','))
+                foreach (string excludedKeyPrefix in Config.GetAppSetting<string>("jobhandler_svc_persistence_exclude_list", "").Split(','))
                 {
-                    if (!string.IsNullOrEmpty(allowedKeyPrefix))
+                    if (!string.IsNullOrEmpty(excludedKeyPrefix))
                     {
-                        if (kvp.Key.StartsWith(allowedKeyPrefix))
+                        if (kvp.Key.StartsWith(excludedKeyPrefix))
                         {
                             excludeVal = true;
                             break;
@@ -358,21 +358,21 @@ namespace ZALVAVIA.Automator
 
                 // The element is added before serializing and removed again if the value fails
                 // to serialize.
-                varn = xdoc.DocumentElement.AppendChild(XmlHelper.Child(xdoc, "variable"));
+                variableNode = xdoc.DocumentElement.AppendChild(XmlHelper.Child(xdoc, "variable"));
                 try
                 {
                     var serializer = new XmlSerializer(kvp.Value.GetType());
                     MemoryStream ms = new MemoryStream();
                     serializer.Serialize(ms, kvp.Value);
                     ms.Seek(0, SeekOrigin.Begin);
-                    xdocs.Load(ms);
-                    varn.InnerXml = xdocs.DocumentElement.OuterXml;
-                    varn.Attributes.Append(XmlHelper.Attr(xdoc, "name", kvp.Key));
+                    valueDoc.Load(ms);
+                    variableNode.InnerXml = valueDoc.DocumentElement.OuterXml;
+                    variableNode.Attributes.Append(XmlHelper.Attr(xdoc, "name", kvp.Key));
                     ms.Close();
                 }
                 catch (Exception e)
                 {
-                    xdoc.DocumentElement.RemoveChild(varn);
+                    xdoc.DocumentElement.RemoveChild(variableNode);
                     Logg.Error("Error serializing runtime variable " + kvp.Key);
                     Logg.Exc(e);
                 }
@@ -438,20 +438,20 @@ namespace ZALVAVIA.Automator
                         break;
                 }
 
-                using (StringReader svarSr = new StringReader(varitem.InnerXml))
+                using (StringReader reader = new StringReader(varitem.InnerXml))
                 {
                     try
                     {
                         // Set lower-cases the name again, so restored keys match keys written
                         // through Set.
-                        this.Set(varitem.Attributes["name"].Value, deserializer.Deserialize(svarSr));
+                        this.Set(varitem.Attributes["name"].Value, deserializer.Deserialize(reader));
                     }
                     catch (Exception e)
                     {
                         Logg.Error("Error restoring variable " + varitem.Attributes["name"].Value);
                         Logg.Exc(e);
                     }
-                    svarSr.Close();
+                    reader.Close();
                 }
             }
         }

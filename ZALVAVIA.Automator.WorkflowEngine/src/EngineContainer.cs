@@ -174,12 +174,12 @@ namespace ZALVAVIA.Automator {
 			// Keeps a ';'-joined, lower-cased record of roots already added, so the same root
 			// listed twice, even in different case, is catalogued once. The check is a substring
 			// test, so a path that is a prefix of a recorded one is also skipped.
-			string subDirs = "";
+			string addedRoots = "";
 			foreach (string pathToCheck in pathsToCheck) {
 				DirectoryInfo di = new DirectoryInfo(pathToCheck);
-				if (subDirs.Contains(di.FullName.ToLower()))
+				if (addedRoots.Contains(di.FullName.ToLower()))
 				    continue;
-				subDirs += di.FullName.ToLower() + ";";
+				addedRoots += di.FullName.ToLower() + ";";
 				// A missing root is logged and skipped; it does not stop the other roots.
 				if (!di.Exists)
 				{

@@ -121,12 +121,12 @@ namespace ZALVAVIA.Automator
 					var foundGuid = groupNode.SelectSingleNode("@guid").InnerText;
 					if (!xmlValue1.Equals(xmlValue2))
 					{
-						var v1 = I18N.L10N<WorkflowGroup>((WorkflowGroup)GetItem(foundGuid), foundGuid);
-						var v2 = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
-						var v3 = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						var itemLabel = I18N.L10N<WorkflowGroup>((WorkflowGroup)GetItem(foundGuid), foundGuid);
+						var originalState = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						var currentState = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
 						// For groups and loops, the first two entries are both the localised item
 						// label. The last two are the localised enabled or disabled text.
-						yield return new string[] { I18N.L10N<WorkflowGroup>((WorkflowGroup)GetItem(foundGuid), foundGuid), v1, v2, v3 };
+						yield return new string[] { I18N.L10N<WorkflowGroup>((WorkflowGroup)GetItem(foundGuid), foundGuid), itemLabel, originalState, currentState };
 					}
 				}
 				foreach (XmlNode loopNode in XProfileOrg.SelectNodes("//loop"))
@@ -139,10 +139,10 @@ namespace ZALVAVIA.Automator
 					var xmlValue2 = xnDirtyEnabled.InnerText;
 					if (!xmlValue1.Equals(xmlValue2))
 					{
-						var v1 = I18N.L10N<WorkflowLoop>((WorkflowLoop)GetItem(foundGuid), foundGuid);
-						var v2 = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
-						var v3 = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
-						yield return new string[] { I18N.L10N<WorkflowLoop>((WorkflowLoop)GetItem(foundGuid), foundGuid), v1, v2, v3 };
+						var itemLabel = I18N.L10N<WorkflowLoop>((WorkflowLoop)GetItem(foundGuid), foundGuid);
+						var originalState = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						var currentState = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						yield return new string[] { I18N.L10N<WorkflowLoop>((WorkflowLoop)GetItem(foundGuid), foundGuid), itemLabel, originalState, currentState };
 					}
 				}
 			}
@@ -157,9 +157,9 @@ namespace ZALVAVIA.Automator
 					var xmlValue2 = xnRuleDirty.SelectSingleNode("@enabled").InnerText;
 					if (!xmlValue1.Equals(xmlValue2))
 					{
-						var v1 = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
-						var v2 = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
-						yield return new string[] { xnRule.SelectSingleNode("@name").InnerText , retRuleName, v1, v2};
+						var originalState = Misc.BoolFromString(xmlValue1) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						var currentState = Misc.BoolFromString(xmlValue2) ? I18N.L10N("i18n_enabled") : I18N.L10N("i18n_disabled");
+						yield return new string[] { xnRule.SelectSingleNode("@name").InnerText , retRuleName, originalState, currentState};
 					}
 					xmlValue1 = xnRule.SelectSingleNode("@severity").InnerText;
 					xmlValue2 = xnRuleDirty.SelectSingleNode("@severity").InnerText;
@@ -247,7 +247,7 @@ namespace ZALVAVIA.Automator
 			key = key.ToLower();
 			if (Settings.ContainsKey(key))
 			{
-				T f;
+				T result;
 				try
 				{
 					if (typeof(T) == typeof(bool))
@@ -259,14 +259,14 @@ namespace ZALVAVIA.Automator
 						// conversion, and variables are resolved first. For example, "Yes" becomes
 						// "true".
 						s = s.ToLowerInvariant().Replace("yes", "true").Replace("1", "true").Replace("no", "false").Replace("0", "false");
-						f = (T) Convert.ChangeType(s, typeof(T));
+						result = (T) Convert.ChangeType(s, typeof(T));
 					} else if (Settings[key].Value is string) {
 						string sv = (string)Settings[key].Value;
 						if (sv.Contains("{{"))
 							sv = ResolveVariables(sv, false);
-						f = (T) Convert.ChangeType(sv, typeof(T));
+						result = (T) Convert.ChangeType(sv, typeof(T));
 					} else {
-						f = (T) Settings[key].Value;
+						result = (T) Settings[key].Value;
 					}
 				} catch(Exception) {
 					if (hasDefaultValue)
@@ -274,7 +274,7 @@ namespace ZALVAVIA.Automator
 					throw;
 				}
 
-				return f;
+				return result;
 			}
 
 			if (hasDefaultValue)
@@ -299,12 +299,12 @@ namespace ZALVAVIA.Automator
 
 		public Dictionary<string, object> GetVariables()
 		{
-			var d = new Dictionary<string, object>();
+			var variables = new Dictionary<string, object>();
 			foreach(KeyValuePair<string, ProfileSetting> setting in this.Settings)
 			{
-				d.Add(setting.Key, setting.Value.Value);
+				variables.Add(setting.Key, setting.Value.Value);
 			}
-			return d;
+			return variables;
 		}
 		
 		/// <summary>
@@ -651,8 +651,8 @@ namespace ZALVAVIA.Automator
 
 		public void RemoveItem(string guid)
 		{
-			var ws = GetItem(guid);
-			if (ws != null)
+			var item = GetItem(guid);
+			if (item != null)
 			{
 				foreach (WorkflowCompositeItem g in GetRootGroups())
 				{
@@ -668,13 +668,13 @@ namespace ZALVAVIA.Automator
 			}
 		}
 
-		private void RemoveWorkflowItem(WorkflowCompositeItem vci, string guid)
+		private void RemoveWorkflowItem(WorkflowCompositeItem composite, string guid)
 		{
-			foreach (var item in GetCompositeChildren(vci))
+			foreach (var item in GetCompositeChildren(composite))
 			{
 				if (item.GUID.Equals(guid))
 				{
-					vci.Children.Remove(item);
+					composite.Children.Remove(item);
 					break;
 				}
 				if (item is WorkflowCompositeItem)
@@ -697,9 +697,9 @@ namespace ZALVAVIA.Automator
 				wl.Parent = parent;
 				wl = null;
 			}
-			foreach (XmlNode groupNodez in groupNode.SelectNodes("group"))
+			foreach (XmlNode childGroupNode in groupNode.SelectNodes("group"))
 			{
-				WorkflowGroup wg = LoadGroup(groupNodez);
+				WorkflowGroup wg = LoadGroup(childGroupNode);
 				parent.Children.Add(wg);
 				wg.Parent = parent;
 				wg = null;
@@ -863,8 +863,8 @@ namespace ZALVAVIA.Automator
 					// The guid is the text between "[*]" and "[text]".
 					if (child.DependsOn[0].StartsWith("[*]"))
 					{
-						var securatana = child.DependsOn[0];
-						var itemGuid = securatana.Substring("[*]".Length, securatana.IndexOf("[text]")-"[*]".Length);
+						var dependsOnEntry = child.DependsOn[0];
+						var itemGuid = dependsOnEntry.Substring("[*]".Length, dependsOnEntry.IndexOf("[text]")-"[*]".Length);
 						if (dGuids.ContainsKey(itemGuid))
 						{
 							child.DependsOn[0] = child.DependsOn[0].Replace(itemGuid, dGuids[itemGuid]);
@@ -1919,13 +1919,13 @@ namespace ZALVAVIA.Automator
 		{
 			foreach (XmlNode n in this.XProfile.SelectNodes("//resx/naming/codebase"))
 			{
-				XmlDocument d = new XmlDocument();
-				d.LoadXml(n.OuterXml);
+				XmlDocument namingDoc = new XmlDocument();
+				namingDoc.LoadXml(n.OuterXml);
 				try
 				{
 					// A duplicate naming key is only logged, and the first document with that key
 					// is kept.
-					this.NamingFilesEmbedded.Add(n.Attributes["key"].Value, d);
+					this.NamingFilesEmbedded.Add(n.Attributes["key"].Value, namingDoc);
 				}
 				catch(Exception e)
 				{
@@ -1942,7 +1942,7 @@ namespace ZALVAVIA.Automator
 		internal void SaveVariables(string file)
 		{
 			var vars = new XmlDocument();
-			var varnode = new XmlDocument();
+			var valueDoc = new XmlDocument();
 			vars.AppendChild(XmlHelper.Child(vars, "variables", ""));
 			XmlNode xnVar;
 			XmlSerializer ser;
@@ -1990,8 +1990,8 @@ namespace ZALVAVIA.Automator
 					ms = new MemoryStream();
 					ser.Serialize(ms, v.Value.Value);
 					ms.Seek(0, SeekOrigin.Begin);
-					varnode.Load(ms);
-					xnVar.InnerXml = varnode.DocumentElement.OuterXml;
+					valueDoc.Load(ms);
+					xnVar.InnerXml = valueDoc.DocumentElement.OuterXml;
 					xnVar.Attributes.Append(XmlHelper.Attr(vars, "name", v.Key));
 					ms.Close();
 				}

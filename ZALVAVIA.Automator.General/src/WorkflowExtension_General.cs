@@ -1488,8 +1488,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileSize(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             // This pattern is built but never applied to the input.
             Regex rexFileSizes = new Regex(@"(^.+=\d+)(^,.+=\d+)*,\d+$");
@@ -1526,13 +1526,13 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error("Error in CheckFileSize: " + strFolder);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
                     return;
                 }
 
                 if (!folderInfo.Exists)
                 {
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                     return;
                 }
 
@@ -1596,7 +1596,7 @@ namespace ZALVAVIA.Automator
                         FileInfo fi = new FileInfo(f);
                         if (fi.Length > maxsize)
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_max_file_size_exceeded"), false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"),"") + ": " + ((float)fi.Length / 1024d).ToString(".00") + " KB" });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_max_file_size_exceeded"), false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"),"") + ": " + ((float)fi.Length / 1024d).ToString(".00") + " KB" });
                         }
                     }
                 }
@@ -1604,7 +1604,7 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error(activity.GUID);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
                 }
             }
         }
@@ -1621,8 +1621,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileSizeInterval(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             Regex rexFileSizes = new Regex(@"(^.+=\d+)(^,.+=\d+)*,\d+$");
 
@@ -1659,13 +1659,13 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error("Error in CheckFileSize: " + strFolder);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
                     return;
                 }
 
                 if (!folderInfo.Exists)
                 {
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                     return;
                 }
 
@@ -1752,7 +1752,7 @@ namespace ZALVAVIA.Automator
                         // these values are not multiplied by 1024.
                         if (fi.Length >= rangelowtsize && fi.Length <= rangehightsize)
                         {
-                            Extension.Finding(activity, num, "Files with sizes in specified range", false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"),"") + ": " + ((float)fi.Length / 1024d).ToString(".00") + " KB" });
+                            Extension.Finding(activity, implementationIndex, "Files with sizes in specified range", false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"),"") + ": " + ((float)fi.Length / 1024d).ToString(".00") + " KB" });
                         }
 
                     }
@@ -1761,7 +1761,7 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error(activity.GUID);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
                 }
             }
         }
@@ -1778,8 +1778,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckForEmptyFolders(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strFolder = Extension.GetParamResolved(P_PATH, implementation, modParams,false);
             string strCheckMode = Extension.GetParamResolved(P_CHECK_MODE, implementation, modParams, false);
@@ -1811,13 +1811,13 @@ namespace ZALVAVIA.Automator
                         {
                             Logg.Error("Error in CheckForEmptyFolders: " + strFolder);
                             Logg.Exc(ex);
-                            Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                             return;
                         }
 
                         if (!folderInfo.Exists)
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                             return;
                         }
                         Regex rexFilter = new Regex(strPattern);
@@ -1826,7 +1826,7 @@ namespace ZALVAVIA.Automator
                         // below it. The filter is matched against the full path.
                         if (folderInfo.GetFiles().Length == 0 && folderInfo.GetDirectories().Length == 0 && rexFilter.IsMatch(folderInfo.FullName))
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_empty_folder"), true, new string[] { folderInfo.FullName });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_empty_folder"), true, new string[] { folderInfo.FullName });
                         }
                         if (eCheckMode == FileCheckMode.folders_recursively)
                         {
@@ -1835,7 +1835,7 @@ namespace ZALVAVIA.Automator
                                 DirectoryInfo childInfo = new DirectoryInfo(d);
                                 if (childInfo.GetFiles().Length == 0 && childInfo.GetDirectories().Length == 0 && rexFilter.IsMatch(d))
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_empty_folder"), true, new string[] { d });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_empty_folder"), true, new string[] { d });
                                 }
                             }
                         }
@@ -1844,7 +1844,7 @@ namespace ZALVAVIA.Automator
                     {
                         Logg.Error(activity.GUID);
                         Logg.Exc(ex);
-                        Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
                     }
                 }
             }
@@ -1862,8 +1862,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileAndFolderPermissions(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strFolder = Extension.GetParamResolved(P_PATH, implementation, modParams, false);
             string strCheckMode = Extension.GetParamResolved(P_CHECK_MODE, implementation, modParams, false);
@@ -1883,7 +1883,7 @@ namespace ZALVAVIA.Automator
                 }
 
                 Regex rexFilter = new Regex(strPattern);
-                CheckFileFolderPermission(activity, num, strFolder, eCheckMode, rexFilter);
+                CheckFileFolderPermission(activity, implementationIndex, strFolder, eCheckMode, rexFilter);
             }
         }
 
@@ -1899,8 +1899,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileAndFolderSyntax(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strFolder = Extension.GetParamResolved(P_PATH, implementation, modParams, false);
             string strCheckMode = Extension.GetParamResolved(P_CHECK_MODE, implementation, modParams, false);
@@ -1941,7 +1941,7 @@ namespace ZALVAVIA.Automator
                     {
                         Logg.Error("Error in CheckFileAndFolderSyntax: " + strFolder);
                         Logg.Exc(ex);
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_file_or_folder"), true, new string[] { strFolder });
                         return;
                     }
 
@@ -1953,7 +1953,7 @@ namespace ZALVAVIA.Automator
                         string fileName = Path.GetFileName(strFolder);
                         if (rexFilter.IsMatch(fileName) && !rexSyntax.IsMatch(fileName))
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fileName.Replace(strCutOff, "") });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fileName.Replace(strCutOff, "") });
                         }
                     }
 
@@ -1961,7 +1961,7 @@ namespace ZALVAVIA.Automator
                     {
                         if (rexFilter.IsMatch(strFolder) && !rexSyntax.IsMatch(strFolder))
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { strFolder.Replace(strCutOff, "") });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { strFolder.Replace(strCutOff, "") });
                         }
                     }
 
@@ -1971,7 +1971,7 @@ namespace ZALVAVIA.Automator
                         // against the bare name.
                         if (rexFilter.IsMatch(folderInfo.FullName) && !rexSyntax.IsMatch(folderInfo.Name))
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { folderInfo.FullName.Replace(strCutOff, "") });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { folderInfo.FullName.Replace(strCutOff, "") });
                         }
                     }
 
@@ -1985,11 +1985,11 @@ namespace ZALVAVIA.Automator
                             if (!rexFilter.IsMatch(fi.FullName)) continue;
                             if (checkPaths && !rexSyntax.IsMatch(fi.FullName))
                             {
-                                Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
+                                Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
                             }
                             if (checkNames && !rexSyntax.IsMatch(fi.Name))
                             {
-                                Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
+                                Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
                             }
                         }
                     }
@@ -2001,7 +2001,7 @@ namespace ZALVAVIA.Automator
                     {
                         if (eCheckMode == FileCheckMode.folders_recursively && rexFilter.IsMatch(di.FullName) && !rexSyntax.IsMatch(di.Name))
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { di.FullName.Replace(strCutOff, "") });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { di.FullName.Replace(strCutOff, "") });
                         }
                         if (eCheckMode == FileCheckMode.files_recursively || eCheckMode == FileCheckMode.paths_recursively)
                         {
@@ -2010,11 +2010,11 @@ namespace ZALVAVIA.Automator
                                 if (!rexFilter.IsMatch(fi.FullName)) continue;
                                 if (eCheckMode == FileCheckMode.paths_recursively && !rexSyntax.IsMatch(fi.FullName))
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
                                 }
                                 if (eCheckMode == FileCheckMode.files_recursively && !rexSyntax.IsMatch(fi.Name))
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_syntax"), false, new string[] { fi.FullName.Replace(strCutOff, "") });
                                 }
                             }
                         }
@@ -2024,7 +2024,7 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error(activity.GUID);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_error"), true, new string[] { ex.Message });
                 }
             }
         }
@@ -2111,8 +2111,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void SetFileAttributes(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strPath = Extension.GetParamResolved(P_PATH, implementation, modParams, false, "");
 
@@ -2180,7 +2180,7 @@ namespace ZALVAVIA.Automator
                     {
                         foreach (string p in problems)
                         {
-                            Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportError, p, null);
+                            Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, p, null);
                         }
                     }
 
@@ -2228,11 +2228,11 @@ namespace ZALVAVIA.Automator
                     {
                         foreach (string p in problems)
                         {
-                            Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportError, p, null);
+                            Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, p, null);
                         }
                     }
                 }
-                else Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportError, "File system object does not exist: " + strPath, null);
+                else Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, "File system object does not exist: " + strPath, null);
             }
         }
 
@@ -2247,8 +2247,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void DeleteFileOrFolder(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strPath = Extension.GetParamResolved(P_PATH, implementation, modParams, false);
 
@@ -2293,7 +2293,7 @@ namespace ZALVAVIA.Automator
                                 Logg.Exc(ex);
                                 if (retries <= 0) // last attempt
                                 {
-                                    Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
+                                    Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                 }
                                 else
                                 {
@@ -2315,7 +2315,7 @@ namespace ZALVAVIA.Automator
                                 Logg.Exc(ex);
                                 if (retries <= 0) // last attempt
                                 {
-                                    Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
+                                    Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                 }
                                 else
                                 {
@@ -2326,7 +2326,7 @@ namespace ZALVAVIA.Automator
                             break;
                         }
                     }
-                    else Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportFinding, "File system object does not exist:" + strPath, null);
+                    else Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, "File system object does not exist:" + strPath, null);
                 }
                 else
                 {
@@ -2354,7 +2354,7 @@ namespace ZALVAVIA.Automator
                                     Logg.Exc(ex);
                                     if (iretries <= 0)  // last attempt
                                     {
-                                        Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
+                                        Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                     }
                                     else
                                     {
@@ -2367,7 +2367,7 @@ namespace ZALVAVIA.Automator
                     }
                     else
                     {
-                        Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportFinding, "Directory does not exist:" + strPath, null);
+                        Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, "Directory does not exist:" + strPath, null);
                     }
                 }
 
@@ -2385,8 +2385,8 @@ namespace ZALVAVIA.Automator
            LicKey="General")]
         public void CopyFileOrFolder(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             string strPathFrom = Extension.GetParamResolved("path_from", implementation, modParams, false, "");
             string strPathTo = Extension.GetParamResolved("path_to", implementation, modParams, false, "");
             string pattern_files = Extension.GetParamResolved("pattern_files_regex", implementation, modParams, false, "");
@@ -2435,7 +2435,7 @@ namespace ZALVAVIA.Automator
                             Logg.Exc(ex);
                             if (retries <= 0) // last attempt
                             {
-                                Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
+                                Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
                             }
                             else
                             {
@@ -2471,7 +2471,7 @@ namespace ZALVAVIA.Automator
                             Logg.Exc(ex);
                             if (retries <= 0) // last attempt
                             {
-                                Extension.HandleError(activity, num, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
+                                Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
                             }
                             else
                             {
@@ -2484,7 +2484,7 @@ namespace ZALVAVIA.Automator
                 }
                 else
                 {
-                    if (bReportError) Extension.Finding(activity, num, "File system object does not exist", false, new string[] { strPathFrom });
+                    if (bReportError) Extension.Finding(activity, implementationIndex, "File system object does not exist", false, new string[] { strPathFrom });
                     if (!string.IsNullOrEmpty(strSaveErrorTo)) Extension.SetVariable<string>(strSaveErrorTo,  "File system object does not exist: " + strPathFrom);
                 }
 
@@ -2557,8 +2557,8 @@ namespace ZALVAVIA.Automator
            LicKey="General")]
         public void CheckFileExistence(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             if (activity.IsTest)
             {
@@ -2593,13 +2593,13 @@ namespace ZALVAVIA.Automator
                     {
                         Logg.Error("Error in CheckFileExistence: " + strFolder);
                         Logg.Exc(ex);
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                         return;
                     }
 
                     if (!folderInfo.Exists)
                     {
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                         return;
                     }
 
@@ -2639,7 +2639,7 @@ namespace ZALVAVIA.Automator
                         if (count == 0 && !bHideFinding)
                         {
 
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
                         }
                     }
                     else
@@ -2651,19 +2651,19 @@ namespace ZALVAVIA.Automator
                             {
                                 // An expected count of 0 reports each file that was found, one
                                 // finding per file.
-                                foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { _temp });
+                                foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { _temp });
                             }
                             else
                             {
                                 if (count == 0)
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
                                 }
                                 else
                                 {
                                     if (!String.IsNullOrEmpty(existingfiles))
                                     {
-                                        foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
+                                        foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
                                     }
                                 }
                             }
@@ -2685,8 +2685,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileContent(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             if (activity.IsTest)
             {
@@ -2710,7 +2710,7 @@ namespace ZALVAVIA.Automator
 
                 if (!File.Exists(strFile))
                 {
-                    if (bReportMissingFile && !bHideFinding) Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_load_file"), true, new string[] { strFile });
+                    if (bReportMissingFile && !bHideFinding) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_load_file"), true, new string[] { strFile });
                     // "[?]" marks a missing file in the result variable, separate from an empty
                     // match.
                     if (!string.IsNullOrEmpty(strSaveResultTo)) Extension.SetVariable<string>(strSaveResultTo,  "[?]");
@@ -2742,7 +2742,7 @@ namespace ZALVAVIA.Automator
                     if (!string.IsNullOrEmpty(strSaveSuccessTo)) Extension.SetVariable<string>(strSaveSuccessTo,  "false");
                     if (!rexCheck.IsMatch(content))
                     {
-                        if (!bHideFinding) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_file_content"), false, new string[] { strFile });
+                        if (!bHideFinding) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_file_content"), false, new string[] { strFile });
                     }
                     else
                     {
@@ -2824,8 +2824,8 @@ namespace ZALVAVIA.Automator
            LicKey="General")]
         public void CheckFolderExistence(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
 
             if (activity.IsTest)
@@ -2858,13 +2858,13 @@ namespace ZALVAVIA.Automator
                     {
                         Logg.Error("Error in CheckFolderExistence: " + strFolder);
                         Logg.Exc(ex);
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), false, new string[] { I18N.L10N("i18n_txt_rpt_general_folder_not_found") + ":" + strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), false, new string[] { I18N.L10N("i18n_txt_rpt_general_folder_not_found") + ":" + strFolder });
                         return;
                     }
 
                     if (!folderInfo.Exists)
                     {
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), false, new string[] { I18N.L10N("i18n_txt_rpt_general_folder_not_found") + ":" + strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), false, new string[] { I18N.L10N("i18n_txt_rpt_general_folder_not_found") + ":" + strFolder });
                         return;
                     }
 
@@ -2902,7 +2902,7 @@ namespace ZALVAVIA.Automator
                     {
                         if (count == 0)
                         {
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), false, new string[] { strPattern });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), false, new string[] { strPattern });
                         }
                     }
                     else
@@ -2912,19 +2912,19 @@ namespace ZALVAVIA.Automator
                         {
                             if (expectedcount == 0)
                             {
-                                foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { _temp });
+                                foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { _temp });
                             }
                             else
                             {
                                 if (count == 0)
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), false, new string[] { Misc.GetReportStringFromRegex(strPattern) });
                                 }
                                 else
                                 {
                                     if (!String.IsNullOrEmpty(existingfolders))
                                     {
-                                        foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
+                                        foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
                                     }
                                 }
                             }
@@ -2946,8 +2946,8 @@ namespace ZALVAVIA.Automator
            LicKey="General")]
         public void CheckFolderContent(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             String _variable_save_result_to = Extension.GetParamResolved(P_SAVE_RESULT_TO, implementation, modParams, false, "").Trim();
             DirectoryInfo folderInfo;
 
@@ -2962,7 +2962,7 @@ namespace ZALVAVIA.Automator
 
                 if (String.IsNullOrEmpty(strFolder) || !Directory.Exists(strFolder))
                 {
-                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), true, new string[] { "[" + strFolder + "]" });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_folder_not_found"), true, new string[] { "[" + strFolder + "]" });
                     return;
                 }
 
@@ -2974,13 +2974,13 @@ namespace ZALVAVIA.Automator
                 {
                     Logg.Error("Error in CheckFolderContent: " + strFolder);
                     Logg.Exc(ex);
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                     return;
                 }
 
                 if (!folderInfo.Exists)
                 {
-                    Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                     return;
                 }
 
@@ -3042,15 +3042,15 @@ namespace ZALVAVIA.Automator
                     if ((check_type.Equals("0") || check_type.Equals("2")) && !foundMatch)
                     {
                         if (check_folders_or_files.Equals("files"))
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { fi.FullName });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { fi.FullName });
                         else
-                            Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { fi.FullName });
+                            Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { fi.FullName });
                     }
                 }
 
                 if ((check_type.Equals("3") || check_type.Equals("2")) && count == 0)
                 {
-                    foreach (String _tmpstr in filenames) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(_tmpstr) });
+                    foreach (String _tmpstr in filenames) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(_tmpstr) });
                 }
 
                 // The total counts matches, not distinct patterns. One entry matching two patterns
@@ -3067,7 +3067,7 @@ namespace ZALVAVIA.Automator
                             if (!tempRex.IsMatch(value)) continue;
                             matchfound = true;
                         }
-                        if (!matchfound) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(single) });
+                        if (!matchfound) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(single) });
                     }
                 }
             }
@@ -3085,8 +3085,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFileChecksum(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string file = Extension.GetParamResolved(P_FILE, implementation, modParams,false);
             // With no expected_checksums the default "[?]" is used, and the method returns after
@@ -3120,7 +3120,7 @@ namespace ZALVAVIA.Automator
             if (String.IsNullOrEmpty(appdir)) appdir = "?";
             if (!File.Exists(file))
             {
-                if (bReportMissing) Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { file.Replace(appdir,"") });
+                if (bReportMissing) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { file.Replace(appdir,"") });
                 if (!string.IsNullOrEmpty(saveerrorto)) Extension.SetVariable<string>(saveerrorto,  "File not found: " + file);
                 return;
             }
@@ -3153,7 +3153,7 @@ namespace ZALVAVIA.Automator
                     pexpectedchecksum = pexpectedchecksum.Replace(",", I18N.L10N("i18n_txt_rpt_or"));
                     if (String.IsNullOrEmpty(findingtext))
                     {
-                        Extension.Finding(activity, num, file.Replace(appdir,""), false, new string[] { I18N.L10N("i18n_txt_rpt_general_expected_checksum") + checksum + " / " + I18N.L10N("i18n_txt_rpt_general_provided_checksum") + pexpectedchecksum });
+                        Extension.Finding(activity, implementationIndex, file.Replace(appdir,""), false, new string[] { I18N.L10N("i18n_txt_rpt_general_expected_checksum") + checksum + " / " + I18N.L10N("i18n_txt_rpt_general_provided_checksum") + pexpectedchecksum });
                     }
                     else
                     {
@@ -3162,11 +3162,11 @@ namespace ZALVAVIA.Automator
                             // A finding_text with bad placeholders makes string.Format throw, and
                             // the default text is used instead. {0} is the computed checksum and
                             // {1} is the expected one.
-                            Extension.Finding(activity, num, file.Replace(appdir,""), false, new string[] { string.Format(findingtext, checksum, pexpectedchecksum) });
+                            Extension.Finding(activity, implementationIndex, file.Replace(appdir,""), false, new string[] { string.Format(findingtext, checksum, pexpectedchecksum) });
                         }
                         catch
                         {
-                            Extension.Finding(activity, num, file.Replace(appdir,""), false, new string[] { I18N.L10N("i18n_txt_rpt_general_expected_checksum") + checksum + " / " + I18N.L10N("i18n_txt_rpt_general_provided_checksum") + pexpectedchecksum });
+                            Extension.Finding(activity, implementationIndex, file.Replace(appdir,""), false, new string[] { I18N.L10N("i18n_txt_rpt_general_expected_checksum") + checksum + " / " + I18N.L10N("i18n_txt_rpt_general_provided_checksum") + pexpectedchecksum });
                         }
                     }
                 }
@@ -3186,8 +3186,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void CheckFilesProperty(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
 
             string strFolder = Extension.GetParamResolved(P_PATH, implementation, modParams,false);
             string strPattern = Extension.GetParamResolved(P_FILTER, implementation, modParams,true);
@@ -3213,7 +3213,7 @@ namespace ZALVAVIA.Automator
                     if (!Directory.Exists(strFolder))
                     {
                         Logg.Error("Error in CheckFilesProperty (path not found): " + strFolder);
-                        Extension.Finding(activity, num, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
+                        Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_rpt_cannot_find_folder"), true, new string[] { strFolder });
                         if (!string.IsNullOrEmpty(strSaveErrorTo)) Extension.SetVariable<string>(strSaveErrorTo,  I18N.L10N("i18n_rpt_cannot_find_folder") + ": " + strFolder);
                         return;
                     }
@@ -3232,21 +3232,21 @@ namespace ZALVAVIA.Automator
                                 // a per-file error finding.
                                 if (!((File.GetAttributes(f) & (FileAttributes)Enum.Parse(typeof(FileAttributes), strProperty)).Equals(Enum.Parse(typeof(FileAttributes), strProperty))))
                                 {
-                                    Extension.Finding(activity, num, I18N.L10N("i18n_txt_rpt_general_invalid_file_attribute"), false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
+                                    Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_file_attribute"), false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
                                 }
                             }
                             else
                             {
                                 if (((File.GetAttributes(f) & (FileAttributes)Enum.Parse(typeof(FileAttributes), strProperty)).Equals(Enum.Parse(typeof(FileAttributes), strProperty))))
                                 {
-                                    Extension.Finding(activity, num, "", false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
+                                    Extension.Finding(activity, implementationIndex, "", false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
                                 }
                             }
 
                         }
                         catch (Exception ex)
                         {
-                            Extension.Finding(activity, num, ex.Message, false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
+                            Extension.Finding(activity, implementationIndex, ex.Message, false, new string[] { f.Replace(Extension.GetVariable<string>("r_app_path", "?"), "") });
                             errors = errors + f + ": " + ex.Message + System.Environment.NewLine;
                         }
                         // The error variable is written after every file, so it always holds the
@@ -3288,8 +3288,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void InfoOutput(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             string split_line_at = Extension.GetParamResolved("split_line_at", implementation, modParams, false, "");
             string text_formatting = Extension.GetParamResolved("text_formatting", implementation, modParams, false, "");
             bool allow_duplicates = Misc.BoolFromString(Extension.GetParamResolved("allow_duplicates", implementation, modParams, false, "false"));
@@ -3299,9 +3299,9 @@ namespace ZALVAVIA.Automator
 
             List<string> lines = GetOutputLines(implementation, modParams, split_line_at, text_formatting);
             if (allow_duplicates)
-                Extension.InfoWithDuplicatesEx(activity, num, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, lines.ToArray());
+                Extension.InfoWithDuplicatesEx(activity, implementationIndex, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, lines.ToArray());
             else
-                Extension.InfoEx(activity, num, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, use_raw_text, lines.ToArray());
+                Extension.InfoEx(activity, implementationIndex, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, use_raw_text, lines.ToArray());
         }
 
         [Export("MethodExport")]
@@ -3314,8 +3314,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void PrintMessage(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             string split_line_at = Extension.GetParamResolved("split_line_at", implementation, modParams, false, "");
             string text_formatting = Extension.GetParamResolved("text_formatting", implementation, modParams, false, "");
             bool allow_duplicates = Misc.BoolFromString(Extension.GetParamResolved("allow_duplicates", implementation, modParams, false, "false"));
@@ -3325,9 +3325,9 @@ namespace ZALVAVIA.Automator
 
             List<string> lines = GetOutputLines(implementation, modParams, split_line_at, text_formatting);
             if (allow_duplicates)
-                Extension.FindingWithDuplicatesEx(activity, num, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, lines.ToArray());
+                Extension.FindingWithDuplicatesEx(activity, implementationIndex, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, lines.ToArray());
             else
-                Extension.FindingEx(activity, num, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, use_raw_text, lines.ToArray());
+                Extension.FindingEx(activity, implementationIndex, modParams, I18N.L10N("i18n_txt_rpt_general_info_output"), false, use_raw_text, lines.ToArray());
         }
 
         [Export("MethodExport")]
@@ -3340,8 +3340,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void InfoOutputAsLink(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             string text = Extension.GetParamResolved("text", implementation, modParams, false);
             string link = Extension.GetParamResolved("link", implementation, modParams, false);
             string text_formatting = Extension.GetParamResolved("text_formatting", implementation, modParams, false, "");
@@ -3351,7 +3351,7 @@ namespace ZALVAVIA.Automator
 
             // text_formatting is wrapped in <fx> tags and placed in front of the text.
             if (!string.IsNullOrEmpty(text_formatting)) text_formatting = "<fx>" + text_formatting + "</fx>";
-            string subject = _profileData.ResolveVariables(activity.Implementations[num].ReportSubjectI18N, false);
+            string subject = _profileData.ResolveVariables(activity.Implementations[implementationIndex].ReportSubjectI18N, false);
             if (modParams != null) subject = Extension.GetModParamsResolved(subject, modParams);
             _runtimeData.Reporting.AddInfoHyperlink(activity.GUID, subject, link, text_formatting + text, target);
         }
@@ -3399,8 +3399,8 @@ namespace ZALVAVIA.Automator
             LicKey="General")]
         public void DownloadFile(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int num = Extension.GetActionParamsIndex(activity, modParams);
-            Dictionary<string, ActionParam> implementation = activity.Implementations[num].ActionParameters;
+            int implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+            Dictionary<string, ActionParam> implementation = activity.Implementations[implementationIndex].ActionParameters;
             string strUri = Extension.GetParamResolved("uri", implementation, modParams,false, "");
             int timeout;
             if (!Int32.TryParse(Extension.GetParamResolved("timeout", implementation, modParams, false, ""), out timeout)) timeout = 60;

@@ -531,13 +531,13 @@ namespace ZALVAVIA.Automator
                 {
                     try
                     {
-                        XmlDocument indexMd5 = new XmlDocument();
-                        indexMd5 = Extension.GetXmlDocument(xml, false, activity);
-                        XmlNamespaceManager indexMd5NSMgr = Extension.GetXmlNameSpaceManager(xml, false);
+                        XmlDocument xmlDoc = new XmlDocument();
+                        xmlDoc = Extension.GetXmlDocument(xml, false, activity);
+                        XmlNamespaceManager nsManager = Extension.GetXmlNameSpaceManager(xml, false);
 
                         try
                         {
-                            value = indexMd5.SelectSingleNode(xpath, indexMd5NSMgr).InnerText;
+                            value = xmlDoc.SelectSingleNode(xpath, nsManager).InnerText;
                         }
                         catch (Exception ex)
                         {
@@ -1404,13 +1404,13 @@ namespace ZALVAVIA.Automator
         #region LOCAL HELPER METHODS
 
         /// <summary>
-        /// Sums the length of every file below p. An unreadable subfolder makes GetFiles throw, and
+        /// Sums the length of every file below path. An unreadable subfolder makes GetFiles throw, and
         /// the caller reports that as an error.
         /// </summary>
-        private long GetDirectorySize(string p)
+        private long GetDirectorySize(string path)
         {
             // 1. Get file names
-            string[] files = Directory.GetFiles(p, "*.*", SearchOption.AllDirectories);
+            string[] files = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories);
 
             // 2. Calculate size
             long size = 0;
@@ -2116,7 +2116,7 @@ namespace ZALVAVIA.Automator
 
             string strPath = Extension.GetParamResolved(P_PATH, implementation, modParams, false, "");
 
-            string strName = Extension.GetParamResolved("attributes", implementation, modParams, false, "");
+            string strAttributes = Extension.GetParamResolved("attributes", implementation, modParams, false, "");
 
             string pattern_files = Extension.GetParamResolved("pattern_files_regex", implementation, modParams, false, "");
 
@@ -2137,28 +2137,28 @@ namespace ZALVAVIA.Automator
                 {
                     // Attributes are read again for each name, so changes made by earlier names in
                     // the list carry forward.
-                    foreach (string s in strName.Split(','))
+                    foreach (string s in strAttributes.Split(','))
                     {
 
                         try
                         {
-                            FileAttributes fa1 = File.GetAttributes(strPath);
-                            FileAttributes fa2;
+                            FileAttributes currentAttributes = File.GetAttributes(strPath);
+                            FileAttributes attribute;
                             bool gotattr;
                             // A leading "!" clears the attribute and no prefix sets it. For
                             // example, "ReadOnly,!Hidden" sets ReadOnly and clears Hidden.
-                            if (s.StartsWith("!")) gotattr = Enum.TryParse<FileAttributes>(s.Substring(1), out fa2); else gotattr = Enum.TryParse<FileAttributes>(s, out fa2);
+                            if (s.StartsWith("!")) gotattr = Enum.TryParse<FileAttributes>(s.Substring(1), out attribute); else gotattr = Enum.TryParse<FileAttributes>(s, out attribute);
                             if (gotattr)
                             {
                                 if (s.StartsWith("!"))
                                 {
                                     // Normal is valid only when used alone. When it is present,
                                     // the new value replaces it instead of being combined with it.
-                                    if (fa1.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, ~fa2); else File.SetAttributes(strPath, fa1 & ~fa2);
+                                    if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, ~attribute); else File.SetAttributes(strPath, currentAttributes & ~attribute);
                                 }
                                 else
                                 {
-                                    if (fa1.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, fa2); else File.SetAttributes(strPath, fa1 | fa2);
+                                    if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, attribute); else File.SetAttributes(strPath, currentAttributes | attribute);
                                 }
                             }
                             else
@@ -2191,23 +2191,23 @@ namespace ZALVAVIA.Automator
                     // matches pattern_files_regex. The folders themselves are not changed.
                     foreach (string f in ZALVAVIA.Automator.Globals.IO.EnumerateFiles(strPath, "*", System.IO.SearchOption.AllDirectories,pattern_files))
                     {
-                        foreach (string s in strName.Split(','))
+                        foreach (string s in strAttributes.Split(','))
                         {
                             try
                             {
-                                FileAttributes fa1 = File.GetAttributes(f);
-                                FileAttributes fa2;
+                                FileAttributes currentAttributes = File.GetAttributes(f);
+                                FileAttributes attribute;
                                 bool gotattr;
-                                if (s.StartsWith("!")) gotattr = Enum.TryParse<FileAttributes>(s.Substring(1), out fa2); else gotattr = Enum.TryParse<FileAttributes>(s, out fa2);
+                                if (s.StartsWith("!")) gotattr = Enum.TryParse<FileAttributes>(s.Substring(1), out attribute); else gotattr = Enum.TryParse<FileAttributes>(s, out attribute);
                                 if (gotattr)
                                 {
                                     if (s.StartsWith("!"))
                                     {
-                                        if (fa1.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, ~fa2); else File.SetAttributes(f, fa1 & ~fa2);
+                                        if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, ~attribute); else File.SetAttributes(f, currentAttributes & ~attribute);
                                     }
                                     else
                                     {
-                                        if (fa1.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, fa2); else File.SetAttributes(f, fa1 | fa2);
+                                        if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, attribute); else File.SetAttributes(f, currentAttributes | attribute);
                                     }
                                 }
                                 else
@@ -2651,7 +2651,7 @@ namespace ZALVAVIA.Automator
                             {
                                 // An expected count of 0 reports each file that was found, one
                                 // finding per file.
-                                foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { _temp });
+                                foreach (string existingFile in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_files_found"), false, new string[] { existingFile });
                             }
                             else
                             {
@@ -2663,7 +2663,7 @@ namespace ZALVAVIA.Automator
                                 {
                                     if (!String.IsNullOrEmpty(existingfiles))
                                     {
-                                        foreach (string _temp in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
+                                        foreach (string existingFile in existingfiles.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { existingFile });
                                     }
                                 }
                             }
@@ -2912,7 +2912,7 @@ namespace ZALVAVIA.Automator
                         {
                             if (expectedcount == 0)
                             {
-                                foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { _temp });
+                                foreach (string existingFolder in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_folders"), false, new string[] { existingFolder });
                             }
                             else
                             {
@@ -2924,7 +2924,7 @@ namespace ZALVAVIA.Automator
                                 {
                                     if (!String.IsNullOrEmpty(existingfolders))
                                     {
-                                        foreach (string _temp in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { _temp });
+                                        foreach (string existingFolder in existingfolders.Split(new char[] { '|' })) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_invalid_number_of_files_found") + " - " + I18N.L10N("i18n_txt_rpt_general_expected") + expectedcount.ToString() + " / " + I18N.L10N("i18n_txt_rpt_general_found") + count.ToString(), false, new string[] { existingFolder });
                                     }
                                 }
                             }
@@ -3050,7 +3050,7 @@ namespace ZALVAVIA.Automator
 
                 if ((check_type.Equals("3") || check_type.Equals("2")) && count == 0)
                 {
-                    foreach (String _tmpstr in filenames) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(_tmpstr) });
+                    foreach (String fileRegex in filenames) Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_general_missing_files"), false, new string[] { Misc.GetReportStringFromRegex(fileRegex) });
                 }
 
                 // The total counts matches, not distinct patterns. One entry matching two patterns

@@ -285,8 +285,8 @@ namespace ZALVAVIA.Automator
             }
 
             // Check if seconds is a decimal
-            int res;
-            if (!Int32.TryParse(seconds, out res))
+            int secondsToWait;
+            if (!Int32.TryParse(seconds, out secondsToWait))
             {
                 Logg.Error("Error in Wait(). Value is not decimal: " + seconds);
                 return;
@@ -298,7 +298,7 @@ namespace ZALVAVIA.Automator
                 // The value is whole seconds. Negative values other than -1 make Thread.Sleep
                 // throw, and that is caught here. -1 second is -1000 ms, which also throws. Values
                 // above about 2147483 seconds overflow the multiplication.
-                Thread.Sleep(res * 1000);
+                Thread.Sleep(secondsToWait * 1000);
             }
             catch (Exception e)
             {
@@ -1978,19 +1978,19 @@ namespace ZALVAVIA.Automator
         /// <summary>
         /// Returns the path of a profile, relative paths are resolved against the folder of the given profile
         /// </summary>
-        private string GetProfilePath(String p, String profile)
+        private string GetProfilePath(String path, String profile)
         {
             // Resolve any variables first
-            p = _runtimeData.ResolveVariables(p);
+            path = _runtimeData.ResolveVariables(path);
 
             // Resolve path
-            if (!System.IO.Path.IsPathRooted(p))
+            if (!System.IO.Path.IsPathRooted(path))
             {
                 // Assume going to be one level down
-                p = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(profile), p);
+                path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(profile), path);
             }
 
-            return p;
+            return path;
         }
         #endregion
     }

@@ -130,9 +130,9 @@ namespace ZALVAVIA.Automator {
 
             // Ids are searched first among exported extension types, then among method exports; an
             // id found by either returns true.
-            foreach (Lazy<IWorkflowExtension, IWorkflowExtensionMetadata> l in _myCC.GetExports<IWorkflowExtension, IWorkflowExtensionMetadata>()) {
-                for (int j = 0; j < l.Metadata.Id.Length; j++) {
-                    if (l.Metadata.Id[j].Equals(metaId)) {
+            foreach (Lazy<IWorkflowExtension, IWorkflowExtensionMetadata> export in _myCC.GetExports<IWorkflowExtension, IWorkflowExtensionMetadata>()) {
+                for (int j = 0; j < export.Metadata.Id.Length; j++) {
+                    if (export.Metadata.Id[j].Equals(metaId)) {
                         result = true;
                         // The break leaves only the inner id loop; the outer loop keeps running
                         // over the remaining exports.
@@ -141,9 +141,9 @@ namespace ZALVAVIA.Automator {
                 }
             }
             if (!result) {
-                foreach (Lazy<Action<IWorkflowActivity, Dictionary<string, ActionParam>>, IWorkflowExtensionMetadata> l in _myCC.GetExports<Action<IWorkflowActivity, Dictionary<string, ActionParam>>, IWorkflowExtensionMetadata>("MethodExport")) {
-                    for (int j = 0; j < l.Metadata.Id.Length; j++) {
-                        if (l.Metadata.Id[j].Equals(metaId)) {
+                foreach (Lazy<Action<IWorkflowActivity, Dictionary<string, ActionParam>>, IWorkflowExtensionMetadata> export in _myCC.GetExports<Action<IWorkflowActivity, Dictionary<string, ActionParam>>, IWorkflowExtensionMetadata>("MethodExport")) {
+                    for (int j = 0; j < export.Metadata.Id.Length; j++) {
+                        if (export.Metadata.Id[j].Equals(metaId)) {
                             result = true;
                             break;
                         }
@@ -225,16 +225,16 @@ namespace ZALVAVIA.Automator {
         /// If path is a relative one, the result is combined of action's profile path and given path.
         /// Returns string
         /// </summary>
-        private string GetProfilePath(string p, string profile) {
+        private string GetProfilePath(string path, string profile) {
             // Variables are resolved before the rooted check, so a variable that expands to an
             // absolute path is used as is.
-            p = _runtimeData.ResolveVariables(p, false, 0);
-            if (!Path.IsPathRooted(p)) {
+            path = _runtimeData.ResolveVariables(path, false, 0);
+            if (!Path.IsPathRooted(path)) {
                 // Relative paths are taken from the profile's folder, e.g. profile C:\p\a.xml and
                 // path logs\x.txt give C:\p\logs\x.txt.
-                p = Path.Combine(Path.GetDirectoryName(profile), p);
+                path = Path.Combine(Path.GetDirectoryName(profile), path);
             }
-            return p;
+            return path;
         }
     }
 }

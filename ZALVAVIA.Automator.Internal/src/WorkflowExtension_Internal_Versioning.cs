@@ -62,8 +62,8 @@ namespace ZALVAVIA.Automator
     {
       // The parameters of the matching implementation are read first so that each named parameter
       // below resolves against them and the supplied overrides.
-      var implementator = Extension.GetActionParamsIndex(activity, modParams);
-      var actionParams = activity.Implementations[implementator].ActionParameters;
+      var implementationIndex = Extension.GetActionParamsIndex(activity, modParams);
+      var actionParams = activity.Implementations[implementationIndex].ActionParameters;
       var expectedVersionString = Extension.GetParamResolved(P_EXPECTED_VERSION,
         actionParams, modParams, false, string.Empty);
       var actualVersionString = Extension.GetParamResolved(P_ACTUAL_VERSION, actionParams,
@@ -84,7 +84,7 @@ namespace ZALVAVIA.Automator
       // relation is also invalid.
       if (expectedVersionString == null || !VersionStringRegex.IsMatch(expectedVersionString))
       {
-        Extension.HandleError(activity, implementator, saveSuccessVar, saveErrorVar, reportError,
+        Extension.HandleError(activity, implementationIndex, saveSuccessVar, saveErrorVar, reportError,
           string.Format(I18N.L10NEx(LocalDef.I18N_TXT_RPT_INTERNAL_IS_NO_VERSION_STRING,
             "\"{0}\" is no valid version string"), expectedVersionString));
         return;
@@ -92,7 +92,7 @@ namespace ZALVAVIA.Automator
 
       if (actualVersionString == null || !VersionStringRegex.IsMatch(actualVersionString))
       {
-        Extension.HandleError(activity, implementator, saveSuccessVar, saveErrorVar, reportError,
+        Extension.HandleError(activity, implementationIndex, saveSuccessVar, saveErrorVar, reportError,
           string.Format(I18N.L10NEx(LocalDef.I18N_TXT_RPT_INTERNAL_IS_NO_VERSION_STRING,
             "\"{0}\" is no valid version string"), actualVersionString));
         return;
@@ -135,7 +135,7 @@ namespace ZALVAVIA.Automator
 
         // An unknown or empty relation is an error, and no success or result variable is written.
         default:
-          Extension.HandleError(activity, implementator, saveSuccessVar, saveErrorVar, reportError,
+          Extension.HandleError(activity, implementationIndex, saveSuccessVar, saveErrorVar, reportError,
             string.Format(I18N.L10NEx(LocalDef.I18N_TXT_RPT_INTERNAL_IS_NO_RELATION,
               "\"{0}\" is no valid relation"), relation));
           return;

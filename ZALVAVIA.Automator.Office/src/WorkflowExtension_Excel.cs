@@ -413,10 +413,10 @@ namespace ZALVAVIA.Automator
                     i++;
                 }
 
-                var seriSerializer = new XmlSerializer(typeof(List<RichTextSegment>));
+                var serializer = new XmlSerializer(typeof(List<RichTextSegment>));
                 using (var stringWriter = new StringWriter())
                 {
-                    seriSerializer.Serialize(stringWriter, richTextSegments);
+                    serializer.Serialize(stringWriter, richTextSegments);
                     // The variable named by save_rich_text_to receives the name of a second
                     // variable, that name plus "_". The XML itself goes into the second variable.
                     // For example, "seg" holds "seg_", and "seg_" holds the serialized list.
@@ -481,7 +481,7 @@ namespace ZALVAVIA.Automator
             }
             else
             {
-                var seriSerializer = new XmlSerializer(typeof(List<RichTextSegment>));
+                var serializer = new XmlSerializer(typeof(List<RichTextSegment>));
 
                 List<RichTextSegment> segments;
                 // rich_text can be either an XML document that _extension can resolve or raw XML
@@ -492,14 +492,14 @@ namespace ZALVAVIA.Automator
                 {
                     using (var readDoc = new XmlNodeReader(richTextSegSeDoc.DocumentElement))
                     {
-                        segments = (List<RichTextSegment>)seriSerializer.Deserialize(readDoc);
+                        segments = (List<RichTextSegment>)serializer.Deserialize(readDoc);
                     }
                 }
                 else
                 {
                     using (var strReader = new StringReader(richTextSegSe))
                     {
-                        segments = (List<RichTextSegment>)seriSerializer.Deserialize(strReader);
+                        segments = (List<RichTextSegment>)serializer.Deserialize(strReader);
                     }
                 }
 
@@ -575,10 +575,10 @@ namespace ZALVAVIA.Automator
                 VerticalAlignment = range.Style.Font.VerticalAlign
             };
 
-            var seriSerializer = new XmlSerializer(typeof(RichTextSegment));
+            var serializer = new XmlSerializer(typeof(RichTextSegment));
             using (var segmentWriter = new StringWriter())
             {
-                seriSerializer.Serialize(segmentWriter, fullTextSegment);
+                serializer.Serialize(segmentWriter, fullTextSegment);
 
                 if (!string.IsNullOrEmpty(saveResultTo))
                 {
@@ -662,11 +662,11 @@ namespace ZALVAVIA.Automator
                         throw new ArgumentException(string.Format("The border style \"{0}\" is not valid", borderStyleSe), "border_style");
                     }
                 }
-                Color color2 = Color.Black;
+                Color borderLineColor = Color.Black;
                 if (!string.IsNullOrEmpty(borderColor))
                 {
                     doBorders = true;
-                    color2 = borderColor.ToSystemDrawingColor(Color.Black);
+                    borderLineColor = borderColor.ToSystemDrawingColor(Color.Black);
                 }
 
                 if (doBorders)
@@ -675,7 +675,7 @@ namespace ZALVAVIA.Automator
                     {
                         // When no side is named, the border is drawn around the outer edge of the
                         // whole range, not around each cell.
-                        range.Style.Border.BorderAround(borderStyle, color2);
+                        range.Style.Border.BorderAround(borderStyle, borderLineColor);
                     }
                     else
                     {
@@ -685,23 +685,23 @@ namespace ZALVAVIA.Automator
                         {
                             case BORDER_TOP:
                                 range.Style.Border.Top.Style = borderStyle;
-                                range.Style.Border.Top.Color.SetColor(color2);
+                                range.Style.Border.Top.Color.SetColor(borderLineColor);
                                 break;
                             case BORDER_RIGHT:
                                 range.Style.Border.Right.Style = borderStyle;
-                                range.Style.Border.Right.Color.SetColor(color2);
+                                range.Style.Border.Right.Color.SetColor(borderLineColor);
                                 break;
                             case BORDER_BOTTOM:
                                 range.Style.Border.Bottom.Style = borderStyle;
-                                range.Style.Border.Bottom.Color.SetColor(color2);
+                                range.Style.Border.Bottom.Color.SetColor(borderLineColor);
                                 break;
                             case BORDER_LEFT:
                                 range.Style.Border.Left.Style = borderStyle;
-                                range.Style.Border.Left.Color.SetColor(color2);
+                                range.Style.Border.Left.Color.SetColor(borderLineColor);
                                 break;
                             case BORDER_DIAGONAL:
                                 range.Style.Border.Diagonal.Style = borderStyle;
-                                range.Style.Border.Diagonal.Color.SetColor(color2);
+                                range.Style.Border.Diagonal.Color.SetColor(borderLineColor);
                                 range.Style.Border.DiagonalUp = borderDiagonalDrawUps;
                                 range.Style.Border.DiagonalDown = borderDiagonalDrawDn;
                                 break;

@@ -64,14 +64,14 @@ namespace ZALVAVIA.Automator
 			// parameters. It is used for both parameter lookup and error reporting.
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParam("show_ignored", actionParameters, modParams, "false"));
 			string variableName = Extension.GetParamResolved("save_value_to", actionParameters, modParams, false, "").Trim();
 
 			// The extension test uses the current culture and ignores case. Files without a ".pdf"
 			// ending are skipped with no finding.
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -88,7 +88,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				if (document == null)
 				{
 					return;
@@ -152,8 +152,8 @@ namespace ZALVAVIA.Automator
 		{
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParam("show_ignored", actionParameters, modParams, "false"));
 			string variableName = Extension.GetParamResolved("save_value_to", actionParameters, modParams, false, "").Trim();
 			string itemName = Extension.GetParamResolved("metadata_item_name", actionParameters, modParams, false, "").Trim();
@@ -173,7 +173,7 @@ namespace ZALVAVIA.Automator
 				Extension.SetVariable<string>(variableName, "");
 			}
 
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -194,7 +194,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				if (document == null)
 				{
 					// ERROR ACTION: cannot load
@@ -278,8 +278,8 @@ namespace ZALVAVIA.Automator
 		{
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParam("show_ignored", actionParameters, modParams, "false"));
 
 			string resultVarName = Extension.GetParamResolved("save_result_to", actionParameters, modParams, false, "").Trim();
@@ -298,7 +298,7 @@ namespace ZALVAVIA.Automator
 				Extension.SetVariable<string>(successVarName, bool.FalseString);
 			}
 
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -311,7 +311,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				closeDocument = true;
 			}
 			else
@@ -369,8 +369,8 @@ namespace ZALVAVIA.Automator
 		{
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParam("show_ignored", actionParameters, modParams, "false"));
 			string fieldName = Extension.GetParam("field_name", actionParameters, modParams, "");
 			string saveFieldValueTo = Extension.GetParam("save_value_to", actionParameters, modParams, "").Trim();
@@ -378,7 +378,7 @@ namespace ZALVAVIA.Automator
 			string errorMessage = Extension.GetParamResolved("error_message", actionParameters, modParams, false, "");
 			bool hideFindings = Misc.BoolFromString(Extension.GetParamResolved("hide_findings", actionParameters, modParams, false, "false"));
 
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -409,7 +409,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				closeDocument = true;
 			}
 			else
@@ -427,10 +427,10 @@ namespace ZALVAVIA.Automator
 			bool anyFieldFound = false;
 			if (document == null)
 			{
-				Logg.Error("Could not load document " + paramResolved);
+				Logg.Error("Could not load document " + pdfFile);
 				if (!hideFindings)
 				{
-					Extension.Finding(activity, actionParamsIndex, paramResolved, false, new string[]
+					Extension.Finding(activity, actionParamsIndex, pdfFile, false, new string[]
 					{
 					    I18N.L10N("i18n_txt_rpt_pdf_form_not_readable")
 					});
@@ -451,7 +451,7 @@ namespace ZALVAVIA.Automator
 					{
 						if (!hideFindings)
 						{
-							Extension.Finding(activity, actionParamsIndex, paramResolved, false, new string[]
+							Extension.Finding(activity, actionParamsIndex, pdfFile, false, new string[]
 							{
 							    String.IsNullOrEmpty(errorMessage)
 							        ? I18N.L10N("i18n_txt_rpt_pdf_form_has_no_fields") : errorMessage
@@ -460,7 +460,7 @@ namespace ZALVAVIA.Automator
 					}
 					else if (!hideFindings)
 					{
-						Extension.Finding(activity, actionParamsIndex, paramResolved, false, new string[]
+						Extension.Finding(activity, actionParamsIndex, pdfFile, false, new string[]
 						{
 						    String.IsNullOrEmpty(errorMessage)
 						        ? I18N.L10N("i18n_txt_rpt_pdf_not_a_form") : errorMessage
@@ -503,7 +503,7 @@ namespace ZALVAVIA.Automator
 					// ERROR ACTION: field not found
 					if (!anyFieldFound && !String.IsNullOrEmpty(errorMessage) && !hideFindings)
 					{
-						Extension.Finding(activity, actionParamsIndex, paramResolved, false, new string[]
+						Extension.Finding(activity, actionParamsIndex, pdfFile, false, new string[]
 						{
 						    String.IsNullOrEmpty(errorMessage)
 						        ? I18N.L10N("i18n_txt_rpt_pdf_form_field_not_found") + fieldName : errorMessage
@@ -533,13 +533,13 @@ namespace ZALVAVIA.Automator
 		{
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParamResolved("show_ignored", actionParameters, modParams, false, "false"));
 			string successVarName = Extension.GetParamResolved("save_success_to", actionParameters, modParams, false, "").Trim();
 			string resultVarName = Extension.GetParamResolved("save_result_to", actionParameters, modParams, false, "").Trim();
 
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -565,7 +565,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				// A document that cannot be loaded returns silently, leaving both variables False
 				// and raising no finding.
 				if (document == null)
@@ -592,7 +592,7 @@ namespace ZALVAVIA.Automator
 			}
 			catch (Exception e)
 			{
-				Logg.Error("Could not check for XFA data in document " + paramResolved);
+				Logg.Error("Could not check for XFA data in document " + pdfFile);
 				Logg.Exc(e);
 			}
 
@@ -617,15 +617,15 @@ namespace ZALVAVIA.Automator
 		{
 			int actionParamsIndex = Extension.GetActionParamsIndex(activity, modParams);
 			Dictionary<string, ActionParam> actionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
-			string paramResolved = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
-			string param = Extension.GetParam("ignore_file_list", actionParameters, modParams);
+			string pdfFile = Extension.GetParamResolved("pdf", actionParameters, modParams, false);
+			string ignoreFileList = Extension.GetParam("ignore_file_list", actionParameters, modParams);
 			bool showIgnoredResults = Misc.BoolFromString(Extension.GetParamResolved("show_ignored", actionParameters, modParams, false, "false"));
 			string variableName = Extension.GetParamResolved("save_value_to_variable", actionParameters, modParams, false, "").Trim();
 			string fileName = Extension.GetParamResolved("save_value_to_file", actionParameters, modParams, false, "");
 			string successVarName = Extension.GetParamResolved("save_success_to", actionParameters, modParams, false, "").Trim();
 			bool asXmlReference = Misc.BoolFromString(Extension.GetParamResolved("save_value_as_memory_xml", actionParameters, modParams, false, "false"));
 
-			if (IgnoreThisDocument(activity, actionParamsIndex, paramResolved, param, showIgnoredResults) || !paramResolved.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
+			if (IgnoreThisDocument(activity, actionParamsIndex, pdfFile, ignoreFileList, showIgnoredResults) || !pdfFile.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
 			{
 				return;
 			}
@@ -648,7 +648,7 @@ namespace ZALVAVIA.Automator
 			bool closeDocument = false;
 			if (modParams == null || !modParams.ContainsKey("pdidocument"))
 			{
-				document = TryLoadPDF(paramResolved);
+				document = TryLoadPDF(pdfFile);
 				if (document == null)
 				{
 					return;
@@ -669,7 +669,7 @@ namespace ZALVAVIA.Automator
 			}
 			catch (Exception e)
 			{
-				Logg.Error("Could not retrieve XFA data from document " + paramResolved);
+				Logg.Error("Could not retrieve XFA data from document " + pdfFile);
 				Logg.Exc(e);
 			}
 

@@ -138,21 +138,21 @@ namespace ZALVAVIA.Automator
 			else
 				_pdf = (PDIDocument)modParams[P_PDIDOCUMENT].Value;
 
-			bool corrupted = false;
+			bool linearized = false;
 			try
 			{
 				// A document counts as linearized only when this property returns true. A false
 				// value, or an exception while reading it, leaves the flag false, and the finding
 				// below is raised.
-				corrupted = _pdf.Linearized;
+				linearized = _pdf.Linearized;
 			}
 			catch
 			{
 			}
 
-			// Despite its name, the flag holds the linearized state, so this branch reports
+			// The flag holds the linearized state, so this branch reports
 			// documents without fast web view.
-			if (!corrupted)
+			if (!linearized)
 			{
 				if (!_hideFindings && string.IsNullOrEmpty(_reportText))
 					Extension.FindingPDF(activity, _pos, _fName, activity.Implementations[_pos].ReportSubjectI18N, true, _fName);
@@ -627,17 +627,17 @@ namespace ZALVAVIA.Automator
 												// each is looked up on the file specification
 												// itself. So the matched text is the file name
 												// stored under that key, such as F or UF.
-												foreach (string _dictValue in _embeddedFile.Lookup("EF").GetDict().Keys)
+												foreach (string _efKey in _embeddedFile.Lookup("EF").GetDict().Keys)
 												{
-													var _tmp = _embeddedFile.Lookup(_dictValue).GetUnicodeString();
+													var _embeddedFileName = _embeddedFile.Lookup(_efKey).GetUnicodeString();
 													// The default pattern ".+" matches any non-empty
 													// file name, so every attachment is listed unless a
 													// narrower pattern is set.
-													if (Regex.IsMatch(_tmp, _invalidEmbeddedFileTypesList))
+													if (Regex.IsMatch(_embeddedFileName, _invalidEmbeddedFileTypesList))
 													{
 														try
 														{
-															_embeddedFileNames.Add(_tmp);
+															_embeddedFileNames.Add(_embeddedFileName);
 														}
 														catch
 														{
@@ -772,10 +772,10 @@ namespace ZALVAVIA.Automator
 				if (!_meta.IsNull())
 				{
 					byte[] _data = new byte[0];
-					int _pos2 = 0;
+					int _offset = 0;
 					// GetData fills the buffer passed by reference. The whole metadata stream is
 					// decoded as UTF-8 before the pattern is applied.
-					_pos2 += _meta.GetStream().GetData(ref _data, _pos2);
+					_offset += _meta.GetStream().GetData(ref _data, _offset);
 
 					if (Regex.IsMatch(Encoding.UTF8.GetString(_data), _regExParam))
 					{

@@ -517,21 +517,21 @@ namespace ZALVAVIA.Automator
             // references and stops at Last, at a non-reference Next, or at a non-dictionary child.
             if (!First.IsNull() && !Last.IsNull())
             {
-                PDObject item2 = First;
+                PDObject childRef = First;
 
-                while (item2.IsRef())
+                while (childRef.IsRef())
                 {
-                    PDObject child = inputPDF.Navigator.GetObject(item2.GetRef().Num, item2.GetRef().Gen);
+                    PDObject child = inputPDF.Navigator.GetObject(childRef.GetRef().Num, childRef.GetRef().Gen);
                     if (!child.IsDict())
                         break;
 
                     GetBookmarks2(strFile, inputPDF, child, typesToLookFor, totalsOnly, deepTreeScan, fullTitle, ref listBookmarks);
                     // Comparing object number and generation against Last ends the walk even if
                     // the Next chain continues or loops past it.
-                    if (item2.GetRef().Num == Last.GetRef().Num && item2.GetRef().Gen == Last.GetRef().Gen)
+                    if (childRef.GetRef().Num == Last.GetRef().Num && childRef.GetRef().Gen == Last.GetRef().Gen)
                         break;
 
-                    item2 = child.GetDict().LookupNF("Next");
+                    childRef = child.GetDict().LookupNF("Next");
                 }
             }
         }
@@ -927,8 +927,8 @@ namespace ZALVAVIA.Automator
                 {
                     // The pattern can be overridden through the r_weblink_pattern variable; an
                     // invalid pattern or a null address makes the method return false.
-                    string FilePattern = Extension.GetVariable<string>("r_weblink_pattern", "^(?i)https://|^(?i)http://|[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.(?:[a-zA-Z]{2}|(?i)com|org|net|edu|gov|mil|biz|info|mobi|name|aero|asia|jobs|museum)$|^(?i)file://");
-                    Regex r = new Regex(FilePattern);
+                    string webLinkPattern = Extension.GetVariable<string>("r_weblink_pattern", "^(?i)https://|^(?i)http://|[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.(?:[a-zA-Z]{2}|(?i)com|org|net|edu|gov|mil|biz|info|mobi|name|aero|asia|jobs|museum)$|^(?i)file://");
+                    Regex r = new Regex(webLinkPattern);
 
                     Match m = r.Match(address);
                     if (m.Success)

@@ -104,12 +104,12 @@ namespace ZALVAVIA.Automator
         {
             foreach (Zalvavia.YAPP.PDObject o in pdi.GetPage(page).GetDepending().Where(o => o.IsStream()))
             {
-                Zalvavia.YAPP.PDObject ll = o.GetStream().GetDict();
+                Zalvavia.YAPP.PDObject streamDict = o.GetStream().GetDict();
                 // Only a stream whose dictionary is an XObject with Subtype Image is dropped. Any
                 // other stream, including one with no Subtype, is decoded.
-                if (ll.DictIs("XObject"))
+                if (streamDict.DictIs("XObject"))
                 {
-                    if (ll.GetDict().Lookup("Subtype").IsName("Image"))
+                    if (streamDict.GetDict().Lookup("Subtype").IsName("Image"))
                     {
                         continue;
                     }

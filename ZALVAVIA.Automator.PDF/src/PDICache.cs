@@ -12,10 +12,10 @@ namespace ZALVAVIA.Automator
         public string file;
         public Zalvavia.YAPP.PDIDocument pdi;
 
-        public PDICache(string f, Zalvavia.YAPP.PDIDocument p)
+        public PDICache(string file, Zalvavia.YAPP.PDIDocument pdi)
         {
-            this.file = f;
-            this.pdi = p;
+            this.file = file;
+            this.pdi = pdi;
         }
     }
 }

@@ -268,10 +268,10 @@ namespace ZALVAVIA.Automator
             , Dictionary<string, ActionParam> modParams
             )
         {
-            int ai = 0;
-            ai = this.Extension.GetActionParamsIndex(activity, modParams);
+            int actionParamsIndex = 0;
+            actionParamsIndex = this.Extension.GetActionParamsIndex(activity, modParams);
 
-            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[ai].ActionParameters;
+            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
 
             string file;
             file = this.Extension.GetParamResolved(P_PDF, dynActionParameters, modParams, false);
@@ -351,10 +351,10 @@ namespace ZALVAVIA.Automator
             )]
         public void InitializeLoop(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int ai = 0;
-            ai = this.Extension.GetActionParamsIndex(activity, modParams);
+            int actionParamsIndex = 0;
+            actionParamsIndex = this.Extension.GetActionParamsIndex(activity, modParams);
 
-            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[ai].ActionParameters;
+            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
 
             // Get needed parameters.
             string ignoreList = Extension.GetParam(P_IGNORE_FILE_LIST, dynActionParameters, modParams);
@@ -381,7 +381,7 @@ namespace ZALVAVIA.Automator
             }
 
             // Update ignored files filters
-            if (!String.IsNullOrEmpty(ignoreList) && ai == 0)
+            if (!String.IsNullOrEmpty(ignoreList) && actionParamsIndex == 0)
             {
                 this.AddToIgnoredFilesFilters("INIT", ignoreList);
 
@@ -410,9 +410,9 @@ namespace ZALVAVIA.Automator
                     // reuses its previous results. No document is loaded.
                     if (this.CheckPreviousPDFValidationResults(activity, file)) {
                         try {
-                            ActionParam p = new ActionParam();
-                            p.Value = "true";
-                            modParams.Add("INIT_ABORT", p);
+                            ActionParam abortParam = new ActionParam();
+                            abortParam.Value = "true";
+                            modParams.Add("INIT_ABORT", abortParam);
 
                             IWorkflowCompositeItem parentActivity;
                             parentActivity = activity.Parent as IWorkflowCompositeItem;
@@ -438,15 +438,15 @@ namespace ZALVAVIA.Automator
                 try
                 {
                     // Check, if the document have to be ignored
-                    if (this.IgnoreThisDocument(activity, ai, file, ignoreList, false))
+                    if (this.IgnoreThisDocument(activity, actionParamsIndex, file, ignoreList, false))
                     {
                         // In fast skipping mode an ignored file also leaves the loop. Otherwise
                         // the loop still runs, and later rules check the ignore lists themselves.
                         if (fastSkippingMode) {
                             try {
-                                ActionParam p = new ActionParam();
-                                p.Value = "true";
-                                modParams.Add("INIT_ABORT", p);
+                                ActionParam abortParam = new ActionParam();
+                                abortParam.Value = "true";
+                                modParams.Add("INIT_ABORT", abortParam);
                             } catch {
                             }
                         }
@@ -520,8 +520,8 @@ namespace ZALVAVIA.Automator
                         this.AddToListOfCorruptedPDFs(file);
                         // A custom report_text replaces the file name in the finding.
                         // hide_findings suppresses both forms.
-                        if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
-                        if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
+                        if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
+                        if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
                         
                         if (!String.IsNullOrEmpty(saveResultTo)) Extension.SetVariable<string>(saveResultTo, "corrupted");
                     }
@@ -539,8 +539,8 @@ namespace ZALVAVIA.Automator
                 catch (Exception ex)
                 {
                     this.AddToListOfCorruptedPDFs(file);
-                    if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
-                    if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
+                    if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
+                    if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
 
                     ZALVAVIA.Automator.Globals.Logg.Error("Error in PDF analysis (initializing loop): " + file);
                     ZALVAVIA.Automator.Globals.Logg.Exc(ex);
@@ -548,9 +548,9 @@ namespace ZALVAVIA.Automator
                     if (!String.IsNullOrEmpty(saveResultTo)) Extension.SetVariable<string>(saveResultTo, "corrupted");
 
                     // remove PDF from iteration cycle
-                    ActionParam p = new ActionParam();
-                    p.Value = "true";
-                    modParams.Add("INIT_ABORT", p);
+                    ActionParam abortParam = new ActionParam();
+                    abortParam.Value = "true";
+                    modParams.Add("INIT_ABORT", abortParam);
                 }
             }
         }
@@ -569,10 +569,10 @@ namespace ZALVAVIA.Automator
             )]
         public void CheckForCorruptedPDF(IWorkflowActivity activity, Dictionary<string, ActionParam> modParams)
         {
-            int ai = 0;
-            ai = this.Extension.GetActionParamsIndex(activity, modParams);
+            int actionParamsIndex = 0;
+            actionParamsIndex = this.Extension.GetActionParamsIndex(activity, modParams);
 
-            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[ai].ActionParameters;
+            Dictionary<string, ActionParam> dynActionParameters = activity.Implementations[actionParamsIndex].ActionParameters;
 
             // Get needed parameters.
             string ignoreList = Extension.GetParam(P_IGNORE_FILE_LIST, dynActionParameters, modParams);
@@ -590,7 +590,7 @@ namespace ZALVAVIA.Automator
             
             // Ignored files and files without a .pdf extension return before test mode is checked,
             // and they set no result.
-            if (this.IgnoreThisDocument(activity, ai, file, ignoreList, showIgnored) || !file.EndsWith(@".pdf", StringComparison.CurrentCultureIgnoreCase))
+            if (this.IgnoreThisDocument(activity, actionParamsIndex, file, ignoreList, showIgnored) || !file.EndsWith(@".pdf", StringComparison.CurrentCultureIgnoreCase))
             {
                 return;
             }
@@ -654,8 +654,8 @@ namespace ZALVAVIA.Automator
                 if (corrupted)
                 {
                     this.AddToListOfCorruptedPDFs(file);
-                    if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
-                    if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
+                    if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
+                    if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
 
                     if (!String.IsNullOrEmpty(saveResultTo)) Extension.SetVariable<string>(saveResultTo, "corrupt");
                 }
@@ -678,8 +678,8 @@ namespace ZALVAVIA.Automator
             catch (Exception ex)
             {
                 this.AddToListOfCorruptedPDFs(file);
-                if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
-                if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, ai, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
+                if (!hideFindings && String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, file);
+                if (!hideFindings && !String.IsNullOrEmpty(reportText)) this.Extension.FindingPDF(activity, actionParamsIndex, file, ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_corrupted_or_invalid"), false, reportText);
  
                 ZALVAVIA.Automator.Globals.Logg.Error("Error in PDF analysis: " + file);
                 ZALVAVIA.Automator.Globals.Logg.Exc(ex);
@@ -790,12 +790,12 @@ namespace ZALVAVIA.Automator
                             // this rule are reported as 5.
                             ignoreList = ignoreList + "," + GetIgnoredFilesFilter("INIT");
                         }
-                        int CorruptedCounterTemplate = this.GetCorruptedPDFCounter();
+                        int corruptedCounter = this.GetCorruptedPDFCounter();
                         this._runtimeData.Reporting.UpdateInfo(activity.GUID,
                             ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_ignore_list"),
                             String.Format(ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_ignored_files_filter"), ignoreList),
                             String.Format(ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_ignored_files"), (this.GetIgnoredFilesCounter("INIT") + this.GetIgnoredFilesCounter(activity.GUID)).ToString()),
-                            String.Format(ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_ignored_files_corrupted"), CorruptedCounterTemplate.ToString())
+                            String.Format(ZALVAVIA.Automator.Globals.I18N.L10N("i18n_txt_rpt_pdf_ignored_files_corrupted"), corruptedCounter.ToString())
                             );
                     }
                     else if (this.GetCorruptedPDFCounter() > 0)

@@ -193,7 +193,7 @@ namespace ZALVAVIA.Automator
 					{
 						if (!s.Equals(Path.Combine(baseDir, "ctd-toc.pdf"), StringComparison.InvariantCultureIgnoreCase))
 						{
-							bool bMissing = false;
+							bool bLinkFound = false;
 							foreach (LinkInfo link in links)
 							{
 								if ((link.LinkType & LinkType.iseq) == LinkType.iseq &&
@@ -202,11 +202,11 @@ namespace ZALVAVIA.Automator
 									!string.IsNullOrEmpty(link.TargetFile) &&
 									SystemPath(Extension.BuildFullPath(baseDir, link.TargetFile)).ToLower().Equals(SystemPath(s).ToLower()))
 								{
-									bMissing = true;
+									bLinkFound = true;
 									ReportBrokenLink(activity, currentAction, link, file);
 								}
 							}
-							if (!bMissing)
+							if (!bLinkFound)
 							{
 								Extension.FindingPDF(activity, currentAction, file, I18N.L10N("i18n_txt_rpt_pdf_nees_missing_link"), false, new string[] { I18N.L10N("i18n_txt_rpt_pdf_missing_link_to") + s });
 							}
@@ -306,11 +306,11 @@ namespace ZALVAVIA.Automator
 						}
 					}
 
-					DirectoryInfo d = new DirectoryInfo(baseDir);
-					int z = 0;
+					DirectoryInfo baseDirectory = new DirectoryInfo(baseDir);
+					int fileIndex = 0;
 					List<string> files = new List<string>();
 					files.AddRange(IO.EnumerateFiles(baseDir, "*.*", SearchOption.AllDirectories));
-					List<string> mfiles = new List<string>();
+					List<string> reportedTargetFiles = new List<string>();
 
 					foreach (string s in files)
 					{
@@ -318,7 +318,7 @@ namespace ZALVAVIA.Automator
 						{
 							try
 							{
-								activity.ReportProgress(file.Replace(baseDir, "") + ":" + Path.GetFileName(s), z++, files.Count);
+								activity.ReportProgress(file.Replace(baseDir, "") + ":" + Path.GetFileName(s), fileIndex++, files.Count);
 							}
 							catch { }
 
@@ -340,13 +340,13 @@ namespace ZALVAVIA.Automator
 									(link.LinkType & LinkType.rooted) != LinkType.rooted &&
 									!string.IsNullOrEmpty(link.TargetFile))
 								{
-									string f = SystemPath(Extension.BuildFullPath(baseDir, link.TargetFile)).ToLower();
-									if (!Path.GetDirectoryName(f).StartsWith(Path.GetDirectoryName(file), StringComparison.InvariantCultureIgnoreCase) && !mfiles.Contains(f) && !f.Equals(Path.Combine(d.Parent.FullName, "ctd-toc.pdf"), StringComparison.InvariantCultureIgnoreCase))
+									string targetFile = SystemPath(Extension.BuildFullPath(baseDir, link.TargetFile)).ToLower();
+									if (!Path.GetDirectoryName(targetFile).StartsWith(Path.GetDirectoryName(file), StringComparison.InvariantCultureIgnoreCase) && !reportedTargetFiles.Contains(targetFile) && !targetFile.Equals(Path.Combine(baseDirectory.Parent.FullName, "ctd-toc.pdf"), StringComparison.InvariantCultureIgnoreCase))
 									{
 										Extension.FindingPDF(activity, currentAction, file, file, false, new string[] { string.Format(I18N.L10N("i18n_txt_rpt_pdf_incorrect_link_to"), link.TargetFile) });
-										mfiles.Add(f);
+										reportedTargetFiles.Add(targetFile);
 									}
-									if (f.Equals(SystemPath(s).ToLower()))
+									if (targetFile.Equals(SystemPath(s).ToLower()))
 									{
 										found = true;
 									}

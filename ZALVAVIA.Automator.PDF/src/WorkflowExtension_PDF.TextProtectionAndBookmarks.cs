@@ -126,47 +126,47 @@ namespace ZALVAVIA.Automator
                     {
                         //Create Random length for all excerpts
                         Random random = new Random();
-                        int tmplength = 0;
-                        int totrem_textLength = textLength;
+                        int bufferLength = 0;
+                        int remainingTextLength = textLength;
                         var tuples = new List<Tuple<int, int>>();
                         // Each pass draws a skip length and an excerpt length, both in [min, max];
                         // the last excerpt is trimmed so the excerpts sum to exactly textLength.
                         // The loop ends because min is checked to be no more than max and every
                         // excerpt takes at least one character.
-                        while (totrem_textLength > 0)
+                        while (remainingTextLength > 0)
                         {
                             // Random.Next has an exclusive upper bound, hence the +1 so the
                             // maximum itself can be drawn.
-                            var arlength = random.Next(random_text_min_length, random_text_max_length + 1);
-                            tmplength = tmplength + arlength;
+                            var skipLength = random.Next(random_text_min_length, random_text_max_length + 1);
+                            bufferLength = bufferLength + skipLength;
 
-                            var textlength = Math.Max(1, random.Next(random_text_min_length, random_text_max_length + 1));
-                            if (textlength > totrem_textLength)
+                            var excerptLength = Math.Max(1, random.Next(random_text_min_length, random_text_max_length + 1));
+                            if (excerptLength > remainingTextLength)
                             {
-                                textlength = totrem_textLength;
+                                excerptLength = remainingTextLength;
                             }
-                            totrem_textLength = totrem_textLength - textlength;
-                            tmplength = tmplength + textlength;
+                            remainingTextLength = remainingTextLength - excerptLength;
+                            bufferLength = bufferLength + excerptLength;
                             //store the lengths of junks and junks for the random selection
-                            tuples.Add(Tuple.Create(arlength, textlength));
+                            tuples.Add(Tuple.Create(skipLength, excerptLength));
                         }
                         // The buffer spans every skip gap plus every excerpt, so one read covers
                         // the whole sampled range. Example: two pairs (100,40) and (80,60) give
-                        // tmplength 280 for a textLength of 100.
-                        var chars = new char[tmplength];
-                        length = reader.Read(chars, 0, tmplength);
+                        // bufferLength 280 for a textLength of 100.
+                        var chars = new char[bufferLength];
+                        length = reader.Read(chars, 0, bufferLength);
                         // Full read: lay the excerpts out in the order the pairs were drawn,
                         // skipping Item1 characters before taking Item2 each time.
-                        if (length == tmplength)
+                        if (length == bufferLength)
                         {
                             var sb_text = new StringBuilder(textLength);
-                            var tmpstartlen = 0;
+                            var position = 0;
                             //iterate through the junks and add the excerpts to the extracted text
                             foreach (var item in tuples)
                             {
-                                tmpstartlen = tmpstartlen + item.Item1;
-                                sb_text.Append(chars, tmpstartlen, item.Item2);
-                                tmpstartlen = tmpstartlen + item.Item2;
+                                position = position + item.Item1;
+                                sb_text.Append(chars, position, item.Item2);
+                                position = position + item.Item2;
                             }
                             text = sb_text.ToString();
                         }
@@ -177,17 +177,17 @@ namespace ZALVAVIA.Automator
                         else
                         {
                             var sb_text = new StringBuilder(textLength);
-                            var tmpstartlen = 0;
+                            var position = 0;
                             //remaining text in PDF after reading requested text
                             var remainder = length - textLength;
                             //iterate through the junks and add the excerpts to the extracted text
                             foreach (var item in tuples)
                             {
-                                var rem = random.Next(0, remainder + 1);
-                                tmpstartlen = tmpstartlen + rem;
-                                remainder = remainder - rem;
-                                sb_text.Append(chars, tmpstartlen, item.Item2);
-                                tmpstartlen = tmpstartlen + item.Item2;
+                                var skip = random.Next(0, remainder + 1);
+                                position = position + skip;
+                                remainder = remainder - skip;
+                                sb_text.Append(chars, position, item.Item2);
+                                position = position + item.Item2;
                             }
                             text = sb_text.ToString();
                         }
@@ -258,16 +258,16 @@ namespace ZALVAVIA.Automator
             try
             {
                 PDObject layout = inputPDF.Navigator.GetObject("/Catalog/PageLayout");
-                bool isok = false;
+                bool layoutOk = false;
                 // An absent PageLayout is always acceptable; SinglePage is accepted only when
                 // allowSinglePageLayout is set.
                 if (!allowSinglePageLayout)
                 {
-                    isok = layout.IsNull();
+                    layoutOk = layout.IsNull();
                 }
                 else
                 {
-                    isok = layout.IsNull() || layout.IsName("SinglePage");
+                    layoutOk = layout.IsNull() || layout.IsName("SinglePage");
                 }
 
                 // Only when the catalog has no PageLayout is the viewer preferences entry looked
@@ -278,15 +278,15 @@ namespace ZALVAVIA.Automator
                     layout = inputPDF.Navigator.GetObject("/Catalog/ViewerPreferences/PageLayout");
                     if (!allowSinglePageLayout)
                     {
-                        isok = isok || layout.IsNull();
+                        layoutOk = layoutOk || layout.IsNull();
                     }
                     else
                     {
-                        isok = isok || layout.IsNull() || layout.IsName("SinglePage");
+                        layoutOk = layoutOk || layout.IsNull() || layout.IsName("SinglePage");
                     }
                 }
 
-                bool isok2 = true;
+                bool openActionOk = true;
                 PDObject openAction = inputPDF.Navigator.GetObject("/Catalog/OpenAction");
                 // The open action may be a dictionary with a D destination or a destination array
                 // itself. It passes only as a five-element array whose fifth entry, the zoom, is
@@ -295,30 +295,30 @@ namespace ZALVAVIA.Automator
                 if (openAction.IsDict())
                 {
                     PDObject pdobj = openAction.GetDict().Lookup("D");
-                    isok2 = pdobj.IsArray(5);
-                    if (isok2)
+                    openActionOk = pdobj.IsArray(5);
+                    if (openActionOk)
                     {
                         PDObject val = pdobj.GetArray().Get(4);
-                        isok2 = val.IsNull() || (val.IsNum() && val.GetNum() == 0);
+                        openActionOk = val.IsNull() || (val.IsNum() && val.GetNum() == 0);
                     }
                 }
                 else if (openAction.IsArray(5))
                 {
                     PDObject val = openAction.GetArray().Get(4);
-                    isok2 = val.IsNull() || (val.IsNum() && val.GetNum() == 0);
+                    openActionOk = val.IsNull() || (val.IsNum() && val.GetNum() == 0);
                 }
                 else if (!openAction.IsNull())
                 {
-                    isok2 = false;
+                    openActionOk = false;
                 }
 
                 // A JavaScript name tree fails the open view check only when checkforJavaScript is
                 // requested.
                 if (!(inputPDF.Navigator.GetObject("/Catalog/Names/JavaScript").IsNull()) & checkforJavaScript)
                 {
-                    isok2 = false;
+                    openActionOk = false;
                 }
-                if (!isok || !isok2)
+                if (!layoutOk || !openActionOk)
                 {
                     report_info += "[layout]";
                 }
@@ -695,13 +695,13 @@ namespace ZALVAVIA.Automator
             if (IgnoreThisDocument(activity, iActionParamsIndex, pdf, ignore_file_list, show_ignored))
                 return;
             if (!pdf.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase)) return;
-            LinkType reqpositiv = LinkType.notset;
-            LinkType notreqpositiv = LinkType.notset;
-            LinkType notreqnegativ = LinkType.notset;
+            LinkType typesToInclude = LinkType.notset;
+            LinkType typesRequired = LinkType.notset;
+            LinkType typesExcluded = LinkType.notset;
             // "excessiveusage" switches the action to a count check against the threshold and
             // skips the per-bookmark matching.
-            bool onlyexctotal = type_list.Equals("excessiveusage");
-            if (!onlyexctotal && !string.IsNullOrEmpty(type_list) && !type_list.Equals("*"))
+            bool totalsOnly = type_list.Equals("excessiveusage");
+            if (!totalsOnly && !string.IsNullOrEmpty(type_list) && !type_list.Equals("*"))
             {
                 // Entries without a sign or with "+" are wanted kinds where any one suffices; "+"
                 // entries must all be present; "-" entries must all be absent. Enum.Parse throws
@@ -712,20 +712,20 @@ namespace ZALVAVIA.Automator
                     {
                         if (type.StartsWith("+"))
                         {
-                            reqpositiv |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
+                            typesToInclude |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
                         }
                         else
                         {
-                            reqpositiv |= (LinkType)Enum.Parse(typeof(LinkType), type);
+                            typesToInclude |= (LinkType)Enum.Parse(typeof(LinkType), type);
                         }
                     }
                     if (type.StartsWith("+"))
                     {
-                        notreqpositiv |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
+                        typesRequired |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
                     }
                     if (type.StartsWith("-"))
                     {
-                        notreqnegativ |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
+                        typesExcluded |= (LinkType)Enum.Parse(typeof(LinkType), type.Substring(1));
                     }
                 }
             }
@@ -756,7 +756,7 @@ namespace ZALVAVIA.Automator
                     inputPDF = (PDIDocument)modParams[P_PDIDOCUMENT].Value;
                 }
 
-                GetBookmarks((string)pdf, inputPDF, reqpositiv | notreqpositiv, onlyexctotal, deep_tree_scan, ref result, include_encrypted);
+                GetBookmarks((string)pdf, inputPDF, typesToInclude | typesRequired, totalsOnly, deep_tree_scan, ref result, include_encrypted);
 
                 AddFileToCachedBookmarkList(pdf);
                 foreach (LinkInfo item in result)
@@ -786,19 +786,19 @@ namespace ZALVAVIA.Automator
                     }
                 }
 
-                List<LinkInfo> result2 = new List<LinkInfo>();
+                List<LinkInfo> bookmarksToCheck = new List<LinkInfo>();
                 foreach (LinkInfo item in result)
                 {
-                    result2.Add(item);
+                    bookmarksToCheck.Add(item);
                 }
                 // Sorting is on by default and can be switched off by the variable; it only
                 // changes the testing order.
                 if (Extension.GetVariable<bool>("r_bool_sort_links_before_destination_check", true)) // for performance reason
                 {
-                    result2.Sort(new Comparison<LinkInfo>(Sort_LinkInfo));
+                    bookmarksToCheck.Sort(new Comparison<LinkInfo>(Sort_LinkInfo));
                 }
 
-                foreach (LinkInfo item in result2)
+                foreach (LinkInfo item in bookmarksToCheck)
                 {
                     if (!TestLinkDestination(pdf,item, inputPDF, deep_tree_scan))
                     {
@@ -825,7 +825,7 @@ namespace ZALVAVIA.Automator
             {
             }
 
-            if (!onlyexctotal)
+            if (!totalsOnly)
             {
                 int total_counter = 0;
                 int total_count = 0;
@@ -840,12 +840,12 @@ namespace ZALVAVIA.Automator
                     }
 
                     bool cond = !string.IsNullOrEmpty(type_list);
-                    if (reqpositiv != 0)
-                        cond = cond & ((reqpositiv & item.LinkType) != 0);
-                    if (notreqpositiv != 0)
-                        cond = cond & ((notreqpositiv & item.LinkType) == notreqpositiv);
-                    if (notreqnegativ != 0)
-                        cond = cond & ((notreqnegativ & item.LinkType) == 0);
+                    if (typesToInclude != 0)
+                        cond = cond & ((typesToInclude & item.LinkType) != 0);
+                    if (typesRequired != 0)
+                        cond = cond & ((typesRequired & item.LinkType) == typesRequired);
+                    if (typesExcluded != 0)
+                        cond = cond & ((typesExcluded & item.LinkType) == 0);
                     // When an invalid link syntax pattern is given, bookmarks are matched only by
                     // that pattern below and not by kind.
                     cond = cond & string.IsNullOrEmpty(invalid_link_syntax);

@@ -310,12 +310,12 @@ namespace ZALVAVIA.Automator
                         }
 
                         // go through links present in the toc file, find if any link to the current evaluated file
-                        bool isBroken = false;
+                        bool isReferenced = false;
                         foreach (var link in listHyperlinks)
                         {
                             // Only links flagged iseq, not flagged idoc or rooted, and with a
                             // target file can match a file. In this branch a match goes to
-                            // ReportBrokenLink, and isBroken only records that a reference was
+                            // ReportBrokenLink, and isReferenced only records that a reference was
                             // found.
                             if ( (link.LinkType & LinkType.iseq) == LinkType.iseq && 
                                  (link.LinkType & LinkType.idoc) != LinkType.idoc && 
@@ -325,13 +325,13 @@ namespace ZALVAVIA.Automator
                                 )
                             {
                                 // found link, report it as an invalid one
-                                isBroken = true;
+                                isReferenced = true;
                                 // Several links may point to the same file; each one is passed on.
                                 ReportBrokenLink(activity, idx, link, toc_file);
                             }
                         }
                         // Bookmarks are searched only when no hyperlink referenced the file.
-                        if (!isBroken)
+                        if (!isReferenced)
                         {
                             // if link could not be found in hyperlinks above, search in bookmarks extracted from the pdf file
                             foreach (var link in listBookmarks)
@@ -344,7 +344,7 @@ namespace ZALVAVIA.Automator
                                     )
                                 {
                                     // found link, report it as an invalid one
-                                    isBroken = true;
+                                    isReferenced = true;
                                     // Each bookmark that references the file is passed on.
                                     ReportBrokenBookmark(activity, idx, link, toc_file);
                                 }
@@ -353,7 +353,7 @@ namespace ZALVAVIA.Automator
 
                         // The missing-link finding is raised only when neither a hyperlink nor a
                         // bookmark points to the file.
-                        if (!isBroken)
+                        if (!isReferenced)
                         {
                             Extension.FindingPDF(activity, idx, toc_file, toc_file, false, I18N.L10N("i18n_txt_rpt_pdf_missing_link_to") + f);
                         }
@@ -696,15 +696,15 @@ namespace ZALVAVIA.Automator
 
             int i = 0;
 
-            List<string> files1 = new List<string>();
+            List<string> files = new List<string>();
             // Every file under the ToC folder, including subfolders, must be referenced.
-            files1.AddRange(Globals.IO.EnumerateFiles(path, "*.*", System.IO.SearchOption.AllDirectories));
+            files.AddRange(Globals.IO.EnumerateFiles(path, "*.*", System.IO.SearchOption.AllDirectories));
 
             // Go through all files and check if they are pointed.
-            foreach (string pdffile in files1)
+            foreach (string pdffile in files)
             {
                 // Progress reports are best effort; a failure there does not stop the check.
-                try { activity.ReportProgress(toc_file.Replace(path, "") + ":" + Path.GetFileName(pdffile), (double)i++, (double)files1.Count); }
+                try { activity.ReportProgress(toc_file.Replace(path, "") + ":" + Path.GetFileName(pdffile), (double)i++, (double)files.Count); }
                 catch { }
 
                 bool isLinked = false;
@@ -943,15 +943,15 @@ namespace ZALVAVIA.Automator
 
                 DirectoryInfo dinfo = new DirectoryInfo(target_dir);
                 int i = 0;
-                List<string> files1 = new List<string>();
+                List<string> files = new List<string>();
                 // Files are enumerated only under this ToC's own folder.
-                files1.AddRange(Globals.IO.EnumerateFiles(target_dir, "*.*", System.IO.SearchOption.AllDirectories));
+                files.AddRange(Globals.IO.EnumerateFiles(target_dir, "*.*", System.IO.SearchOption.AllDirectories));
 
                 // Go through all files and check if they are pointed.
-                foreach (string pdffile in files1)
+                foreach (string pdffile in files)
                 {
                     // Progress reports are best effort; a failure there does not stop the check.
-                    try { activity.ReportProgress(f.Replace(target_dir, "") + ":" + Path.GetFileName(pdffile), (double)i++, (double)files1.Count); }
+                    try { activity.ReportProgress(f.Replace(target_dir, "") + ":" + Path.GetFileName(pdffile), (double)i++, (double)files.Count); }
                     catch { }
 
                     bool isLinked = false;

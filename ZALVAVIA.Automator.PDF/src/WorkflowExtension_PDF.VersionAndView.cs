@@ -446,8 +446,8 @@ namespace ZALVAVIA.Automator
 
             for (int a = 0; a < array.Length; a++)
             {
-              PDObject content2 = array.GetNF(a);
-              if (content2.IsNull())
+              PDObject contentEntry = array.GetNF(a);
+              if (contentEntry.IsNull())
               {
                 Logg.Error(pdi.Filename + " is corrupted at page " + i.ToString());
                 return true;

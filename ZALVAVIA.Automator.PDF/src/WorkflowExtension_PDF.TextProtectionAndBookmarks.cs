@@ -339,7 +339,7 @@ namespace ZALVAVIA.Automator
                         {
                             // An encrypted catalog that still mentions /Outlines is not reported,
                             // since HasOutline may not see the outline of an encrypted file.
-                            if (!(inputPDF.Encrypted && ((PDObject)inputPDF.Navigator.GetObject("/Catalog")).ToString().Contains("/Outlines")))
+                            if (!(inputPDF.Encrypted && inputPDF.Navigator.GetObject("/Catalog").ToString().Contains("/Outlines")))
                             {
                                 report_info += "[no_bookmarks_but_pane_visible]";
                             }
@@ -376,12 +376,12 @@ namespace ZALVAVIA.Automator
                     layout = inputPDF.Navigator.GetObject("/Catalog/ViewerPreferences/PageLayout");
                     if (!layout.IsNull())
                     {
-                        result["layout"] = ((PDObject)layout).ToString();
+                        result["layout"] = layout.ToString();
                     }
                 }
                 else
                 {
-                    result["layout"] = ((PDObject)layout).ToString();
+                    result["layout"] = layout.ToString();
                 }
 
                 result["openaction"] = "null";
@@ -391,19 +391,19 @@ namespace ZALVAVIA.Automator
                     PDObject pdobj = openAction.GetDict().Lookup("D");
                     if (pdobj.IsArray())
                     {
-                        result["openaction"] = ((PDObject)pdobj).ToString();
+                        result["openaction"] = pdobj.ToString();
                     }
                 }
                 else if (openAction.IsArray())
                 {
-                    result["openaction"] = ((PDObject)openAction).ToString();
+                    result["openaction"] = openAction.ToString();
                 }
                 else if (!openAction.IsNull())
                 {
-                    result["openaction"] = ((PDObject)openAction).ToString();
+                    result["openaction"] = openAction.ToString();
                 }
 
-                result["navigationtab"] = ((PDObject)inputPDF.Navigator.GetObject("/Catalog/PageMode")).ToString();
+                result["navigationtab"] = inputPDF.Navigator.GetObject("/Catalog/PageMode").ToString();
             }
             catch (Exception ex)
             {
@@ -756,7 +756,7 @@ namespace ZALVAVIA.Automator
                     inputPDF = (PDIDocument)modParams[P_PDIDOCUMENT].Value;
                 }
 
-                GetBookmarks((string)pdf, inputPDF, typesToInclude | typesRequired, totalsOnly, deep_tree_scan, ref result, include_encrypted);
+                GetBookmarks(pdf, inputPDF, typesToInclude | typesRequired, totalsOnly, deep_tree_scan, ref result, include_encrypted);
 
                 AddFileToCachedBookmarkList(pdf);
                 foreach (LinkInfo item in result)
@@ -860,7 +860,7 @@ namespace ZALVAVIA.Automator
                     {
                         if (!hide_err_found)
                         {
-                            Extension.FindingPDF(activity, iActionParamsIndex, (string)pdf, activity.Implementations[iActionParamsIndex].ReportSubjectI18N, true, new string[] { (string)pdf, item.Name, item.Target });
+                            Extension.FindingPDF(activity, iActionParamsIndex, pdf, activity.Implementations[iActionParamsIndex].ReportSubjectI18N, true, new string[] { pdf, item.Name, item.Target });
                         }
                         if (!string.IsNullOrEmpty(save_result_to))
                         {
@@ -879,7 +879,7 @@ namespace ZALVAVIA.Automator
                         {
                             if (!hide_err_found)
                             {
-                                Extension.FindingPDF(activity, iActionParamsIndex, (string)pdf, Globals.I18N.L10N("i18n_txt_rpt_pdf_bookmark_format_problem"), false, new string[] { (string)pdf, item.Name, test });
+                                Extension.FindingPDF(activity, iActionParamsIndex, pdf, Globals.I18N.L10N("i18n_txt_rpt_pdf_bookmark_format_problem"), false, new string[] { pdf, item.Name, test });
                             }
                             if (!string.IsNullOrEmpty(save_result_to))
                             {
@@ -900,10 +900,10 @@ namespace ZALVAVIA.Automator
                 {
                     // The threshold finding needs a running total for this file; the "#" entry
                     // holds the total over all files.
-                    if (result.Count > thresholdvalue && _linkTotals.ContainsKey((string)pdf) && _linkTotals[pdf].Length > 0)
+                    if (result.Count > thresholdvalue && _linkTotals.ContainsKey(pdf) && _linkTotals[pdf].Length > 0)
                     {
-                        Extension.FindingPDF(activity, iActionParamsIndex, (string)pdf, string.Format(Globals.I18N.L10N("i18n_txt_rpt_pdf_bookmark_threshold"), thresholdvalue.ToString()), false,
-                            new string[] { (string)pdf, _linkTotals[pdf][0].ToString() });
+                        Extension.FindingPDF(activity, iActionParamsIndex, pdf, string.Format(Globals.I18N.L10N("i18n_txt_rpt_pdf_bookmark_threshold"), thresholdvalue.ToString()), false,
+                            new string[] { pdf, _linkTotals[pdf][0].ToString() });
                     }
                     if (_linkTotals.ContainsKey("#") && _linkTotals["#"].Length > 0)
                     {

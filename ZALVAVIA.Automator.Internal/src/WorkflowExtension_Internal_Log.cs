@@ -194,8 +194,7 @@ namespace ZALVAVIA.Automator {
 
                 // Creating the client does not open the pipe; an unreachable listener shows up
                 // only on the first call.
-                WorkflowEngineListenerClient proxy = new WorkflowEngineListenerClient(binding, endPoint);
-                return proxy;
+                return new WorkflowEngineListenerClient(binding, endPoint);
             }
             catch (Exception ex) {
                 Globals.Logg.Error("Could not create proxy for WorkflowEngine (Listener)");

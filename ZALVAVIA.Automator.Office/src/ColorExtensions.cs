@@ -27,8 +27,7 @@ namespace ZALVAVIA.Automator
         {
             if (format == null)
                 format = "#{0:X2}{1:X2}{2:X2}{3:X2}";
-            var hexString = string.Format(format, color.A, color.R, color.G, color.B);
-            return hexString;
+            return string.Format(format, color.A, color.R, color.G, color.B);
         }
 
         public static Color ToSystemDrawingColor(this string colorString, Color defaultColor)

@@ -114,8 +114,7 @@ namespace ZALVAVIA.Automator
                         continue;
                     }
                 }
-                string ro = InflateStream(o);
-                yield return ro;
+                yield return InflateStream(o);
             }
         }
 

@@ -339,9 +339,7 @@ namespace ZALVAVIA.Automator
       // GetData is called with mode 4 here, while DumpStreams also uses mode 0. The two readings
       // are yielded side by side.
       stream.GetStream().GetData(ref buf, 4);
-      string s = System.Text.Encoding.ASCII.GetString(buf, 0, buf.Length);
-
-      return s;
+      return System.Text.Encoding.ASCII.GetString(buf, 0, buf.Length);
     }
 
     
@@ -906,8 +904,7 @@ namespace ZALVAVIA.Automator
           Extension.SetVariable(save_result_to, save_result_to + "_");
           // Commas are turned into dots so that numbers formatted with a decimal-comma culture
           // read as decimals. This replaces every comma in the XML, not only those inside numbers.
-          string outxml = xdoc.OuterXml.Replace(",", ".");
-          Extension.SetVariable(save_result_to + "_", outxml);
+          Extension.SetVariable(save_result_to + "_", xdoc.OuterXml.Replace(",", "."));
         }
 
       }

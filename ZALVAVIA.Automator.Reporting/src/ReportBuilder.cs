@@ -194,16 +194,16 @@ namespace ZALVAVIA.Automator
                 // deleted afterwards.
                 if (stylesheet.Contains("eValidatorAux.xslt")) // Feture needed to allow html in stylesheets (links etc.) without feeding it through the xml parser again
                 {
-                    string s=stylesheet.Replace("eValidatorAux.xslt", "xxxxxxeValidatorAux.xslt");
-                    File.Copy(stylesheet, s, true);
+                    string tempStylesheet=stylesheet.Replace("eValidatorAux.xslt", "xxxxxxeValidatorAux.xslt");
+                    File.Copy(stylesheet, tempStylesheet, true);
 
-                    string strContent = File.ReadAllText(s);
+                    string strContent = File.ReadAllText(tempStylesheet);
                     // Replaces every occurrence of "href", including attribute values and text.
                     // The reverse replacement at the end must use the same marker.
                     strContent = strContent.Replace("href", "hrefxxxxxx");
-                    File.WriteAllText(s, strContent,System.Text.Encoding.UTF8);
+                    File.WriteAllText(tempStylesheet, strContent,System.Text.Encoding.UTF8);
 
-                    xsl.Load(s, null, resolver);
+                    xsl.Load(tempStylesheet, null, resolver);
 
                     XmlWriterSettings xws = new XmlWriterSettings();
                     xws.Indent = true;
@@ -222,7 +222,7 @@ namespace ZALVAVIA.Automator
                     strContent = strContent.Replace("hrefxxxxxx", "href");
                     File.WriteAllText(htmlFile, strContent, System.Text.Encoding.UTF8);
 
-                    File.Delete(s);
+                    File.Delete(tempStylesheet);
                 }
                 else
                 {
@@ -249,23 +249,23 @@ namespace ZALVAVIA.Automator
         internal void FinalizeContextInfo()
         {
             // add app_path if not already defined
-            XmlNode n1 = Report.DocumentElement.SelectSingleNode(string.Format("context/item[@i18n='{0}']", "__I18N_RPT_APP_PATH"));
-            XmlNode n2 = Report.DocumentElement.SelectSingleNode(string.Format("context/item[@i18n='{0}']", "__I18N_RPT_APPLICATION"));
+            XmlNode appPathItem = Report.DocumentElement.SelectSingleNode(string.Format("context/item[@i18n='{0}']", "__I18N_RPT_APP_PATH"));
+            XmlNode applicationItem = Report.DocumentElement.SelectSingleNode(string.Format("context/item[@i18n='{0}']", "__I18N_RPT_APPLICATION"));
             // A single-file run takes path and name from that file. Folder runs use the
             // application path without a trailing "\" and AppName. Values already in the context
             // are not replaced.
             if (!string.IsNullOrEmpty(RuntimeData.Get<string>("r_app_single_file", "")))
             {
-                if (n1==null)
+                if (appPathItem==null)
                     AddContext("__I18N_RPT_APP_PATH", RuntimeData.Get<string>("r_app_single_file"));
-                if (n2==null)
+                if (applicationItem==null)
                     AddContext("__I18N_RPT_APPLICATION", Path.GetFileName(RuntimeData.Get<string>("r_app_single_file")));
             }
             else
             {
-                if (n1 == null)
+                if (appPathItem == null)
                     AddContext("__I18N_RPT_APP_PATH", _applicationPath.EndsWith("\\") ? _applicationPath.Substring(0, _applicationPath.Length - 1) : _applicationPath);
-                if (n2 == null)
+                if (applicationItem == null)
                     AddContext("__I18N_RPT_APPLICATION", AppName);
             }
             // Sequence lists are produced only for eCTD and SequenceBased formats. Other formats
@@ -276,12 +276,12 @@ namespace ZALVAVIA.Automator
                 // create a list/summary of preceding sequences
                 try
                 {
-                    string appPath;
-                    appPath = GetOptimizedSequenceList(RuntimeData.Get<string>("r_app_path"));
-                    if (string.IsNullOrEmpty(appPath))
-                        appPath = I18N.L10N("i18n_rpt_not_applicable");
+                    string precedingSeqs;
+                    precedingSeqs = GetOptimizedSequenceList(RuntimeData.Get<string>("r_app_path"));
+                    if (string.IsNullOrEmpty(precedingSeqs))
+                        precedingSeqs = I18N.L10N("i18n_rpt_not_applicable");
 
-                    AddContext("__I18N_REPORT_PRECEDINGSEQS", appPath);
+                    AddContext("__I18N_REPORT_PRECEDINGSEQS", precedingSeqs);
                 }
                 catch
                 {
@@ -289,18 +289,18 @@ namespace ZALVAVIA.Automator
                 }
 
                 // find references to other sequences
-                List<string> l = Extension.GetVariable<List<string>>("r_referenced_seqs", null);
-                List<string> l_missing = Extension.GetVariable<List<string>>("r_missing_seqs", null);
+                List<string> referencedSeqs = Extension.GetVariable<List<string>>("r_referenced_seqs", null);
+                List<string> missingSeqs = Extension.GetVariable<List<string>>("r_missing_seqs", null);
 
-                if (l != null)
+                if (referencedSeqs != null)
                 {
-                    l.Sort();
+                    referencedSeqs.Sort();
                     string rs = "";
-                    OptimizeSummary(l, 1, "");
+                    OptimizeSummary(referencedSeqs, 1, "");
 
                     rs = "";
                     // collapse ranges (not needed):
-                    foreach (string s in l)
+                    foreach (string s in referencedSeqs)
                     {
                         // Joins the collapsed list. Each kept entry gets a trailing comma, and a
                         // run of "-1" markers yields a single "-". Example:
@@ -324,15 +324,15 @@ namespace ZALVAVIA.Automator
                 else
                     AddContext("__I18N_REPORT_REFERENCEDSEQS", I18N.L10N("i18n_rpt_not_applicable"));
 
-                if (l_missing != null)
+                if (missingSeqs != null)
                 {
-                    l_missing.Sort();
+                    missingSeqs.Sort();
                     string rsm = "";
-                    OptimizeSummary(l_missing, 1, "");
+                    OptimizeSummary(missingSeqs, 1, "");
 
                     rsm = "";
                     // collapse ranges (not needed):
-                    foreach (string s in l_missing)
+                    foreach (string s in missingSeqs)
                     {
                         // Same joining rule as for referenced sequences. For example, missing
                         // ["0004","0005","0006"] ends as "0004-0006".
@@ -868,7 +868,7 @@ namespace ZALVAVIA.Automator
             e.AppendChild(Report.CreateElement("name")).InnerText = GetFullGroupName(group);
             e.AppendChild(Report.CreateElement("id")).InnerText = group.GUID;
 
-            XmlNode e1;
+            XmlNode checkNode;
             XmlNode r = e.AppendChild(Report.CreateElement("results"));
 
             r.Attributes.Append(XmlHelper.Attr(Report, "reportcolor", "#CCCCCC"));
@@ -897,24 +897,24 @@ namespace ZALVAVIA.Automator
                 else
                 {
                     IWorkflowActivity a = child as IWorkflowActivity;
-                    e1 = e.AppendChild(Report.CreateElement("check"));
-                    e1.Attributes.Append(XmlHelper.Attr(Report, "visible", child.IsVisible ? "true" : "false"));
-                    e1.Attributes.Append(XmlHelper.Attr(Report, "completed", "false"));
+                    checkNode = e.AppendChild(Report.CreateElement("check"));
+                    checkNode.Attributes.Append(XmlHelper.Attr(Report, "visible", child.IsVisible ? "true" : "false"));
+                    checkNode.Attributes.Append(XmlHelper.Attr(Report, "completed", "false"));
 
-                    e1.AppendChild(Report.CreateElement("description")).InnerText = a.Name;
-                    e1.AppendChild(Report.CreateElement("id")).InnerText = a.GUID;
+                    checkNode.AppendChild(Report.CreateElement("description")).InnerText = a.Name;
+                    checkNode.AppendChild(Report.CreateElement("id")).InnerText = a.GUID;
                     string strShortText = I18N.L10N(a.ShortText);
                     string strHelpText = I18N.L10N(a.Help);
-                    e1.AppendChild(Report.CreateElement("help")).InnerText = strShortText;
-                    e1.AppendChild(Report.CreateElement("help_more")).InnerText = strHelpText;
-                    e1.AppendChild(Report.CreateElement("help_references"));
-                    XmlNode result = e1.AppendChild(Report.CreateElement("result"));
+                    checkNode.AppendChild(Report.CreateElement("help")).InnerText = strShortText;
+                    checkNode.AppendChild(Report.CreateElement("help_more")).InnerText = strHelpText;
+                    checkNode.AppendChild(Report.CreateElement("help_references"));
+                    XmlNode result = checkNode.AppendChild(Report.CreateElement("result"));
                     result.Attributes.Append(XmlHelper.Attr(Report, "name", ""));
                     result.Attributes.Append(XmlHelper.Attr(Report, "i18n", ""));
                     result.Attributes.Append(XmlHelper.Attr(Report, "reportcolor", "#CCCCCC"));
                     result.Attributes.Append(XmlHelper.Attr(Report, "level", ""));
 
-                    e1.AppendChild(Report.CreateElement("findings"));
+                    checkNode.AppendChild(Report.CreateElement("findings"));
                 }
             }
         }
@@ -1601,14 +1601,14 @@ namespace ZALVAVIA.Automator
             }
 
             // here we could add a mapping function for mapping activity reportstyles to generic .xslt's
-            string temp;
-            temp = ProfileData.Get<string>("p_report_stylesheet_main", "");
+            string mainStylesheet;
+            mainStylesheet = ProfileData.Get<string>("p_report_stylesheet_main", "");
             // A style beginning with "!" is used as given, without the "!". Otherwise, with a
             // "v2_" main stylesheet and the old style not forced, the main stylesheet's sub-report
             // variant is used, e.g. "v2_X.xslt" becomes "v2_X_SubReport.xslt".
-            if (!reportStyle.StartsWith("!") && temp.StartsWith("v2_",StringComparison.InvariantCultureIgnoreCase) && !RuntimeData.Get<bool>("r_report_use_old_stylesheet", false))
+            if (!reportStyle.StartsWith("!") && mainStylesheet.StartsWith("v2_",StringComparison.InvariantCultureIgnoreCase) && !RuntimeData.Get<bool>("r_report_use_old_stylesheet", false))
             { 
-                reportStyle = temp.Replace(".xslt","_SubReport.xslt");
+                reportStyle = mainStylesheet.Replace(".xslt","_SubReport.xslt");
             }
             else if (reportStyle.StartsWith("!"))
             {
@@ -1793,12 +1793,12 @@ namespace ZALVAVIA.Automator
             // severityCounter for total activity counts
             foreach (XmlNode node in Report.SelectNodes("eValidatorReport/group/results/severity"))
             {
-                int tmp = System.Convert.ToInt32(node.Attributes["count"].Value);
+                int severityCount = System.Convert.ToInt32(node.Attributes["count"].Value);
                 string sLevel = node.Attributes["level"].Value;
-                counter[sLevel].Counter = counter[sLevel].Counter + tmp;
+                counter[sLevel].Counter = counter[sLevel].Counter + severityCount;
                 // The highest level with at least one finding decides the top-level colour. If
                 // nothing was found, the colour from Initialize stays.
-                if (tmp > 0 && System.Convert.ToInt32(sLevel) > highestFindingLevel)
+                if (severityCount > 0 && System.Convert.ToInt32(sLevel) > highestFindingLevel)
                     highestFindingLevel = System.Convert.ToInt32(sLevel);
             }
 
@@ -1856,12 +1856,12 @@ namespace ZALVAVIA.Automator
 
             foreach (XmlNode node in group.SelectNodes("check"))
             {
-                XmlNode tmpnode = node.SelectSingleNode("result");
+                XmlNode resultNode = node.SelectSingleNode("result");
                     // Checks without a findings count, e.g. ones that never received a finding,
                     // add nothing.
                     if (node != null && node.SelectSingleNode("findings/count") != null && !string.IsNullOrEmpty(node.SelectSingleNode("findings/count").InnerText))
                     {
-                        counter[tmpnode.Attributes["level"].Value].Counter += (System.Convert.ToInt32(node.SelectSingleNode("findings/count").InnerText));
+                        counter[resultNode.Attributes["level"].Value].Counter += (System.Convert.ToInt32(node.SelectSingleNode("findings/count").InnerText));
                     }
             }
 
@@ -2027,10 +2027,10 @@ namespace ZALVAVIA.Automator
                     }
                     else
                     {
-                        XmlDocument temp1 = new XmlDocument();
-                        temp1.XmlResolver = null;
-                        temp1.LoadXml(fromXml);
-                        nPanel = nParent.InsertAfter(Report.ImportNode(temp1.DocumentElement, true), nParent.FirstChild);
+                        XmlDocument fromXmlDocument = new XmlDocument();
+                        fromXmlDocument.XmlResolver = null;
+                        fromXmlDocument.LoadXml(fromXml);
+                        nPanel = nParent.InsertAfter(Report.ImportNode(fromXmlDocument.DocumentElement, true), nParent.FirstChild);
                     }
 
                 }
@@ -2062,10 +2062,10 @@ namespace ZALVAVIA.Automator
                         }
                         else
                         {
-                            XmlDocument temp1 = new XmlDocument();
-                            temp1.XmlResolver = null;
-                            temp1.LoadXml(fromXml);
-                            nPanel = nParent.InsertBefore(Report.ImportNode(temp1.DocumentElement, true), nNext);
+                            XmlDocument fromXmlDocument = new XmlDocument();
+                            fromXmlDocument.XmlResolver = null;
+                            fromXmlDocument.LoadXml(fromXml);
+                            nPanel = nParent.InsertBefore(Report.ImportNode(fromXmlDocument.DocumentElement, true), nNext);
                         }
                     }
                     else
@@ -2078,10 +2078,10 @@ namespace ZALVAVIA.Automator
                             }
                             else
                             {
-                                XmlDocument temp1 = new XmlDocument();
-                                temp1.XmlResolver = null;
-                                temp1.LoadXml(fromXml);
-                                nPanel = nParent.InsertAfter(Report.ImportNode(temp1.DocumentElement, true), nBefore);
+                                XmlDocument fromXmlDocument = new XmlDocument();
+                                fromXmlDocument.XmlResolver = null;
+                                fromXmlDocument.LoadXml(fromXml);
+                                nPanel = nParent.InsertAfter(Report.ImportNode(fromXmlDocument.DocumentElement, true), nBefore);
                             }
                         }
                     }
@@ -2143,10 +2143,10 @@ namespace ZALVAVIA.Automator
                 }
                 else
                 { 
-                    XmlDocument temp1 = new XmlDocument();
-                    temp1.XmlResolver = null;
-                    temp1.LoadXml(fromXml);
-                    nSection = nPanel.AppendChild(Report.ImportNode(temp1.DocumentElement, true));                
+                    XmlDocument fromXmlDocument = new XmlDocument();
+                    fromXmlDocument.XmlResolver = null;
+                    fromXmlDocument.LoadXml(fromXml);
+                    nSection = nPanel.AppendChild(Report.ImportNode(fromXmlDocument.DocumentElement, true));                
                 }
             }
             else
@@ -2177,10 +2177,10 @@ namespace ZALVAVIA.Automator
                     }
                     else
                     {
-                        XmlDocument temp1 = new XmlDocument();
-                        temp1.XmlResolver = null;
-                        temp1.LoadXml(fromXml);
-                        nSection = nPanel.InsertBefore(Report.ImportNode(temp1.DocumentElement, true), nNext);
+                        XmlDocument fromXmlDocument = new XmlDocument();
+                        fromXmlDocument.XmlResolver = null;
+                        fromXmlDocument.LoadXml(fromXml);
+                        nSection = nPanel.InsertBefore(Report.ImportNode(fromXmlDocument.DocumentElement, true), nNext);
                     }
                     
                 }
@@ -2193,10 +2193,10 @@ namespace ZALVAVIA.Automator
                         }
                         else
                         {
-                            XmlDocument temp1 = new XmlDocument();
-                            temp1.XmlResolver = null;
-                            temp1.LoadXml(fromXml);
-                            nSection = nPanel.InsertAfter(Report.ImportNode(temp1.DocumentElement, true), nBefore);
+                            XmlDocument fromXmlDocument = new XmlDocument();
+                            fromXmlDocument.XmlResolver = null;
+                            fromXmlDocument.LoadXml(fromXml);
+                            nSection = nPanel.InsertAfter(Report.ImportNode(fromXmlDocument.DocumentElement, true), nBefore);
                         }
                     
                     }
@@ -2346,14 +2346,14 @@ namespace ZALVAVIA.Automator
                 // entries point to "Report_2.html", and the earlier page labels it page 3.
                 npages.AppendChild(XmlHelper.Child(Report, "page", ReportPrefix + "_" + (_splitCount + 1).ToString() + ".html", XmlHelper.Attr(Report, "page", "next")));
                 // we must update the previous report as well...
-                XmlDocument temp = new XmlDocument();
+                XmlDocument previousReport = new XmlDocument();
                 // since the previous xml might already be overwritten, we have to load its XML file from disc
-                temp.Load(Path.Combine(ReportFolder, ReportPrefix + ".xml"));
+                previousReport.Load(Path.Combine(ReportFolder, ReportPrefix + ".xml"));
                 // Expects the earlier XML to already contain a pages element. The name is built
                 // without a split suffix, the same file name that Save wrote for the unsplit page.
-                temp.DocumentElement.SelectSingleNode("pages").AppendChild(XmlHelper.Child(temp, "page", ReportPrefix + "_" + (_splitCount + 1).ToString() + ".html", XmlHelper.Attr(temp, "page", (_splitCount + 2).ToString())));
+                previousReport.DocumentElement.SelectSingleNode("pages").AppendChild(XmlHelper.Child(previousReport, "page", ReportPrefix + "_" + (_splitCount + 1).ToString() + ".html", XmlHelper.Attr(previousReport, "page", (_splitCount + 2).ToString())));
 
-                temp.Save(System.IO.Path.Combine(this.ReportFolder, this.ReportPrefix + ".xml"));
+                previousReport.Save(System.IO.Path.Combine(this.ReportFolder, this.ReportPrefix + ".xml"));
                 ReportBuilder.CreateHtmlReport(System.IO.Path.Combine(this.ReportFolder, this.ReportPrefix + ".xml"), System.IO.Path.Combine(System.IO.Path.Combine(ConfigDir, "Styles"), _mainStylesheet));
             }
             else // otherwise we write the subnavigation in the 1st report

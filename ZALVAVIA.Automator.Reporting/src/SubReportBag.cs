@@ -386,12 +386,12 @@ namespace ZALVAVIA.Automator
             string strElementName = I18N.L10NEx(strElementNameI18N, "");
             strElementName = I18N.L10NEx(strElementNameI18N + "_profile_specific", strElementName);
             {
-                var v = XmlHelper.Child(Report, "item", strValue);
-                var _i = XmlHelper.Attr(Report, "i18n", strElementNameI18N);
-                var _n = XmlHelper.Attr(Report, "name", strElementName);
-                XmlNode item = Report.DocumentElement["context"].AppendChild(v);
-                item.Attributes.Append(_i);
-                item.Attributes.Append(_n);
+                var newItem = XmlHelper.Child(Report, "item", strValue);
+                var i18nAttribute = XmlHelper.Attr(Report, "i18n", strElementNameI18N);
+                var nameAttribute = XmlHelper.Attr(Report, "name", strElementName);
+                XmlNode item = Report.DocumentElement["context"].AppendChild(newItem);
+                item.Attributes.Append(i18nAttribute);
+                item.Attributes.Append(nameAttribute);
             }
         }
 

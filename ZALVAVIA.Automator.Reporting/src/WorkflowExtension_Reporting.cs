@@ -329,12 +329,12 @@ namespace ZALVAVIA.Automator
                 actRes.FindingsCounter = 0;
             }
 
-            IWorkflowActivity i = _profileData.GetActivity(ruleId);
+            IWorkflowActivity activity = _profileData.GetActivity(ruleId);
             // When the profile has no such activity, both ParametersUsed and ActivityReport come
             // back null, not empty.
-            if (i != null)
+            if (activity != null)
             {
-                actRes.ParametersUsed = i.Implementations;
+                actRes.ParametersUsed = activity.Implementations;
                 XmlNode actReportNode = actRes.ActivityReport.ImportNode(xn, true);
                 actRes.ActivityReport.AppendChild(actReportNode);
             }
@@ -738,10 +738,10 @@ namespace ZALVAVIA.Automator
                     string piece = output;
                     piece = piece.Substring(piece.IndexOf("L10N[[") + 6);
                     piece = piece.Substring(0, piece.IndexOf("]]"));
-                    string piece2 = piece;
+                    string tokenContent = piece;
                     string[] pieces = piece.Split('|');
                     piece = string.Format(I18N.L10NEx(pieces[0], pieces[0]), pieces.Skip(1).ToArray());
-                    output = output.Replace("L10N[[" + piece2 + "]]", piece);
+                    output = output.Replace("L10N[[" + tokenContent + "]]", piece);
                 }
             }
             catch (Exception ex)

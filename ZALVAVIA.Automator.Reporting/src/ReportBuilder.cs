@@ -1299,8 +1299,7 @@ namespace ZALVAVIA.Automator
             // findingsCounterUpdate is added as given, so a negative value lowers the stored
             // count. The count element is created with "0" first when missing. Example: stored "3"
             // plus an update of 2 gives "5".
-            int tempCounter = (Convert.ToInt32(resCount.InnerText) + findingsCounterUpdate);
-            resCount.InnerText = tempCounter.ToString();
+            resCount.InnerText = (Convert.ToInt32(resCount.InnerText) + findingsCounterUpdate).ToString();
 
 
             // check and set level
@@ -1708,8 +1707,7 @@ namespace ZALVAVIA.Automator
                     resCount = result.AppendChild(XmlHelper.Child(Report, "count", "0"));
                 }
                 // updates existing count
-                int tempCounter = (Convert.ToInt32(resCount.InnerText) + 1);
-                resCount.InnerText = tempCounter.ToString();
+                resCount.InnerText = (Convert.ToInt32(resCount.InnerText) + 1).ToString();
 
                 // check and set level
                 XmlNode nCheck = LocateCheck(ruleId);

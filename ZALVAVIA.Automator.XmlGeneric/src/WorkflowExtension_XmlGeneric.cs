@@ -481,26 +481,26 @@ namespace ZALVAVIA.Automator
 
                         else
                         {
-                            XPathExpression expr3 = navigator.Compile(tempPath.Value);
-                            XPathNavigator nav2 = xPathNodeIterator.Current.CreateNavigator();
-                            switch (expr3.ReturnType)
+                            XPathExpression compiledXPath = navigator.Compile(tempPath.Value);
+                            XPathNavigator currentNavigator = xPathNodeIterator.Current.CreateNavigator();
+                            switch (compiledXPath.ReturnType)
 	                        {
 
                                 case XPathResultType.Boolean:
-                                    relXpathResult = ((bool)nav2.Evaluate(expr3.Expression, nsmgr)).ToString();
+                                    relXpathResult = ((bool)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr)).ToString();
                                     break;
                                 case XPathResultType.NodeSet:
-                                    XPathNavigator temp = xPathNodeIterator.Current.SelectSingleNode(tempPath.Value, nsmgr);
-                                    if (temp != null)
-                                        relXpathResult = temp.Value;
+                                    XPathNavigator selectedNode = xPathNodeIterator.Current.SelectSingleNode(tempPath.Value, nsmgr);
+                                    if (selectedNode != null)
+                                        relXpathResult = selectedNode.Value;
                                     else relXpathResult = "";
                                     break;
                                 case XPathResultType.Number:
-                                    double xpn = (double)nav2.Evaluate(expr3.Expression, nsmgr);
+                                    double xpn = (double)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr);
                                     relXpathResult = xpn.ToString();
                                     break;
                                 case XPathResultType.String:
-                                    relXpathResult = (string)nav2.Evaluate(expr3.Expression, nsmgr);
+                                    relXpathResult = (string)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr);
                                     break;
                                 default:
                                     break;
@@ -1909,27 +1909,27 @@ namespace ZALVAVIA.Automator
                             }
                             help = help.Replace("{name()}", it.Current.Name);
                             help = help.Replace("{local-name()}", it.Current.LocalName);
-                            string f = file;
-                            if(!string.IsNullOrEmpty(Extension.GetVariable<string>("r_app_path", "?"))) f = file.Replace(Extension.GetVariable<string>("r_app_path", "?"),"");
+                            string reportedFile = file;
+                            if(!string.IsNullOrEmpty(Extension.GetVariable<string>("r_app_path", "?"))) reportedFile = file.Replace(Extension.GetVariable<string>("r_app_path", "?"),"");
                             if (parent != null && parent.LocalName.Equals("leaf"))
                             {
-                                if (!hideFindings) Extension.Finding(activity, implementationIndex, f, false, new string[] 
+                                if (!hideFindings) Extension.Finding(activity, implementationIndex, reportedFile, false, new string[] 
                                     { Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, Extension.GetLeafDescriptionFromNav(parent, nsmgr)) }
                             );
                             AddToErrorVariable(saveErrorTo, Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, Extension.GetLeafDescriptionFromNav(parent, nsmgr)));
                             }
                             else if (!string.IsNullOrEmpty(foundVal))
                             {
-                                if(!hideFindings)Extension.Finding(activity, implementationIndex, f, false, new string[] { separatedValues + Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, foundVal) });
+                                if(!hideFindings)Extension.Finding(activity, implementationIndex, reportedFile, false, new string[] { separatedValues + Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, foundVal) });
                                 AddToErrorVariable(saveErrorTo, Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, foundVal));
 
                             }
                             else
                             {
-                                string appPath2 = Extension.GetVariable<string>("r_app_path", "?");
-                                if (string.IsNullOrEmpty(appPath2)) appPath2 = "?";
-                                if (!hideFindings)Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_xmlanalysis_see_files"), false, new string[] { separatedValues + Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, file.Replace(appPath2, "")) });
-                                AddToErrorVariable(saveErrorTo, Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, file.Replace(appPath2, "")));
+                                string appPath = Extension.GetVariable<string>("r_app_path", "?");
+                                if (string.IsNullOrEmpty(appPath)) appPath = "?";
+                                if (!hideFindings)Extension.Finding(activity, implementationIndex, I18N.L10N("i18n_txt_rpt_xmlanalysis_see_files"), false, new string[] { separatedValues + Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, file.Replace(appPath, "")) });
+                                AddToErrorVariable(saveErrorTo, Extension.GetFindingsHelpInfo(it.Current, nsmgr, help, file.Replace(appPath, "")));
                             }
                         }
                         else if(!String.IsNullOrEmpty(saveTo))
@@ -2340,13 +2340,13 @@ namespace ZALVAVIA.Automator
                 while (xPathExtEnum.Contains("{") && xPathExtEnum.Contains("}"))
                 {
                     //resolve reference
-                    int i1 = xPathExtEnum.IndexOf("{");
-                    int i2 = xPathExtEnum.IndexOf("}");
-                    string val = xPathExtEnum.Substring(i1 + 1, i2 - i1 - 1);
+                    int openBrace = xPathExtEnum.IndexOf("{");
+                    int closeBrace = xPathExtEnum.IndexOf("}");
+                    string val = xPathExtEnum.Substring(openBrace + 1, closeBrace - openBrace - 1);
                     XPathNavigator child = navNode.SelectSingleNode(val, nsmgr);
                     if (child != null)
                     {
-                        xPathExtEnum = xPathExtEnum.Substring(0, i1) + child.Value + xPathExtEnum.Substring(i2 + 1);
+                        xPathExtEnum = xPathExtEnum.Substring(0, openBrace) + child.Value + xPathExtEnum.Substring(closeBrace + 1);
                     }
                     else
                     {

@@ -496,8 +496,7 @@ namespace ZALVAVIA.Automator
                                     else relXpathResult = "";
                                     break;
                                 case XPathResultType.Number:
-                                    double xpn = (double)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr);
-                                    relXpathResult = xpn.ToString();
+                                    relXpathResult = ((double)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr)).ToString();
                                     break;
                                 case XPathResultType.String:
                                     relXpathResult = (string)currentNavigator.Evaluate(compiledXPath.Expression, nsmgr);

@@ -257,8 +257,8 @@ namespace ZALVAVIA.eValidator
                     bool doContinue = false;
                     foreach (string s in nestedNonLeafConditions)
                     {
-                        FileInfo fInfo0 = new FileInfo(f);
-                        string comparer = fInfo0.DirectoryName.EndsWith("\\") ? fInfo0.DirectoryName : fInfo0.DirectoryName + "\\";
+                        FileInfo fileInfo = new FileInfo(f);
+                        string comparer = fileInfo.DirectoryName.EndsWith("\\") ? fileInfo.DirectoryName : fileInfo.DirectoryName + "\\";
                         comparer = comparer.Replace(Path.DirectorySeparatorChar, '\\').ToLower();
 
                         if (s.Equals("[root]") && comparer.Equals(sequencePathWithBackSlash))
@@ -275,7 +275,7 @@ namespace ZALVAVIA.eValidator
                             doContinue = true;
                             break;
                         }
-                        else if (fInfo0.FullName.Replace(Path.DirectorySeparatorChar, '\\').ToLower().Contains(path + s))
+                        else if (fileInfo.FullName.Replace(Path.DirectorySeparatorChar, '\\').ToLower().Contains(path + s))
                         {
                             doContinue = true;
                             break;

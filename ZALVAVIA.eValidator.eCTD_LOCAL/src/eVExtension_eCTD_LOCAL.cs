@@ -75,7 +75,7 @@ namespace ZALVAVIA.eValidator
             var nextSeqSep = Extension.GetParamResolved("save_next_sequences", par, modParams, true, "");
 
             // Get variables (properties) used for check
-            var initialCharacter = Extension.GetParamResolved("initial_sequence_number", par, modParams, true, Extension.GetVariable<string>("r_app_sequence_initial", ""));
+            var initialSequence = Extension.GetParamResolved("initial_sequence_number", par, modParams, true, Extension.GetVariable<string>("r_app_sequence_initial", ""));
             var excludeNonNumericSequences = Misc.BoolFromString(Extension.GetParamResolved("exclude_non_numeric_sequences_in_history", par, modParams, true, "false"));
             var seqFolderSyntaxOnly = Misc.BoolFromString(Extension.GetParamResolved("check_seq_folder_syntax_only", par, modParams, false, "false"));
 
@@ -85,19 +85,19 @@ namespace ZALVAVIA.eValidator
             // "r_app_sequence_initial", is replaced by the stored value, so a rule parameter can
             // raise the initial sequence but never lower it. Comparison is ordinal on strings,
             // e.g. "0003" against "0010" gives "0003" < "0010".
-            if (string.IsNullOrEmpty(initialCharacter) || altInitial.CompareTo(initialCharacter) > 0)
+            if (string.IsNullOrEmpty(initialSequence) || altInitial.CompareTo(initialSequence) > 0)
             {
-                initialCharacter = Extension.GetVariable<string>("r_app_sequence_initial", "");
+                initialSequence = Extension.GetVariable<string>("r_app_sequence_initial", "");
             }
             string sequencesBefore = "";
             string sequencesAfter = "";
 
             // Convert initial sequence to 0000 if set specified sequence start 
-            if (currentSeq.CompareTo(initialCharacter) < 0 && currentSeq.Length == 4)
+            if (currentSeq.CompareTo(initialSequence) < 0 && currentSeq.Length == 4)
             {
-                Extension.Info(rule, implId, Extension.GetVariable<string>("r_sequence_path", "?"), false, string.Format(I18N.L10N("i18n_txt_rpt_initial_seq_number_corrected"), initialCharacter, currentSeq));
+                Extension.Info(rule, implId, Extension.GetVariable<string>("r_sequence_path", "?"), false, string.Format(I18N.L10N("i18n_txt_rpt_initial_seq_number_corrected"), initialSequence, currentSeq));
                 Extension.SetVariable<string>("r_app_sequence_initial", currentSeq);
-                initialCharacter = currentSeq;
+                initialSequence = currentSeq;
             }
 
             // Check that sequence have a 4 numerical characters
@@ -152,7 +152,7 @@ namespace ZALVAVIA.eValidator
                 }
 
                 // Check if initial sequence have been found
-                if (!initialCharacter.Equals(currentSeq) && !sequenceBeforeExists && !seqFolderSyntaxOnly)
+                if (!initialSequence.Equals(currentSeq) && !sequenceBeforeExists && !seqFolderSyntaxOnly)
                 {
                     Extension.Finding(rule, implId, Extension.GetVariable<string>("r_sequence_path", "?"), false, I18N.L10N("i18n_txt_rpt_general_sequence_not_initial"));
                 }

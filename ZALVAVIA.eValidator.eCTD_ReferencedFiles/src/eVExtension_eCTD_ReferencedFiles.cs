@@ -331,10 +331,10 @@ namespace ZALVAVIA.eValidator
                                                 // unescaped. A value containing a single quote makes
                                                 // an invalid expression, which the inner catch only
                                                 // logs.
-                                                string mmXPath = (string.IsNullOrEmpty(xpath_leaf) ? "//leaf" : xpath_leaf) + "[@modified-file='" + modFile + "']";
-                                                string mmXPath2 = (string.IsNullOrEmpty(xpath_leaf) ? "//leaf" : xpath_leaf) + "[@modified-file='" + modFile + "' and @operation!='append']";
-                                                XmlNodeList lstLeafs = xdoc.SelectNodes(mmXPath, nsmgr);
-                                                XmlNodeList lstNonAppend = xdoc.SelectNodes(mmXPath2, nsmgr);
+                                                string sameTargetXPath = (string.IsNullOrEmpty(xpath_leaf) ? "//leaf" : xpath_leaf) + "[@modified-file='" + modFile + "']";
+                                                string sameTargetNonAppendXPath = (string.IsNullOrEmpty(xpath_leaf) ? "//leaf" : xpath_leaf) + "[@modified-file='" + modFile + "' and @operation!='append']";
+                                                XmlNodeList lstLeafs = xdoc.SelectNodes(sameTargetXPath, nsmgr);
+                                                XmlNodeList lstNonAppend = xdoc.SelectNodes(sameTargetNonAppendXPath, nsmgr);
                                                 // A conflict needs at least two leaves on the same
                                                 // target with at least one of them not an append.
                                                 // For example, two appends are accepted, while a

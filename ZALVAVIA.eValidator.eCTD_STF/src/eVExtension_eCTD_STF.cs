@@ -327,19 +327,19 @@ namespace ZALVAVIA.eValidator
             // must use the same expression.
             int totalNodes = stfXmlDoc.SelectNodes("//doc-content/@xlink:href", stfNsMgr).Count;
             int currNode = 0;
-            int currNode2 = 0;
+            int nodesSinceReport = 0;
             foreach (XmlNode e in stfXmlDoc.SelectNodes("//doc-content/@xlink:href", stfNsMgr))
             {
               // Progress is throttled to files with more than 100 entries and is sent about every
               // 31 entries. For 200 entries, reports go out at 31, 62, 93 and so on.
               if (totalNodes > 100)
               {
-                currNode2++;
+                nodesSinceReport++;
                 currNode++;
-                if (currNode2 > 30)
+                if (nodesSinceReport > 30)
                 {
                   rule.ReportProgress($"{Path.GetFileName(bb.FileName)} {currNode}/{totalNodes}", currNode, totalNodes);
-                  currNode2 = 0;
+                  nodesSinceReport = 0;
                 }
               }
 
@@ -461,17 +461,17 @@ namespace ZALVAVIA.eValidator
             {
               int totalNodes = xlinkHref.Count;
               int currNode = 0;
-              int currNode2 = 0;
+              int nodesSinceReport = 0;
               foreach (XmlNode e in xlinkHref)
               {
                 if (totalNodes>100)
                 {
-                  currNode2++;
+                  nodesSinceReport++;
                   currNode++;
-                  if (currNode2>30)
+                  if (nodesSinceReport>30)
                   {
                     rule.ReportProgress($"{Path.GetFileName(bb.FileName)} {currNode}/{totalNodes}", currNode, totalNodes);
-                    currNode2 = 0;
+                    nodesSinceReport = 0;
                   }
                 }
                 var file2Ref = "";
@@ -799,17 +799,17 @@ namespace ZALVAVIA.eValidator
             // doc-content is selected without a prefix, so elements in a default namespace would
             // not be found.
             int totalNodes = bbXmlDoc.SelectNodes("//doc-content").Count;
-            int currNode = 0, currNode1 = 0;
+            int currNode = 0, nodesSinceReport = 0;
             foreach (XmlNode n in bbXmlDoc.SelectNodes("//doc-content"))
             {
               if (totalNodes>100)
               {
                 currNode++;
-                currNode1++;
-                if (currNode1>30)
+                nodesSinceReport++;
+                if (nodesSinceReport>30)
                 {
                   rule.ReportProgress($"{Path.GetFileName(bb.FileName)} {currNode}/{totalNodes}", currNode, totalNodes);
-                  currNode1 = 0;
+                  nodesSinceReport = 0;
                 }
               }
               string leafXML = XmlHelper.ValueFromNode<string>(n.SelectSingleNode(xPath, bbNsMgr), "");
@@ -923,18 +923,18 @@ namespace ZALVAVIA.eValidator
       }
 
       // each file in index.xml must be referenced only once
-      List<string> l = new List<string>();
+      List<string> seenReferences = new List<string>();
       List<string> excl = new List<string>();
       foreach (XmlNode n in indexXmlDoc.SelectNodes(xPath, indexNsMgr))
       {
-        if (l.Contains(n.InnerText) && !excl.Contains(n.InnerText))
+        if (seenReferences.Contains(n.InnerText) && !excl.Contains(n.InnerText))
         {
           Extension.Finding(rule, actionIndex, I18N.L10N("i18n_txt_rpt_issues_found"), false,
                    new string[] { n.InnerText });
           excl.Add(n.InnerText);
         }
         else
-          l.Add(n.InnerText);
+          seenReferences.Add(n.InnerText);
       }
     }
     /// <summary>

@@ -1299,15 +1299,15 @@ namespace ZALVAVIA.eValidator
             if (!Misc.IsNumeric(curSeq))
                 return "";
 
-            int n = Convert.ToInt32(curSeq);
-            int m = 0;
-            // If the initial sequence does not parse, m stays 0 and the walk goes down to 0000.
-            int.TryParse(prevSeq, out m);
+            int currentSeqNumber = Convert.ToInt32(curSeq);
+            int initialSeqNumber = 0;
+            // If the initial sequence does not parse, initialSeqNumber stays 0 and the walk goes down to 0000.
+            int.TryParse(prevSeq, out initialSeqNumber);
 
-            for (int i = n - 1; i >= m; i--)
+            for (int i = currentSeqNumber - 1; i >= initialSeqNumber; i--)
             {
-                string tmpFileName = Extension.GetSpecifiedIndexFile(i.ToString("0000"), currentIndexFile);
-                if (string.IsNullOrEmpty(tmpFileName))
+                string indexFileName = Extension.GetSpecifiedIndexFile(i.ToString("0000"), currentIndexFile);
+                if (string.IsNullOrEmpty(indexFileName))
                 {
                     // is there actually a sequence #i anyway?
                     if (Extension.GetListOfAllSequenceFolders(appPath).Keys.Contains(i.ToString("0000")))
@@ -1316,7 +1316,7 @@ namespace ZALVAVIA.eValidator
                 }
                 else
                     // We have an index file, so this is the predecessor
-                    return tmpFileName;
+                    return indexFileName;
             }
             // No index file could be found
             return "";

@@ -195,7 +195,7 @@ namespace ZALVAVIA.eValidator
             if (!Misc.IsNumeric(strSequenceHighest))
                 Extension.Finding(rule, implementationIndex, I18N.L10N("i18n_rpt_cannot_load_previous_sequence"), false, strSequenceHighest + ":" + I18N.L10N("i18n_rpt_sequence_not_numeric"));
 
-            Dictionary<string, HistoryTableLCM> hT = new Dictionary<string, HistoryTableLCM>();// <"0004#alternativeIDOfLeafFile", hTableLCM> hTableLCM id is actually sel
+            Dictionary<string, HistoryTableLCM> historyTables = new Dictionary<string, HistoryTableLCM>();// <"0004#alternativeIDOfLeafFile", hTableLCM> hTableLCM id is actually sel
 
             // The initial sequence must have an index file. Without it no leaf history can start,
             // so the build is abandoned.
@@ -232,7 +232,7 @@ namespace ZALVAVIA.eValidator
                     // Sequences are processed in ascending order. This order matters because a
                     // modification can only be attached to a table whose target leaf was recorded
                     // in an earlier pass.
-                    UpdateHistoryTable(rule, IndexFileOfSequence, iSequence, hT);
+                    UpdateHistoryTable(rule, IndexFileOfSequence, iSequence, historyTables);
                 }
                 catch (Exception e)
                 {
@@ -246,7 +246,7 @@ namespace ZALVAVIA.eValidator
                 }
                 iSequence++;
             }
-            return hT;
+            return historyTables;
         }
         /// <summary>
         /// Adds one sequence's leaves to historyTables. New leaves open a table, and append,

@@ -38,21 +38,21 @@ namespace ZALVAVIA.eValidator.Categorization.Rankers
             List<TokenCount> profileBTokenCounts = profileB.Tokens;
             for (int i = 0; i < profileATokenCounts.Count; i++)
             {
-                TokenCount keyValuePair = profileATokenCounts[i];
+                TokenCount tokenCountA = profileATokenCounts[i];
 
-                bool flag = false;
+                bool found = false;
                 for (int j = 0; j < profileBTokenCounts.Count; j++)
                 {
-                    TokenCount tuple = profileBTokenCounts[j];
-                    if (!keyValuePair.Token.Equals(tuple.Token)) 
+                    TokenCount tokenCountB = profileBTokenCounts[j];
+                    if (!tokenCountA.Token.Equals(tokenCountB.Token)) 
                         continue;
 
-                    flag = true;
+                    found = true;
                     // The rank gap counts; a token at position 2 in A and 5 in B adds 3.
                     similarity += Math.Abs(i - j);
                     break;
                 }
-                if (!flag) 
+                if (!found) 
                     similarity += _notAvailablePenalty;
             }
             

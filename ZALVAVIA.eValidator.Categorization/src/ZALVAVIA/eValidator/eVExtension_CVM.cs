@@ -246,7 +246,7 @@ namespace ZALVAVIA.eValidator
             StringBuilder rankingBuilder = new StringBuilder();
             // Ranks are 1-based, so an expectedIndex of 0 afterwards means the expected category
             // was not in the ranking.
-            int n = 1;
+            int rank = 1;
             int expectedIndex = 0;
             double expectedValue = 0.0;
             foreach (var ranking in rankings)
@@ -254,12 +254,12 @@ namespace ZALVAVIA.eValidator
                 // Each entry is "rank;name;score;", and the string keeps its trailing semicolon,
                 // e.g. "1;de;0.83;2;en;0.12;". Scores are written with the invariant culture, so
                 // the decimal point is always '.'.
-                rankingBuilder.Append(n).Append(";").Append(ranking.Item1).Append(";").Append(ranking.Item2.ToString(CultureInfo.InvariantCulture)).Append(';');
+                rankingBuilder.Append(rank).Append(";").Append(ranking.Item1).Append(";").Append(ranking.Item2.ToString(CultureInfo.InvariantCulture)).Append(';');
                 // If several profiles share the expected name ignoring case, the last one wins for
                 // the index, the value and the rank variable.
                 if (ranking.Item1.Equals(expectedCategory, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    expectedIndex = n;
+                    expectedIndex = rank;
                     // Scores are fractions and are scaled to percent here so they can be compared
                     // with minConfidence and minDifference.
                     expectedValue = ranking.Item2 * 100.0;
@@ -269,7 +269,7 @@ namespace ZALVAVIA.eValidator
                         Extension.SetVariable(varRank, expectedIndex);
                     }
                 }
-                n++;
+                rank++;
             }
 
             if (expectedIndex == 0)

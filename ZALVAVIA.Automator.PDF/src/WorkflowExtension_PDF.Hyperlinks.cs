@@ -658,7 +658,7 @@ namespace ZALVAVIA.Automator
 			}
 			// A named destination in a GoToR link counts as inheriting zoom, since the named view
 			// in the target file decides the zoom, not this link.
-			inheritZoom |= ((destName.IsName() || destName.IsString()) && actionKind.GetName().Equals("GoToR"));
+			inheritZoom |= ((destName.IsName() || destName.IsString()) && !actionKind.IsNull() && actionKind.GetName().Equals("GoToR"));
 			if (!actionKind.IsNull())
 			{
 				// Launch links open a file without a view, so they never count as setting a zoom.

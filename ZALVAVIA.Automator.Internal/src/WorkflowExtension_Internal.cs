@@ -1929,7 +1929,7 @@ namespace ZALVAVIA.Automator
                 binding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
                 binding.ReaderQuotas.MaxDepth = Int32.MaxValue;
 
-                binding.Security.Mode = NetNamedPipeSecurityMode.None;
+                binding.Security.Mode = NetNamedPipeSecurityMode.Transport;
 
                 // Set the URL
                 string ADDRESS_URL = "net.pipe://localhost/WorkflowEngine_" + listenerId;

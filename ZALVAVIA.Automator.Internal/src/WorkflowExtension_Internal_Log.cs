@@ -185,7 +185,7 @@ namespace ZALVAVIA.Automator {
                 binding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;
                 binding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
                 binding.ReaderQuotas.MaxDepth = Int32.MaxValue;
-                binding.Security.Mode = NetNamedPipeSecurityMode.None;
+                binding.Security.Mode = NetNamedPipeSecurityMode.Transport;
 
                 // The pipe address depends on listenerId, so the listener must host its endpoint
                 // under the same WorkflowEngine_ prefix and id.

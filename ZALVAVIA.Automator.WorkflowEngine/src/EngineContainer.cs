@@ -1245,7 +1245,7 @@ namespace ZALVAVIA.Automator {
 			eBinding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
 			eBinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
 			eBinding.ReaderQuotas.MaxDepth = int.MaxValue;
-			eBinding.Security.Mode = NetNamedPipeSecurityMode.None;
+			eBinding.Security.Mode = NetNamedPipeSecurityMode.Transport;
 			MyServiceHost = new ListenerHost(typeof(WorkflowEngineListener));
 			MyServiceHost.eVContainer = this;
 

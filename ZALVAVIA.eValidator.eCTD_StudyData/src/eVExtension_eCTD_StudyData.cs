@@ -212,8 +212,8 @@ namespace ZALVAVIA.eValidator
             var actionParameters = activity.Implementations[index].ActionParameters;
 
             var xptFile = Extension.GetParamResolved(P_XPT_FILE, actionParameters, modParams);
-            // Defaults to "xml"; any format other than xml or csv still creates an empty output
-            // file and reports success.
+            // Defaults to "xml"; any format other than xml or csv leaves an empty output file and
+            // is reported as a conversion error.
             var outputFormat = Extension.GetParamResolved(P_OUTPUT_FORMAT, actionParameters, modParams, false, "xml");
             // An empty default makes File.Open throw, which ends in the conversion error below.
             var outputFile = Extension.GetParamResolved(P_OUTPUT_FILE, actionParameters, modParams, false, string.Empty);
@@ -238,6 +238,7 @@ namespace ZALVAVIA.eValidator
                         {
                             XptCsvWriter.ConvertToCsv(stream, outputStream, csvSeparator, onlyMetaData);
                         }
+                        else throw new NotSupportedException("Unknown output format: " + outputFormat);
                     }
                     
                 }

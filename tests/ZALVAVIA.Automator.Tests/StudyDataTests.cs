@@ -33,7 +33,8 @@ namespace ZALVAVIA.Automator.Tests
                     EngineRun.Rule("6", "r-csv", Convert, new Dictionary<string, string> { { "xpt_file", xpt }, { "output_format", "csv" }, { "output_file", csv }, { "csv_separator", ";" } }) +
                     EngineRun.Rule("7", "r-xml", Convert, new Dictionary<string, string> { { "xpt_file", xpt }, { "output_format", "xml" }, { "output_file", xml } }) +
                     EngineRun.Rule("8", "r-bad", Convert, new Dictionary<string, string> { { "xpt_file", csv }, { "output_format", "xml" }, { "output_file", xml + ".bad" }, { "report_error", "true" } }) +
-                    Get(missing, "9", "r-missing", "USUBJID", "S-004", "AGE", "r_missing")));
+                    Get(missing, "9", "r-missing", "USUBJID", "S-004", "AGE", "r_missing") +
+                    EngineRun.Rule("10", "r-format", Convert, new Dictionary<string, string> { { "xpt_file", xpt }, { "output_format", "json" }, { "output_file", xml + ".json" }, { "report_error", "true" } })));
                 Assert.Equal("61.5", run.Var<string>("r_age"));
                 Assert.Equal("S-001|S-003", run.Var<string>("r_females"));
                 Assert.Equal("S-003", run.Var<string>("r_subject"));
@@ -46,6 +47,7 @@ namespace ZALVAVIA.Automator.Tests
                     string.Join(" ", doc.SelectNodes("//Observation/USUBJID").Cast<System.Xml.XmlNode>().Select(n => n.InnerText)));
                 Assert.Equal(new[] { "Can not convert the file \"" + csv + "\"", "Unable to read library header" }, run.FindingTexts("r-bad"));
                 Assert.Equal("NaN", run.Var<string>("r_missing"));
+                Assert.Equal("Can not convert the file \"" + xpt + "\"", run.FindingTexts("r-format").First());
             }
         }
 

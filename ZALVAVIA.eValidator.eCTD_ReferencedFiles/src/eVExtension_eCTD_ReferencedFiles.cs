@@ -426,7 +426,7 @@ namespace ZALVAVIA.eValidator
                                 }
                             }
                         }
-                        catch (IOException ioEx)
+                        catch (Exception ioEx)
                         {
                             Extension.Finding(rule, index, I18N.L10N("i18n_rpt_cannot_load_file"), true, identBackbone.FileName + ":" + ioEx.Message);
                         }

@@ -110,17 +110,17 @@ namespace ZALVAVIA.eValidator
                         {
                             string xsdPath = Path.Combine(Path.Combine(Config.ConfigPath, "DTD"), bbDefinitions[backbone.Id].DTDorSchemaFile);
                             string xmlns = bbDefinitions[backbone.Id].SchemaNamespace;
-                            if (useDeliveredDTD)
-                            {
-                                //In this case we need to find the delivered schema location and use that
-                                XmlDocument xml = XmlHelper.LoadXmlFile(backbone.FileName, DtdProcessing.Parse);
-                                XmlHelper.SetNamespaces(new XmlNamespaceManager(xml.NameTable), xml);
-                                string schemaLocation = xml.DocumentElement.GetAttribute("xsi:schemaLocation");
-                                xsdPath = ZALVAVIA.Automator.Globals.IO.BuildFullPath1(new FileInfo(backbone.FileName).DirectoryName, schemaLocation.Trim().Substring(schemaLocation.Trim().IndexOf(" ") + " ".Length).Trim());
-                                xmlns = schemaLocation.Trim().Substring(0, schemaLocation.Trim().IndexOf(" ")).Trim();
-                            }
                             try
                             {
+                                if (useDeliveredDTD)
+                                {
+                                    //In this case we need to find the delivered schema location and use that
+                                    XmlDocument xml = XmlHelper.LoadXmlFile(backbone.FileName, DtdProcessing.Parse);
+                                    XmlHelper.SetNamespaces(new XmlNamespaceManager(xml.NameTable), xml);
+                                    string schemaLocation = xml.DocumentElement.GetAttribute("xsi:schemaLocation");
+                                    xsdPath = ZALVAVIA.Automator.Globals.IO.BuildFullPath1(new FileInfo(backbone.FileName).DirectoryName, schemaLocation.Trim().Substring(schemaLocation.Trim().IndexOf(" ") + " ".Length).Trim());
+                                    xmlns = schemaLocation.Trim().Substring(0, schemaLocation.Trim().IndexOf(" ")).Trim();
+                                }
                                 XmlHelper.ValidateXmlFile_Schema(backbone.FileName, ValidationCallback, xsdPath, xmlns);
                             }
                             catch (Exception ex)

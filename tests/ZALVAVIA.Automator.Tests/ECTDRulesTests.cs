@@ -144,6 +144,19 @@ namespace ZALVAVIA.Automator.Tests
         }
 
         [Fact]
+        public void ReferencedFilesReportsABackboneThatCannotBeLoaded()
+        {
+            using (var run = new EngineRun())
+            {
+                Sequence(run, "0001", Regional("3.0", ""), Leaf("a", "m2/summary.pdf"));
+                run.AppFile("0001/util/dtd/ich-ectd-3-2.dtd", "<!ELEMENT");
+                Run(run, EngineRun.Group("1", "g1",
+                    EngineRun.Rule("1", "refs", "{B55C4D69-98E2-4B36-96FE-756998613C3D}", P("backbone_key", "ich", "check_mode", "rooted"))));
+                Assert.Contains("index.xml:", run.FindingTexts("refs").Single());
+            }
+        }
+
+        [Fact]
         public void XmlAnalysisComparesSequencesAndValidatesBackbones()
         {
             using (var run = new EngineRun())
@@ -165,7 +178,8 @@ namespace ZALVAVIA.Automator.Tests
                     EngineRun.Rule("1", "value", "{2FE44DCD-99A5-40BE-AD6B-F0F5F8307429}", P("xml_file", regional, "xpath", "//envelope/number", "custom_relation", "eq", "options", "check_against_previous_sequence", "parse_dtd", "false")) +
                     EngineRun.Rule("2", "element", "{2C86A49E-1305-40AA-85BD-C7CF770E150A}", P("xml_file", regional, "xpath", "//envelope/*", "options", "check_against_previous_sequence", "parse_dtd", "false")) +
                     EngineRun.Rule("3", "transition", "{570D9FFB-EF8C-46DD-898B-E31B7FDBEE99}", P("check_transition_for", "eu_")) +
-                    EngineRun.Rule("4", "valid", "{C504A5F6-8367-421D-B9F0-3C305D227678}", P("save_success_to", "r_valid", "save_errors_to", "r_errors"))));
+                    EngineRun.Rule("4", "valid", "{C504A5F6-8367-421D-B9F0-3C305D227678}", P("save_success_to", "r_valid", "save_errors_to", "r_errors")) +
+                    EngineRun.Rule("5", "delivered", "{C504A5F6-8367-421D-B9F0-3C305D227678}", P("use_delivered_dtd_or_schema", "true", "save_errors_to", "r_delivered_errors"))));
                 Assert.Equal("eu_2.0,ich_3.2", run.Var<string>("r_backbones_found_current_sequence"));
                 Assert.Equal("0000#ich_3.2,0000#eu_3.0", run.Var<string>("r_backbones_found_previous_sequences"));
                 Assert.Equal(new[] { "[P-1] / [P-2]" }, run.FindingTexts("value"));
@@ -176,6 +190,8 @@ namespace ZALVAVIA.Automator.Tests
                 string errors = run.Var<string>("r_errors");
                 Assert.Contains("index.xml", errors);
                 Assert.Contains("eu-regional.xml", errors);
+                // The regional file names no schema location, which is reported for it alone.
+                Assert.Contains("eu-regional.xml:", run.Var<string>("r_delivered_errors"));
             }
         }
 

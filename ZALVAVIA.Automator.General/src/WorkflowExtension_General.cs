@@ -1133,10 +1133,10 @@ namespace ZALVAVIA.Automator
                         Logg.Error("Error moving folder '" + path_from + "' to '" + path_to + "'");
                         Logg.Exc(ex);
 
-                        // max_retries was already decremented by the loop test, so a value of 0
+                        // max_retries was already decremented by the loop test, so a value below 0
                         // here means no attempt is left and the error is reported rather than
                         // waited out.
-                        if (max_retries <= 0)  // last attempt
+                        if (max_retries < 0)  // last attempt
                         {
                             Extension.HandleError(activity, implementationIndex, save_success_to, save_error_to, report_error, path_from, ex);
                         }
@@ -1215,7 +1215,7 @@ namespace ZALVAVIA.Automator
                     {
                         Logg.Error("Error moving file '" + path_from + "' to '" + path_to + "'");
                         Logg.Exc(ex);
-                        if (max_retries <= 0) // last attempt
+                        if (max_retries < 0) // last attempt
                         {
                             Extension.HandleError(activity, implementationIndex, save_success_to, save_error_to, report_error, "Error", ex);
                         }
@@ -2154,7 +2154,7 @@ namespace ZALVAVIA.Automator
                                 {
                                     // Normal is valid only when used alone. When it is present,
                                     // the new value replaces it instead of being combined with it.
-                                    if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, ~attribute); else File.SetAttributes(strPath, currentAttributes & ~attribute);
+                                    if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(strPath, FileAttributes.Normal); else File.SetAttributes(strPath, currentAttributes & ~attribute);
                                 }
                                 else
                                 {
@@ -2203,7 +2203,7 @@ namespace ZALVAVIA.Automator
                                 {
                                     if (s.StartsWith("!"))
                                     {
-                                        if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, ~attribute); else File.SetAttributes(f, currentAttributes & ~attribute);
+                                        if (currentAttributes.HasFlag(FileAttributes.Normal)) File.SetAttributes(f, FileAttributes.Normal); else File.SetAttributes(f, currentAttributes & ~attribute);
                                     }
                                     else
                                     {
@@ -2291,7 +2291,7 @@ namespace ZALVAVIA.Automator
                             {
                                 Logg.Error("Error deleting file " + strPath);
                                 Logg.Exc(ex);
-                                if (retries <= 0) // last attempt
+                                if (retries < 0) // last attempt
                                 {
                                     Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                 }
@@ -2313,7 +2313,7 @@ namespace ZALVAVIA.Automator
                             {
                                 Logg.Error("Error deleting folder " + strPath);
                                 Logg.Exc(ex);
-                                if (retries <= 0) // last attempt
+                                if (retries < 0) // last attempt
                                 {
                                     Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                 }
@@ -2352,7 +2352,7 @@ namespace ZALVAVIA.Automator
                                 {
                                     Logg.Error("Cannot delete file " + filename);
                                     Logg.Exc(ex);
-                                    if (iretries <= 0)  // last attempt
+                                    if (iretries < 0)  // last attempt
                                     {
                                         Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportFinding, strPath, ex);
                                     }
@@ -2433,7 +2433,7 @@ namespace ZALVAVIA.Automator
                         {
                             Logg.Error("Error copying file " + strPathFrom);
                             Logg.Exc(ex);
-                            if (retries <= 0) // last attempt
+                            if (retries < 0) // last attempt
                             {
                                 Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
                             }
@@ -2469,7 +2469,7 @@ namespace ZALVAVIA.Automator
                         {
                             Logg.Error("error copying folder " + strPathFrom);
                             Logg.Exc(ex);
-                            if (retries <= 0) // last attempt
+                            if (retries < 0) // last attempt
                             {
                                 Extension.HandleError(activity, implementationIndex, strSaveSuccessTo, strSaveErrorTo, bReportError, "", ex);
                             }

@@ -78,16 +78,12 @@ namespace ZALVAVIA.Automator
           
         }
 
-        /// <summary>
-        /// The copy takes TargetFile from li.Target rather than li.TargetFile, so any later change
-        /// to the source's TargetFile is not carried over.
-        /// </summary>
         public LinkInfo(LinkInfo li)
         {
             Page = li.Page;
             Target = li.Target;
             LinkType = li.LinkType;
-            TargetFile = li.Target;
+            TargetFile = li.TargetFile;
             DestPage = li.DestPage;
             Name = li.Name;
             DestRaw = li.DestRaw;

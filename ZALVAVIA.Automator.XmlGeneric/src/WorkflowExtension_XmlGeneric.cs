@@ -193,7 +193,7 @@ namespace ZALVAVIA.Automator
                 outValue = it.Current.Value;
                 for (int i = 1; i < xPaths.Length; i++)
                 {
-                    var node = it.Current.SelectSingleNode(xPaths[i], nsmgr);
+                    var node = string.IsNullOrEmpty(xPaths[i].Trim()) ? null : it.Current.SelectSingleNode(xPaths[i], nsmgr);
                     result = node != null ? node.Value : "";
                     if (!string.IsNullOrEmpty(xPaths[i].Trim()))
                     {
@@ -355,7 +355,7 @@ namespace ZALVAVIA.Automator
             bool reportMissingFile = Misc.BoolFromString(reportMissingCheck);
 
             //check parameters
-            if (string.IsNullOrEmpty(backbone) || string.IsNullOrEmpty(xPath) || string.IsNullOrEmpty(saveToFile))
+            if (string.IsNullOrEmpty(backbone) || string.IsNullOrEmpty(xPath) || (string.IsNullOrEmpty(saveToFile) && string.IsNullOrEmpty(saveToVar)))
             {
                 Logg.Error("RetrieveDataFromXml_SingleFile: Method called with invalid parameters: File, XPath, or saveToFile not given.");
                 AddToErrorVariable(saveErrorTo, "Method called with invalid parameters: File, XPath, or saveToFile not given.");
@@ -1829,6 +1829,7 @@ namespace ZALVAVIA.Automator
             
             Regex rex = new Regex(@"^$");
             XPathExpression expr = navigator.Compile(xPath);
+            expr.SetContext(nsmgr);
 
             switch (expr.ReturnType)
             {
@@ -2081,6 +2082,7 @@ namespace ZALVAVIA.Automator
                                 if (xPathValue.Equals(enumval,StringComparison.InvariantCultureIgnoreCase))
                                     return false;
                             }
+                            return true;
                         }
                         else
                             return !CheckExternalEnumeration(activity, enumkey, xPathValue, xPathExtEnum, false,true);
@@ -2095,6 +2097,7 @@ namespace ZALVAVIA.Automator
                                 if (Regex.IsMatch(xPathValue, enumval))
                                     return false;
                             }
+                            return true;
                         }
                         else
                             return !CheckExternalEnumeration(activity, enumkey, xPathValue, xPathExtEnum, true);
@@ -2112,8 +2115,7 @@ namespace ZALVAVIA.Automator
                     }
                     break;
                 case CustomRelation.eqic:
-                    Regex rexic = new Regex(rex.ToString(), RegexOptions.IgnoreCase);
-                    if (rexic.IsMatch(xPathValue))
+                    if (rex.ToString().Equals(xPathValue, StringComparison.InvariantCultureIgnoreCase))
                     {
                         return true;
                     }
@@ -2190,14 +2192,16 @@ namespace ZALVAVIA.Automator
                 //Reading externals as XML with a path given
                 return CheckExternalXPath(activity, fileName.Replace("[xml_with_dtd]", ""), value, xPathExtEnum, useRegex, ignoreCase, true);
             }
-            if (!_externalEnums.ContainsKey(fileName))
+            // The lines are kept lower-cased for ignoreCase, so each case mode has its own entry.
+            string enumKey = ignoreCase ? "[ignorecase]" + fileName : fileName;
+            if (!_externalEnums.ContainsKey(enumKey))
             {
                 //Reading simple text file
                 if (File.Exists(fileName))
                 {
                     try
                     {
-                        _externalEnums.Add(fileName, new HashSet<string>());
+                        _externalEnums.Add(enumKey, new HashSet<string>());
                         TextReader rdr;
                         rdr = new StreamReader(fileName);
                         string line = "";
@@ -2209,7 +2213,7 @@ namespace ZALVAVIA.Automator
                             {
                                 if (ignoreCase)
                                     line = line.ToLower();
-                                _externalEnums[fileName].Add(line);
+                                _externalEnums[enumKey].Add(line);
                             }
 
                         } while (line != null);
@@ -2231,11 +2235,11 @@ namespace ZALVAVIA.Automator
             {
                 if (ignoreCase)
                     value = value.ToLower();
-                return _externalEnums[fileName].Contains(value);
+                return _externalEnums[enumKey].Contains(value);
             }
             else
             {
-                foreach (string externalValue in _externalEnums[fileName])
+                foreach (string externalValue in _externalEnums[enumKey])
                 {
                     if (Regex.IsMatch(value, externalValue))
                         return true;

@@ -36,8 +36,9 @@ namespace ZALVAVIA.Automator.Tests
         {
             using (var run = new EngineRun())
             {
-                string data = run.AppFile("data.xml", Data), codes = run.AppFile("codes.txt", "ABC\nXYZ\n");
-                run.RunProfile(EngineRun.Group("1", "g1",
+                string data = run.AppFile("data.xml", Data), codes = run.AppFile("codes.txt", "ABC\nXYZ\n"),
+                    ns = run.AppFile("ns.xml", "<a:items xmlns:a=\"urn:a\"><a:item>xY</a:item></a:items>");
+                run.RunProfile("<resx><custom><enumeration name=\"codes\"><value>abc</value></enumeration></custom></resx>" + EngineRun.Group("1", "g1",
                     R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", "^[A-Z]{3}$", "custom_relation", "match", "save_error_to", "r_e1") +
                     R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", ".", "custom_relation", "concat", "concat_chars", ",", "save_result_to", "r_concat") +
                     R(Check, "xml_file", data, "xpath", "count(//item)=2", "save_result_to", "r_bool") +
@@ -50,9 +51,14 @@ namespace ZALVAVIA.Automator.Tests
                     R(Retrieve, "xml_file", data, "xpath", "//item", "save_error_to", "r_e10") +
                     R(InnerOuter, "xml_file", data, "xpath", "//item[2]", "get_innerxml", "false", "save_result_to_variable", "r_outer") +
                     R(ConcatBackbones, "backbones", "ich", "xpaths", "//item", "save_error_to", "r_e12") +
-                    R(Check, "xml_file", data + ".none", "xpath", "//item", "save_error_to", "r_e13")));
+                    R(Check, "xml_file", data + ".none", "xpath", "//item", "save_error_to", "r_e13") +
+                    R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", "[custom_enum_ignorecase]" + codes, "custom_relation", "nomatch") +
+                    R(Check, "xml_file", ns, "xpath", "string(/a:items/a:item)", "custom_value", "^xY$", "save_result_to", "r_ns") +
+                    R(Check, "xml_file", data, "xpath", "string(//item[2]/@code)", "custom_value", "ABC", "custom_relation", "eqic") +
+                    R(Concat, "xml_file", data, "xpaths", "//item;@code;", "separator_xpath_results", "=", "separator_for_combined_results", ",", "save_result_to", "r_cat2") +
+                    R(Check, "xml_file", data, "xpath", "//item/@code", "custom_value", "[custom_enum_ignorecase]codes", "custom_relation", "nomatch")));
 
-                Assert.Equal(new[] { 1, 0, 1, 0, 1, 0, 1, 0, 0, 0, 0, 1, 1 }, Findings(run, 13));
+                Assert.Equal(new[] { 1, 0, 1, 0, 1, 0, 1, 0, 0, 0, 0, 1, 1, 2, 0, 1, 0, 2 }, Findings(run, 18));
                 Assert.Equal("code=\"abc1\" ===> <item code=\"abc1\">second</item>", run.Var<string>("r_e1"));
                 Assert.Equal(new[] { "[01] code=\"abc1\" ===> <item code=\"abc1\">second</item>" }, run.FindingTexts("r5"));
                 Assert.Equal("ABC,abc1,ABC", run.Var<string>("r_concat"));
@@ -65,6 +71,8 @@ namespace ZALVAVIA.Automator.Tests
                 Assert.Equal("<item code=\"abc1\">second</item>", run.Var<string>("r_outer"));
                 Assert.Equal("No index files found", run.Var<string>("r_e12"));
                 Assert.Equal("Cannot load the file:" + data + ".none", run.Var<string>("r_e13"));
+                Assert.Equal("xY", run.Var<string>("r_ns"));
+                Assert.Equal("first=ABC,second=abc1,third=ABC", run.Var<string>("r_cat2"));
             }
         }
 
@@ -81,12 +89,14 @@ namespace ZALVAVIA.Automator.Tests
                     R(RetrieveBackbones, "backbones", "ich", "xpath", "//leaf/title", "save_to_file", "file=" + titles + "|format=txt|mode=append|value={context}") +
                     R(CheckBackbones, "backbones", "ich", "xpath", "//leaf/@xlink:href", "custom_value", "^m1/a", "custom_relation", "match") +
                     R(CheckBackbones, "backbones", "[regex]index\\.xml$", "xpath", "//leaf/title", "custom_value", "^A$", "custom_relation", "match") +
-                    R(RetrieveBackbones, "backbones", "ich", "xpath", "//leaf/title", "save_error_to", "r_e5")), "AppBased"), "0000");
+                    R(RetrieveBackbones, "backbones", "ich", "xpath", "//leaf/title", "save_error_to", "r_e5") +
+                    R(RetrieveBackbones, "backbones", "ich", "xpath", "//leaf/title", "save_to_variable", "var=r_titles|format=txt|mode=append|value={context}")), "AppBased"), "0000");
                 run.Run();
 
                 Assert.Equal("m1/a.pdf,m1/b.pdf", run.Var<string>("r_cat"));
                 Assert.Equal(new[] { "A", "B" }, File.ReadAllLines(titles));
-                Assert.Equal(new[] { 0, 0, 1, 1, 0 }, Findings(run, 5));
+                Assert.Equal(new[] { 0, 0, 1, 1, 0, 0 }, Findings(run, 6));
+                Assert.Equal(new[] { "", "A", "B" }, run.Var<string>("r_titles").Split(new[] { Environment.NewLine }, StringSplitOptions.None));
                 Assert.Equal(new[] { "Title=[B]" }, run.FindingTexts("r3"));
                 Assert.StartsWith("Method called with invalid parameters", run.Var<string>("r_e5"));
             }

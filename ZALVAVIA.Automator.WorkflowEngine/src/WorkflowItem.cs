@@ -311,9 +311,8 @@ namespace ZALVAVIA.Automator
             if (SizeCondition.Width != -1)
                 XmlHelper.Append(ProfileData.XProfile, nItem, "@condition_size", converter.ConvertToString(null, new CultureInfo("en-US"), Rectangle.Round(SizeCondition)));
 
-            // A comment is stored only while it is visible. A hidden comment's text is lost on
-            // save.
-            if (IsCommentVisible)
+            // A hidden comment is stored too, with visible="False", so its text is kept.
+            if (IsCommentVisible || !String.IsNullOrEmpty(Comment))
             {
                 XmlNode xComment = XmlHelper.Append(ProfileData.XProfile, nItem, "comment", Comment);
                 XmlHelper.Append(ProfileData.XProfile, xComment, "@visible", IsCommentVisible.ToString());
@@ -879,8 +878,9 @@ namespace ZALVAVIA.Automator
 
                 int idxOf = expression.IndexOf("}}", idx);
 
-                // Requires a matching "}}". Without one, IndexOf returns -1 and Substring(1) keeps
-                // the braces, so the loop never ends.
+                // Without a matching "}}" the rest is left as it is.
+                if (idxOf < 0)
+                    break;
                 expression = expression.Substring(0, idx) + " False " + expression.Substring(idxOf + 2);
             }
 

@@ -71,17 +71,22 @@ namespace ZALVAVIA.Automator.Tests
                     Set("1", "r-off", "r_off", "x").Replace("enabled=\"true\"", "enabled=\"false\"") +
                     Set("2", "r-skip", "r_skip", "x", "condition=\"eq_num[1,2]\"") +
                     Set("3", "r-wait", "r_wait", "done", "depends_on=\"r-off;r-skip\"")) +
-                    EngineRun.Group("2", "g2", Set("1", "r-after", "r_after", "done"), "depends_on=\"r-skip\"")));
+                    EngineRun.Group("2", "g2", Set("1", "r-after", "r_after", "done"), "depends_on=\"r-skip\"") +
+                    // A condition with an unclosed "{{" does not hold up the run.
+                    EngineRun.Group("3", "g3", Set("1", "r-cond-open", "r_open", "ran", "condition=\"True and {{r_a\""))));
                 run.Run(30);
                 Assert.Equal("done", run.Var<string>("r_wait"));
                 Assert.Equal("done", run.Var<string>("r_after"));
+                Assert.Null(run.Var<string>("r_open"));
 
                 string saved = Path.Combine(run.ConfigPath, "Profiles", "saved.xml");
+                run.Container.ProfileData.GetItem("r-off").Comment = "hidden note";
                 run.Container.ProfileData.SaveProfile(saved, false, false);
                 run.Container.SetupValidationProfile(saved, "en-US");
                 List<string> dependsOn = run.Container.ProfileData.GetItem("r-wait").DependsOn;
                 Assert.Equal(new[] { "r-off", "r-skip" }, dependsOn);
                 Assert.All(dependsOn, d => Assert.NotNull(run.Container.ProfileData.GetItem(d)));
+                Assert.Equal("hidden note", run.Container.ProfileData.GetItem("r-off").Comment);
             }
         }
 

@@ -193,10 +193,10 @@ namespace ZALVAVIA.Automator
                 outValue = it.Current.Value;
                 for (int i = 1; i < xPaths.Length; i++)
                 {
-                    var node = string.IsNullOrEmpty(xPaths[i].Trim()) ? null : it.Current.SelectSingleNode(xPaths[i], nsmgr);
-                    result = node != null ? node.Value : "";
                     if (!string.IsNullOrEmpty(xPaths[i].Trim()))
                     {
+                        var node = it.Current.SelectSingleNode(xPaths[i], nsmgr);
+                        result = node != null ? node.Value : "";
                         outValue = outValue + separatorItems + result;
                     }
                 }

@@ -426,9 +426,9 @@ namespace ZALVAVIA.eValidator
                                 }
                             }
                         }
-                        catch (Exception ioEx)
+                        catch (Exception ex)
                         {
-                            Extension.Finding(rule, index, I18N.L10N("i18n_rpt_cannot_load_file"), true, identBackbone.FileName + ":" + ioEx.Message);
+                            Extension.Finding(rule, index, I18N.L10N("i18n_rpt_cannot_load_file"), true, identBackbone.FileName + ":" + ex.Message);
                         }
                     }
                 }
